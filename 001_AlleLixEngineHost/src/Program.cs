@@ -957,14 +957,14 @@ internal static class Program
                 // The target host reported back is the explicit target host if one is given.
                 // Otherwise it is the host resolved from the preset.
                 resolvedHost = string.IsNullOrWhiteSpace(opts.TargetImapHost)
-                    ? ImapPresets.Resolve(opts).host
+                    ? ImapPresets.Resolve(opts).Host
                     : opts.TargetImapHost!;
             }
             else
             {
                 client = ImapPresets.Connect(opts);
                 user = opts.ImapUser ?? "";
-                resolvedHost = ImapPresets.Resolve(opts).host;
+                resolvedHost = ImapPresets.Resolve(opts).Host;
             }
 
             // The client is disposed even when folder listing throws. The catch below still

@@ -1,4 +1,5 @@
 using AlleLix.Engine.Contracts;
+using AlleLix.Engine.Converters.Imap;
 using AlleLix.Engine.Converters.Core;
 
 namespace AlleLix.Engine.Converters;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using AlleLix.Engine.Converters.Core;
-using AlleLix.Engine.IO;
-using AlleLix.Engine.Runtime;
 
 namespace AlleLix.Engine.Explorer;
 

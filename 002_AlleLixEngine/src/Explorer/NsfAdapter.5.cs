@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using AlleLix.Engine.Core;
 
 namespace AlleLix.Engine.Explorer;
 

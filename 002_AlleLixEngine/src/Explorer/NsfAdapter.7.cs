@@ -1,6 +1,4 @@
 using AlleLix.Engine.Converters.Core;
-using AlleLix.Engine.Converters.Implementations.Redocument;
-using AlleLix.Engine.Converters.Sdk2;
 
 namespace AlleLix.Engine.Explorer;
 

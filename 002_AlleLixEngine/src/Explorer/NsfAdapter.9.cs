@@ -5,8 +5,6 @@ using Aspose.Email;
 using NReco.PdfGenerator;
 using AlleLix.Engine;
 using AlleLix.Engine.Converters.Core;
-using AlleLix.Engine.Logging;
-using AlleLix.Engine.Utils;
 
 namespace AlleLix.Engine.Explorer;
 

@@ -5,9 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Versioning;
 using AlleLix.Engine.Converters.Core;
-using AlleLix.Engine.Converters.Mail;
-using AlleLix.Engine.Converters.Net;
-using AlleLix.Engine.Validators;
 
 namespace AlleLix.Engine.Explorer;
 

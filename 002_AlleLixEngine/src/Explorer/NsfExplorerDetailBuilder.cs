@@ -24,7 +24,8 @@ internal static class NsfExplorerDetailBuilder
     {
         // The document is also held as dynamic and used for the attachment listing.
         dynamic keepDoc = docObj;
-        var summary = NsfDocumentMapper.Summarize(docObj);
+        (string Subject, string From, string To, string Date, bool HasAttachments, long Size, string Kind) summary =
+            NsfDocumentMapper.Summarize(docObj);
         var detail = new MailItemDetail
         {
             Id = itemId,

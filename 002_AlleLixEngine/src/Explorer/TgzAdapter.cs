@@ -264,10 +264,10 @@ public sealed class TgzAdapter : ISourceAdapter
             // The loader kind comes from the file extension only. Anything that is not .msg or
             // .emlx is treated as EML.
             var kind = hit.FilePath.EndsWith(".msg", StringComparison.OrdinalIgnoreCase)
-                ? MailSourceKind.Msg
+                ? MailSourceKind.MsgFiles
                 : hit.FilePath.EndsWith(".emlx", StringComparison.OrdinalIgnoreCase)
-                    ? MailSourceKind.Emlx
-                    : MailSourceKind.Eml;
+                    ? MailSourceKind.EmlxFiles
+                    : MailSourceKind.EmlFiles;
 
             using var mail = MailFileLoader.Load(hit.FilePath, kind);
             var out2 = ToExplorerDetail(itemId, mail, hit.FilePath);
@@ -310,10 +310,10 @@ public sealed class TgzAdapter : ISourceAdapter
                 return null;
 
             var kind = hit.FilePath.EndsWith(".msg", StringComparison.OrdinalIgnoreCase)
-                ? MailSourceKind.Msg
+                ? MailSourceKind.MsgFiles
                 : hit.FilePath.EndsWith(".emlx", StringComparison.OrdinalIgnoreCase)
-                    ? MailSourceKind.Emlx
-                    : MailSourceKind.Eml;
+                    ? MailSourceKind.EmlxFiles
+                    : MailSourceKind.EmlFiles;
 
             using var mail = MailFileLoader.Load(hit.FilePath, kind);
             return MailPresentation.ReadAttachment(mail, attachmentIndex);
@@ -428,7 +428,7 @@ public sealed class TgzAdapter : ISourceAdapter
                 if (info == null)
                     continue;
 
-                if (info.Kind == ZimbraMetaParser.MetaKind.Tag)
+                if (info.Kind == ZimbraMetaParser.MetaKind.Folder)
                 {
                     var rel = ZimbraMetaParser.FolderRelFromZimbraPath(info.Path);
                     if (!string.IsNullOrEmpty(rel))

@@ -231,7 +231,7 @@ public sealed class JobDispatcher
 
             _sink.Emit(EngineEvents.JobState(job.JobId, "Scanning"));
             var total = converter.Estimate(job, cancellationToken);
-            _sink.Emit(EngineEvents.Progress(job.JobId, 0, total, null, Phase: "scanning"));
+            _sink.Emit(EngineEvents.Progress(job.JobId, 0, total, null, phase: "scanning"));
             _sink.Emit(EngineEvents.Log("Info", $"Estimated {total:N0} item(s)", job.JobId));
 
             _sink.Emit(EngineEvents.JobState(job.JobId, "Running"));
@@ -277,7 +277,7 @@ public sealed class JobDispatcher
         }
         catch (Exception ex)
         {
-            _sink.Emit(EngineEvents.JobState(job.JobId, "Failed", Error: new JobError
+            _sink.Emit(EngineEvents.JobState(job.JobId, "Failed", error: new JobError
             {
                 Code = "CONVERSION_FAILED",
                 Message = ex.Message

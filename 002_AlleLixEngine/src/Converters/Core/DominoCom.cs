@@ -591,11 +591,11 @@ public static class DominoCom
                 // When no exception was captured, lastPathError is null and is passed with the
                 // null-forgiving operator, so the classifier receives null. When an exception does
                 // not classify, the message text is classified instead.
-                var access = NsfAccessFailureClassifier.ClassifyException(lastPathError!) == NsfAccessFailureKind.None
+                var access = NsfAccessFailureClassifier.ClassifyException(lastPathError!) == NsfAccessFailureKind.Unknown
                     ? NsfAccessFailureClassifier.Classify(msg)
                     : NsfAccessFailureClassifier.ClassifyException(lastPathError!);
                 var needsId = access == NsfAccessFailureKind.LocalFileEncryption
-                              || access == NsfAccessFailureKind.AccessDenied;
+                              || access == NsfAccessFailureKind.AclDenied;
                 throw new InvalidOperationException(
                     "Lotus Notes did not return a database object (GetDatabase returned null). " +
                     "Ensure NOTESINI is valid, process is 32-bit (x86), and the NSF can open with your Notes ID. " +

@@ -440,7 +440,7 @@ public static class MailPipeline
         if (MailboxDetector.IsUnsupportedProprietary(kind))
             yield break;
 
-        if (kind is MailboxKind.OsxMailV2 or MailboxKind.OsxMailV10
+        if (kind is MailboxKind.AppleMailPackage or MailboxKind.LooseEmlFolder
             || AppleMailPackageReader.IsEmlxPackage(path)
             || MailboxStoreEnumerator.IsLooseMailFile(path))
         {

@@ -1,5 +1,4 @@
 using Aspose.Email;
-using AlleLix.Engine.Converters.Lotus;
 
 namespace AlleLix.Engine.Converters.Core;
 

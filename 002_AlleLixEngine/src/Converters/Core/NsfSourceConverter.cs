@@ -157,7 +157,7 @@ public sealed class NsfSourceConverter : IConverter
                                 // Side-export failures are ignored.
                             }
 
-                            var outcome = output.Write(msg, files, nsfItem.RelativeFolder);
+                            var outcome = output.Write(msg, nsfItem.RelativeFolder, files);
                             // Skipped writes count as warnings and do not use up the trial limit.
                             if (outcome != MessageWriteOutcome.Skipped)
                             {

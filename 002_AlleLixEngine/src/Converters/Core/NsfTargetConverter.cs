@@ -71,7 +71,7 @@ public sealed class NsfTargetConverter : IConverter
                     ct.ThrowIfCancellationRequested();
                     if (File.Exists(file))
                         bytes += new FileInfo(file).Length;
-                    foreach (var (srcPath, relativeFolder, msg) in MailPipeline.LoadMessages(file, _source, ct, job.Options, sourceRootHint: job.Input))
+                    foreach (var (srcPath, relativeFolder, msg) in MailPipeline.LoadMessages(file, _source, ct, job.Options, relativeRoot: job.Input))
                     {
                         // The limit is checked before each message and only successes raise ok, so
                         // failed messages never use up the demo allowance. With a limit of 10,

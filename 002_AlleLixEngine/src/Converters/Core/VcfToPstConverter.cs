@@ -1,6 +1,5 @@
 using System.Linq;
 using AlleLix.Engine.Contracts;
-using AlleLix.Engine.Core;
 
 namespace AlleLix.Engine.Converters.Core;
 

@@ -98,7 +98,7 @@ public sealed class ImapUploadConverter : IConverter
                              _source,
                              ct,
                              job.Options,
-                             onMapiLoaded: sideExport is null ? null : (mapi, folder, idx) =>
+                             onMapiMessage: sideExport is null ? null : (mapi, folder, idx) =>
                                  sideExport.ProcessMapiMessage(mapi, folder, idx)))
                 {
                     // The cap counts only successful uploads; skipped and failed messages do not
