@@ -25,6 +25,16 @@ public sealed class GraphMailClient : IDisposable
     private readonly string _refreshToken;
     private readonly string _clientId = "00000000-0000-0000-0000-000000000000";
     private readonly string _tenant = "common";
+    // Read once per process, so runs and tests can point the client at the stand-in in
+    // stubs/GraphMailServer; unset means the real Microsoft addresses.
+    private static readonly string GraphBaseUrl = BaseUrl("ALLELIX_GRAPH_BASE_URL", "https://graph.microsoft.com");
+    private static readonly string LoginBaseUrl = BaseUrl("ALLELIX_GRAPH_LOGIN_URL", "https://login.microsoftonline.com");
+
+    private static string BaseUrl(string variable, string fallback)
+    {
+        string value = Environment.GetEnvironmentVariable(variable);
+        return string.IsNullOrWhiteSpace(value) ? fallback : value.TrimEnd('/');
+    }
 
     /// <summary>
     /// A blank access token throws straight away, so a client never exists without a bearer token.
@@ -56,7 +66,7 @@ public sealed class GraphMailClient : IDisposable
     public async Task<string> GetUserEmailAsync(CancellationToken ct)
     {
         using JsonDocument doc = await GetJsonAsync(
-            "https://graph.microsoft.com/v1.0/me",
+            $"{GraphBaseUrl}/v1.0/me",
             ct);
         // Any unsuccessful /me response ends up here as null rather than an exception.
         if (doc == null) return null;
@@ -88,7 +98,7 @@ public sealed class GraphMailClient : IDisposable
     {
         var result = new List<GraphMailFolder>();
         await ListChildFoldersAsync(
-            "https://graph.microsoft.com/v1.0/me/mailFolders?$top=50",
+            $"{GraphBaseUrl}/v1.0/me/mailFolders?$top=50",
             "",
             result,
             ct);
@@ -154,7 +164,7 @@ public sealed class GraphMailClient : IDisposable
                 if (children > 0)
                 {
                     string childUrl =
-                        $"https://graph.microsoft.com/v1.0/me/mailFolders/{Uri.EscapeDataString(id)}/childFolders?$top=50";
+                        $"{GraphBaseUrl}/v1.0/me/mailFolders/{Uri.EscapeDataString(id)}/childFolders?$top=50";
                     await ListChildFoldersAsync(childUrl, path, into, ct);
                 }
             }
@@ -177,7 +187,7 @@ public sealed class GraphMailClient : IDisposable
         string folderId, int pageSize, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
     {
         string url =
-            $"https://graph.microsoft.com/v1.0/me/mailFolders/{Uri.EscapeDataString(folderId)}/messages"
+            $"{GraphBaseUrl}/v1.0/me/mailFolders/{Uri.EscapeDataString(folderId)}/messages"
             + "?$select=id,subject"
             + $"&$top={pageSize}"
             + "&$orderby=receivedDateTime asc";
@@ -246,7 +256,7 @@ public sealed class GraphMailClient : IDisposable
         // becomes 50.
         top = Math.Clamp(top, 1, 50);
         string url =
-            $"https://graph.microsoft.com/v1.0/me/mailFolders/{Uri.EscapeDataString(folderId)}/messages"
+            $"{GraphBaseUrl}/v1.0/me/mailFolders/{Uri.EscapeDataString(folderId)}/messages"
             + $"?$select=id,subject,from,receivedDateTime&$top={top}&$orderby=receivedDateTime desc";
 
         var list = new List<GraphMessagePreview>();
@@ -304,7 +314,7 @@ public sealed class GraphMailClient : IDisposable
     /// or null if the request does not succeed.</summary>
     public async Task<byte[]> GetMessageMimeAsync(string messageId, CancellationToken ct)
     {
-        string url = $"https://graph.microsoft.com/v1.0/me/messages/{Uri.EscapeDataString(messageId)}/$value";
+        string url = $"{GraphBaseUrl}/v1.0/me/messages/{Uri.EscapeDataString(messageId)}/$value";
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
 
@@ -342,7 +352,7 @@ public sealed class GraphMailClient : IDisposable
         if (parts.Length == 1 && parts[0].Equals("Inbox", StringComparison.OrdinalIgnoreCase))
         {
             using JsonDocument doc = await GetJsonAsync(
-                "https://graph.microsoft.com/v1.0/me/mailFolders/inbox", ct);
+                $"{GraphBaseUrl}/v1.0/me/mailFolders/inbox", ct);
             // If the well-known inbox lookup fails, the loop below resolves "Inbox" by display
             // name among the top-level folders. It creates that folder if no name matches.
             if (doc != null && doc.RootElement.TryGetProperty("id", out JsonElement idEl) &&
@@ -385,8 +395,8 @@ public sealed class GraphMailClient : IDisposable
     private async Task<string> FindChildFolderIdAsync(string parentId, string displayName, CancellationToken ct)
     {
         string url = parentId == null
-            ? "https://graph.microsoft.com/v1.0/me/mailFolders?$top=50&$select=id,displayName"
-            : $"https://graph.microsoft.com/v1.0/me/mailFolders/{Uri.EscapeDataString(parentId)}/childFolders?$top=50&$select=id,displayName";
+            ? $"{GraphBaseUrl}/v1.0/me/mailFolders?$top=50&$select=id,displayName"
+            : $"{GraphBaseUrl}/v1.0/me/mailFolders/{Uri.EscapeDataString(parentId)}/childFolders?$top=50&$select=id,displayName";
 
         while (!string.IsNullOrEmpty(url))
         {
@@ -426,8 +436,8 @@ public sealed class GraphMailClient : IDisposable
     private async Task<string> CreateChildFolderAsync(string parentId, string displayName, CancellationToken ct)
     {
         string url = parentId == null
-            ? "https://graph.microsoft.com/v1.0/me/mailFolders"
-            : $"https://graph.microsoft.com/v1.0/me/mailFolders/{Uri.EscapeDataString(parentId)}/childFolders";
+            ? $"{GraphBaseUrl}/v1.0/me/mailFolders"
+            : $"{GraphBaseUrl}/v1.0/me/mailFolders/{Uri.EscapeDataString(parentId)}/childFolders";
 
         // The anonymous object serializes to {"displayName":"..."}, the only property the create
         // call sends.
@@ -474,7 +484,7 @@ public sealed class GraphMailClient : IDisposable
         string encoded = Convert.ToBase64String(emlBytes);
 
         string newId;
-        using (var createReq = new HttpRequestMessage(HttpMethod.Post, "https://graph.microsoft.com/v1.0/me/messages"))
+        using (var createReq = new HttpRequestMessage(HttpMethod.Post, $"{GraphBaseUrl}/v1.0/me/messages"))
         {
             createReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
             createReq.Content = new ByteArrayContent(Encoding.ASCII.GetBytes(encoded));
@@ -508,7 +518,7 @@ public sealed class GraphMailClient : IDisposable
         string movedId;
         using (var moveReq = new HttpRequestMessage(
                    HttpMethod.Post,
-                   $"https://graph.microsoft.com/v1.0/me/messages/{Uri.EscapeDataString(newId)}/move")
+                   $"{GraphBaseUrl}/v1.0/me/messages/{Uri.EscapeDataString(newId)}/move")
                { Content = new StringContent(moveBody, Encoding.UTF8, "application/json") })
         {
             moveReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
@@ -545,7 +555,7 @@ public sealed class GraphMailClient : IDisposable
             string patchBody = "{\"isRead\":" + (isRead.Value ? "true" : "false") + "}";
             using var patchReq = new HttpRequestMessage(
                 HttpMethod.Patch,
-                $"https://graph.microsoft.com/v1.0/me/messages/{Uri.EscapeDataString(movedId)}")
+                $"{GraphBaseUrl}/v1.0/me/messages/{Uri.EscapeDataString(movedId)}")
             { Content = new StringContent(patchBody, Encoding.UTF8, "application/json") };
             patchReq.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
             using HttpResponseMessage patchRes = await SendWithRefreshAsync(patchReq, ct);
@@ -577,7 +587,7 @@ public sealed class GraphMailClient : IDisposable
         var ids = new HashSet<string>(StringComparer.Ordinal);
 
         // Pull the metadata used for fingerprinting alongside internetMessageId.
-        string url = $"https://graph.microsoft.com/v1.0/me/mailFolders/{Uri.EscapeDataString(folderId)}/messages" +
+        string url = $"{GraphBaseUrl}/v1.0/me/mailFolders/{Uri.EscapeDataString(folderId)}/messages" +
                      "?$select=internetMessageId,subject,from,receivedDateTime,size,hasAttachments&$top=100";
         while (!string.IsNullOrEmpty(url))
         {
@@ -812,7 +822,7 @@ public sealed class GraphMailClient : IDisposable
             });
 
         using HttpResponseMessage res = await _http.PostAsync(
-            $"https://login.microsoftonline.com/{_tenant}/oauth2/v2.0/token",
+            $"{LoginBaseUrl}/{_tenant}/oauth2/v2.0/token",
             body,
             ct);
         if (!res.IsSuccessStatusCode)

@@ -2,6 +2,7 @@ using System.Formats.Tar;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
+using SharpCompress.Readers;
 using AlleLix.Engine.Explorer;
 
 namespace AlleLix.Engine.Converters.Core;

@@ -1,0 +1,76 @@
+using AlleLix.Engine.Contracts;
+using AlleLix.Engine.Converters;
+
+namespace AlleLixEngine.Tests;
+
+// Each Office 365 / NSF-to-IMAP family refuses a job that lacks its sign-in before anything is
+// contacted; the converters come from the factory as the dispatcher gets them.
+public class CloudConverterTests
+{
+    private static readonly ConverterFactory Factory = new();
+
+    private static string ValidationError(string converterId, JobOptions options, string? input = null)
+    {
+        var job = new ConversionJob
+        {
+            JobId = "t", Converter = converterId, Options = options,
+            Input = input ?? Path.GetTempPath(),
+            Output = Path.Combine(Path.GetTempPath(), "allelix-cloud-" + Guid.NewGuid().ToString("N")),
+        };
+        return Assert.Throws<InvalidOperationException>(() => Factory.Create(converterId).Validate(job)).Message;
+    }
+
+    [Fact]
+    public void Office365BackupNeedsTheSourceToken()
+    {
+        Assert.Contains("graphAccessToken", ValidationError("OFFICE365_TO_EML", new JobOptions()));
+        Assert.Contains("graphAccessToken", ValidationError("OFFICEBACKUP_TO_PST", new JobOptions { TargetGraphAccessToken = "t" }));
+    }
+
+    [Fact]
+    public void UploadToOffice365NeedsATargetTokenAndFallsBackToTheSignedInAccount()
+    {
+        Assert.Contains("targetGraphAccessToken", ValidationError("EML_TO_OFFICE365", new JobOptions()));
+        // A file upload has one mailbox: the signed-in account's token is enough.
+        var job = new ConversionJob
+        {
+            Converter = "MBOX_TO_OFFICE365", Input = Path.GetTempPath(),
+            Options = new JobOptions { GraphAccessToken = "t" },
+        };
+        Factory.Create("MBOX_TO_OFFICE365").Validate(job);
+    }
+
+    [Fact]
+    public void ImapToOffice365NeedsBothAccounts()
+    {
+        Assert.Contains("imapUser", ValidationError("IMAP_TO_OFFICE365", new JobOptions { TargetGraphAccessToken = "t" }));
+        var imapOnly = new JobOptions { ImapUser = "u", ImapPassword = "p" };
+        Assert.Contains("targetGraphAccessToken", ValidationError("IMAP_TO_OFFICE365", imapOnly));
+    }
+
+    [Fact]
+    public void Office365ToImapNeedsTheTargetImapHost()
+    {
+        var o = new JobOptions { GraphAccessToken = "t", TargetImapUser = "u", TargetImapPassword = "p" };
+        Assert.Contains("targetImapHost", ValidationError("OFFICE365_TO_IMAP", o));
+        o.TargetImapHost = "127.0.0.1";
+        o.TargetImapPassword = null;
+        Assert.Contains("targetImapPassword", ValidationError("OFFICE365_TO_IMAP", o));
+    }
+
+    [Fact]
+    public void Office365ToOffice365RefusesToFallBackOnTheSourceMailbox()
+    {
+        Assert.Equal("OFFICETOOFFICE", Factory.Create("OFFICETOOFFICE").Name);
+        Assert.Contains("targetGraphAccessToken", ValidationError("OFFICE365_TO_OFFICE365", new JobOptions { GraphAccessToken = "t" }));
+    }
+
+    [Fact]
+    public void NsfToImapEndsInTheNotesProbeOffWindows()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var o = new JobOptions { ImapUser = "u", ImapPassword = "p" };
+        Assert.Equal("NSF read/convert requires Windows + HCL/IBM Notes client.", ValidationError("NSF_TO_IMAP", o));
+        Assert.Equal("NSF read/convert requires Windows + HCL/IBM Notes client.", ValidationError("NSF_TO_GMAIL", o));
+    }
+}

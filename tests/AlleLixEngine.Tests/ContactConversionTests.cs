@@ -1,0 +1,203 @@
+using System.Text;
+using System.Text.Json;
+using AlleLix.Engine.Contracts;
+using AlleLix.Engine.Converters;
+using AlleLix.Engine.Jobs;
+using ClosedXML.Excel;
+
+namespace AlleLixEngineTests;
+
+// The contact jobs through JobDispatcher and ConverterFactory as the host wires them, with the
+// evaluation cap the host sets (25).
+public class ContactConversionTests
+{
+    private const string Ann = "BEGIN:VCARD\r\nVERSION:3.0\r\nN:Smith;Ann;;;\r\nFN:Ann Smith\r\nEMAIL;TYPE=INTERNET:ann@example.com\r\nTEL;TYPE=CELL:+1 555 0100\r\nEND:VCARD\r\n";
+    private const string Bob = "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Jones;Bob\r\nFN:Bob Jones\r\nEMAIL;INTERNET:bob@example.com\r\nTEL;WORK;VOICE:+1 555 0200\r\nEND:VCARD\r\n";
+
+    [Fact]
+    public void VcfToPstThenPstToVcfKeepsNamesEmailsAndPhones()
+    {
+        var pstDir = Temp();
+        Assert.Equal(2, Completed(Run("VCF_TO_PST", Vcf(Ann + Bob), pstDir)).GetProperty("files").GetInt32());
+
+        var output = Temp();
+        Completed(Run("PST_TO_VCF", Directory.GetFiles(pstDir, "*.pst").Single(), output));
+
+        Assert.Equal(new[] { "Ann Smith.vcf", "Bob Jones.vcf" }, Directory.GetFiles(output).Select(Path.GetFileName).Order());
+        var ann = File.ReadAllText(Path.Combine(output, "Ann Smith.vcf"));
+        var bob = File.ReadAllText(Path.Combine(output, "Bob Jones.vcf"));
+        Assert.Contains("VERSION:3.0\r\n", ann);
+        Assert.Contains("N:Smith;Ann;;;\r\n", ann);
+        Assert.Contains("EMAIL;TYPE=INTERNET:ann@example.com\r\n", ann);
+        Assert.Contains("TEL;TYPE=CELL:+1 555 0100\r\n", ann);
+        Assert.Contains("EMAIL;TYPE=INTERNET:bob@example.com\r\n", bob);
+        Assert.Contains("TEL;TYPE=WORK,VOICE:+1 555 0200\r\n", bob);
+    }
+
+    [Fact]
+    public void VcfToMsgThenMsgToVcfWritesOneVersion4File()
+    {
+        var msgDir = Temp();
+        Completed(Run("VCF_TO_MSG", Vcf(Ann + Bob), msgDir));
+        Assert.Equal(new[] { "Ann Smith_0.msg", "Bob Jones_1.msg" }, Directory.GetFiles(msgDir).Select(Path.GetFileName).Order());
+
+        var output = Temp();
+        Completed(Run("MSG_TO_VCF", msgDir, output, new JobOptions { ContactsVcfMode = "single", VcardVersion = "4.0" }));
+
+        var text = File.ReadAllText(Directory.GetFiles(output).Single());
+        Assert.Equal(2, Count(text, "VERSION:4.0\r\n"));
+        Assert.Contains("FN:Ann Smith\r\n", text);
+        Assert.Contains("EMAIL:ann@example.com\r\n", text);
+        Assert.Contains("TEL;TYPE=cell:+1 555 0100\r\n", text);
+        Assert.Contains("TEL;TYPE=work,voice:+1 555 0200\r\n", text);
+    }
+
+    [Fact]
+    public void VcfToCsvReadsMultiCardAndLegacyEncodedFiles()
+    {
+        var input = Vcf(Ann + Bob);
+        // A card saved in Windows-1252 by an older program: its é must come through.
+        File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(input)!, "jose.vcf"), Encoding.Latin1.GetBytes("BEGIN:VCARD\r\nVERSION:3.0\r\nN:Garc\u00eda;Jos\u00e9;;;\r\nFN:Jos\u00e9 Garc\u00eda\r\nEMAIL:jose@example.com\r\nEND:VCARD\r\n"));
+        var output = Temp();
+
+        Completed(Run("VCF_TO_CSV", Path.GetDirectoryName(input)!, output));
+
+        var lines = File.ReadAllLines(Directory.GetFiles(output, "*.csv").Single(), Encoding.UTF8);
+        Assert.StartsWith("DisplayName,FirstName,LastName,Title,Email,", lines[0]);
+        Assert.Equal(new[] { "Ann Smith,Ann,Smith,,ann@example.com", "Bob Jones,Bob,Jones,,bob@example.com", "José García,José,García,,jose@example.com" },
+            lines.Skip(1).Select(l => string.Join(',', l.Split(',').Take(5))).Order());
+    }
+
+    [Theory]
+    [InlineData("CSV_TO_VCF")]
+    [InlineData("EXCEL_TO_VCF")]
+    public void TabularToVcfMapsColumnsByTheirHeaders(string converter)
+    {
+        var input = Temp();
+        string[][] rows = [["First Name", "Last Name", "E-mail Address", "Mobile Phone"], ["Ann", "Smith", "ann@example.com", "+1 555 0100"], ["Bob", "Jones", "bob@example.com", ""]];
+        if (converter == "CSV_TO_VCF")
+        {
+            File.WriteAllLines(Path.Combine(input, "people.csv"), rows.Select(r => string.Join(',', r)));
+        }
+        else
+        {
+            using var wb = new XLWorkbook();
+            var ws = wb.AddWorksheet("People");
+            for (var r = 0; r < rows.Length; r++)
+                for (var c = 0; c < rows[r].Length; c++)
+                    ws.Cell(r + 1, c + 1).Value = rows[r][c];
+            wb.SaveAs(Path.Combine(input, "people.xlsx"));
+        }
+        var output = Temp();
+
+        Completed(Run(converter, input, output));
+
+        var ann = File.ReadAllText(Path.Combine(output, "Ann Smith.vcf"));
+        Assert.Contains("N:Smith;Ann;;;\r\n", ann);
+        Assert.Contains("EMAIL;TYPE=INTERNET:ann@example.com\r\n", ann);
+        Assert.Contains("TEL;TYPE=CELL:+1 555 0100\r\n", ann);
+        Assert.Contains("EMAIL;TYPE=INTERNET:bob@example.com\r\n", File.ReadAllText(Path.Combine(output, "Bob Jones.vcf")));
+    }
+
+    [Fact]
+    public void VcfMergeJoinsFilesInOneVersion()
+    {
+        var input = Temp();
+        File.WriteAllText(Path.Combine(input, "a.vcf"), Ann);
+        File.WriteAllText(Path.Combine(input, "b.vcf"), Bob);
+        var output = Temp();
+
+        Completed(Run("VCF_MERGE", input, output, new JobOptions { VcardVersion = "2.1" }));
+
+        var text = File.ReadAllText(Directory.GetFiles(output, "merged_*.vcf").Single());
+        Assert.Equal(2, Count(text, "VERSION:2.1\r\n"));
+        Assert.Contains("EMAIL;INTERNET:ann@example.com\r\nTEL;CELL:+1 555 0100\r\n", text);
+        Assert.Contains("TEL;WORK;VOICE:+1 555 0200\r\n", text);
+    }
+
+    [Fact]
+    public void VcfSplitWritesOneFilePerCard()
+    {
+        var output = Temp();
+
+        Completed(Run("VCF_SPLIT", Vcf(Ann + Bob + Ann.Replace("Ann", "Cy")), output));
+
+        var files = Directory.GetFiles(output).Select(Path.GetFileName).Order().ToList();
+        Assert.Equal(new[] { "contact_0.vcf", "contact_1.vcf", "contact_2.vcf" }, files);
+        Assert.All(files, f => Assert.Equal(1, Count(File.ReadAllText(Path.Combine(output, f!)), "BEGIN:VCARD")));
+        Assert.Contains("FN:Bob Jones", File.ReadAllText(Path.Combine(output, "contact_1.vcf")));
+        Assert.Contains("VERSION:3.0\r\n", File.ReadAllText(Path.Combine(output, "contact_1.vcf")));
+    }
+
+    [Fact]
+    public void VcfDedupKeepsOneOfTwoDuplicates()
+    {
+        var output = Temp();
+
+        var result = Completed(Run("VCF_DEDUP", Vcf(Ann + Bob + Ann.Replace("FN:Ann Smith", "FN:Ann S.")), output, new JobOptions { ContactsVcfMode = "single" }));
+
+        Assert.Equal(2, result.GetProperty("files").GetInt32());
+        Assert.Equal(1, result.GetProperty("warnings").GetInt32());
+        var text = File.ReadAllText(Path.Combine(output, "deduped_contacts.vcf"));
+        Assert.Equal(1, Count(text, "ann@example.com"));
+        Assert.Equal(1, Count(text, "bob@example.com"));
+    }
+
+    [Fact]
+    public void EmptyVcfIsReportedAsSkipped()
+    {
+        var run = Run("VCF_TO_PST", Vcf(""), Temp());
+
+        var result = Completed(run);
+        Assert.Equal(0, result.GetProperty("files").GetInt32());
+        Assert.Equal(1, result.GetProperty("errors").GetInt32());
+        Assert.Contains(run, e => e.GetProperty("event").GetString() == "log" && e.GetProperty("message").GetString()!.Contains("skipped"));
+    }
+
+    private static JsonElement Completed(List<JsonElement> events)
+    {
+        var state = events.Last(e => e.GetProperty("event").GetString() == "jobState");
+        Assert.True(state.GetProperty("status").GetString() == "Completed", state.ToString());
+        return state.GetProperty("result");
+    }
+
+    private static List<JsonElement> Run(string converter, string input, string output, JobOptions? options = null)
+    {
+        var sink = new Sink();
+        var dispatcher = new JobDispatcher(new ConverterFactory(), sink);
+        options ??= new JobOptions();
+        options.DemoLimit = 25;
+        dispatcher.Enqueue(new ConversionJob { JobId = "c1", Converter = converter, Input = input, Output = output, Options = options });
+        dispatcher.WaitForIdleAsync(TimeSpan.FromMinutes(1)).GetAwaiter().GetResult();
+        lock (sink.Events)
+            return sink.Events.ToList();
+    }
+
+    private static string Vcf(string text)
+    {
+        var path = Path.Combine(Temp(), "in", "contacts.vcf");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    private static string Temp()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "allelix-contacts-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    private static int Count(string text, string part) => text.Split(part).Length - 1;
+
+    private sealed class Sink : IEngineEventSink
+    {
+        public List<JsonElement> Events { get; } = new();
+
+        public void Emit(object payload)
+        {
+            lock (Events)
+                Events.Add(JsonSerializer.SerializeToElement(payload, ProtocolJson.Options));
+        }
+    }
+}

@@ -1,0 +1,212 @@
+using System.Text;
+using System.Text.Json;
+using AlleLix.Engine.Contracts;
+using AlleLix.Engine.Converters;
+using AlleLix.Engine.Converters.Core;
+using AlleLix.Engine.Jobs;
+using MailKit;
+using MimeKit;
+
+namespace AlleLixEngine.Tests;
+
+// The Office 365 jobs against the Graph stand-in (stubs/GraphMailServer), which .ci/run starts and
+// points the engine at with ALLELIX_GRAPH_BASE_URL / ALLELIX_GRAPH_LOGIN_URL. Each test uses fresh
+// tokens, so it works in mailboxes of its own.
+public class GraphTests
+{
+    public GraphTests()
+    {
+        Assert.False(
+            string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ALLELIX_GRAPH_BASE_URL")),
+            "Start stubs/GraphMailServer and set ALLELIX_GRAPH_BASE_URL / ALLELIX_GRAPH_LOGIN_URL (see README).");
+    }
+
+    [Fact]
+    public async Task EmlToOffice365UploadsIntoTheChosenFolder()
+    {
+        var token = NewToken();
+        var input = EmlFolder(3);
+
+        var state = RunJob("EML_TO_OFFICE365", input, Temp(), Upload(token));
+
+        Assert.Equal("Completed", state.GetProperty("status").GetString());
+        Assert.Equal(3, state.GetProperty("result").GetProperty("Files").GetInt32());
+        var folder = Folders(token).Single(f => f.DisplayPath == "Imported");
+        Assert.Equal(3, folder.TotalItemCount);
+        using var client = new GraphMailClient(token);
+        var previews = await client.PeekFolderMessagesAsync(folder.Id, 10, default);
+        Assert.Equal(new[] { "Graph message 3", "Graph message 2", "Graph message 1" }, previews.Select(p => p.Subject));
+        Assert.Equal("sender3@example.com", previews[0].From);
+    }
+
+    [Fact]
+    public void EmlToOffice365SkipsMessagesAlreadyInTheFolder()
+    {
+        var token = NewToken();
+        var input = EmlFolder(3);
+
+        RunJob("EML_TO_OFFICE365", input, Temp(), Upload(token));
+        var again = RunJob("EML_TO_OFFICE365", input, Temp(), Upload(token));
+
+        Assert.Equal("Completed", again.GetProperty("status").GetString());
+        Assert.Equal(3, Folders(token).Single(f => f.DisplayPath == "Imported").TotalItemCount);
+    }
+
+    [Fact]
+    public void Office365ToEmlWritesTheMessagesBack()
+    {
+        var token = NewToken();
+        var folderId = Seed(token, "Projects", 3);
+        var output = Temp();
+
+        var state = RunJob("OFFICE365_TO_EML", "office365", output,
+            new JobOptions { GraphAccessToken = token, SelectedFolderIds = new List<string> { folderId } });
+
+        Assert.Equal("Completed", state.GetProperty("status").GetString());
+        var subjects = Directory.GetFiles(output, "*.eml", SearchOption.AllDirectories)
+            .Select(f => File.ReadAllLines(f).First(l => l.StartsWith("Subject: ")))
+            .OrderBy(s => s);
+        Assert.Equal(new[] { "Subject: Graph message 1", "Subject: Graph message 2", "Subject: Graph message 3" }, subjects);
+    }
+
+    [Fact]
+    public void Office365ToOffice365CopiesBetweenTwoTokens()
+    {
+        var source = NewToken();
+        var target = NewToken();
+        var folderId = Seed(source, "Projects", 2);
+
+        var state = RunJob("OFFICE365_TO_OFFICE365", "office365", Temp(), new JobOptions
+        {
+            GraphAccessToken = source,
+            TargetGraphAccessToken = target,
+            SelectedFolderIds = new List<string> { folderId },
+            TargetImapFolder = "Copied",
+            CloudFolderMode = "flat",
+        });
+
+        Assert.Equal("Completed", state.GetProperty("status").GetString());
+        Assert.Equal(2, Folders(target).Single(f => f.DisplayPath == "Copied").TotalItemCount);
+        // The source mailbox keeps its messages.
+        Assert.Equal(2, Folders(source).Single(f => f.DisplayPath == "Projects").TotalItemCount);
+    }
+
+    [Fact]
+    public void ImapToOffice365CopiesTheImapFolder()
+    {
+        var token = NewToken();
+        var folder = "Graph " + token;
+        using (var imap = Imap("alice", "alice-pw"))
+        {
+            var created = imap.GetFolder(imap.PersonalNamespaces[0]).Create(folder, true)!;
+            for (var i = 1; i <= 2; i++)
+                created.Append(MimeMessage.Load(new MemoryStream(Eml(i))));
+        }
+
+        var state = RunJob("IMAP_TO_OFFICE365", "imap", Temp(), new JobOptions
+        {
+            ImapHost = ImapHost, ImapPort = ImapPort, ImapSsl = false, ImapUser = "alice", ImapPassword = "alice-pw", ImapFolder = folder,
+            TargetGraphAccessToken = token, TargetImapFolder = "From IMAP", CloudFolderMode = "flat",
+        });
+
+        Assert.Equal("Completed", state.GetProperty("status").GetString());
+        Assert.Equal(2, Folders(token).Single(f => f.DisplayPath == "From IMAP").TotalItemCount);
+    }
+
+    [Fact]
+    public void Office365ToImapCopiesIntoTheImapFolder()
+    {
+        var token = NewToken();
+        var folderId = Seed(token, "Projects", 2);
+        var folder = "Graph " + token;
+
+        var state = RunJob("OFFICE365_TO_IMAP", "office365", Temp(), new JobOptions
+        {
+            GraphAccessToken = token, SelectedFolderIds = new List<string> { folderId },
+            TargetImapHost = ImapHost, TargetImapPort = ImapPort, TargetImapSsl = false, TargetImapUser = "bob", TargetImapPassword = "bob-pw",
+            TargetImapFolder = folder, CloudFolderMode = "flat",
+        });
+
+        Assert.Equal("Completed", state.GetProperty("status").GetString());
+        using var imap = Imap("bob", "bob-pw");
+        var copied = imap.GetFolder(folder);
+        copied.Open(FolderAccess.ReadOnly);
+        Assert.Equal(new[] { "Graph message 1", "Graph message 2" },
+            copied.Fetch(0, -1, MessageSummaryItems.Envelope).Select(m => m.Envelope.Subject).OrderBy(s => s));
+    }
+
+    internal static string NewToken() => "t" + Guid.NewGuid().ToString("N")[..12];
+
+    internal static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "allelix-graph-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    internal static byte[] Eml(int i) => Encoding.UTF8.GetBytes(
+        $"From: Sender {i} <sender{i}@example.com>\r\nTo: me@example.com\r\nSubject: Graph message {i}\r\n" +
+        $"Date: Mon, 0{i} Jan 2024 10:00:00 +0000\r\nMessage-ID: <graph{i}@example.com>\r\n\r\nBody {i}\r\n");
+
+    private static string EmlFolder(int count)
+    {
+        var dir = Temp();
+        for (var i = 1; i <= count; i++)
+            File.WriteAllBytes(Path.Combine(dir, $"m{i}.eml"), Eml(i));
+        return dir;
+    }
+
+    // Everything into one "Imported" folder of the token's mailbox.
+    private static JobOptions Upload(string token) => new()
+    {
+        GraphAccessToken = token,
+        TargetGraphAccessToken = token,
+        TargetImapFolder = "Imported",
+        CloudFolderMode = "flat",
+    };
+
+    internal static string Seed(string token, string folder, int count)
+    {
+        using var client = new GraphMailClient(token);
+        var id = client.ResolveOrCreateFolderPathAsync(folder, default).GetAwaiter().GetResult();
+        for (var i = 1; i <= count; i++)
+            client.UploadMimeMessageAsync(Eml(i), id, null, default).GetAwaiter().GetResult();
+        return id;
+    }
+
+    // The test dovecot that .ci/start-imap runs (see ImapTests).
+    private static readonly string ImapHost = Environment.GetEnvironmentVariable("ALLELIX_IMAP_HOST") ?? "127.0.0.1";
+    private static readonly int ImapPort = int.TryParse(Environment.GetEnvironmentVariable("ALLELIX_IMAP_PORT"), out var p) ? p : 10143;
+
+    private static MailKit.Net.Imap.ImapClient Imap(string user, string password)
+    {
+        var client = new MailKit.Net.Imap.ImapClient();
+        client.Connect(ImapHost, ImapPort, MailKit.Security.SecureSocketOptions.None);
+        client.Authenticate(user, password);
+        return client;
+    }
+
+    private static List<GraphMailFolder> Folders(string token)
+    {
+        using var client = new GraphMailClient(token);
+        return client.ListAllMailFoldersAsync(default).GetAwaiter().GetResult();
+    }
+
+    // Runs one job as the host does (evaluation cap of 25 items) and returns its last jobState event.
+    private static JsonElement RunJob(string converter, string input, string output, JobOptions options)
+    {
+        var sink = new Sink();
+        var dispatcher = new JobDispatcher(new ConverterFactory(), sink);
+        options.DemoLimit = 25;
+        dispatcher.Enqueue(new ConversionJob { JobId = "g1", Converter = converter, Input = input, Output = output, Options = options });
+        dispatcher.WaitForIdleAsync(TimeSpan.FromMinutes(2)).GetAwaiter().GetResult();
+        lock (sink.Events)
+            return sink.Events.Last(e => e.TryGetProperty("event", out var ev) && ev.GetString() == "jobState");
+    }
+
+    private sealed class Sink : IEngineEventSink
+    {
+        public List<JsonElement> Events { get; } = new();
+
+        public void Emit(object payload)
+        {
+            lock (Events)
+                Events.Add(JsonSerializer.SerializeToElement(payload));
+        }
+    }
+}

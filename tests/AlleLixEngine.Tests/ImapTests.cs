@@ -1,0 +1,179 @@
+using System.Text.Json;
+using AlleLix.Engine.Contracts;
+using AlleLix.Engine.Converters;
+using AlleLix.Engine.Jobs;
+using MailKit;
+using MimeKit;
+using ServerClient = MailKit.Net.Imap.ImapClient;
+
+namespace AlleLixEngine.Tests;
+
+// The IMAP jobs against the test dovecot that .ci/start-imap runs (accounts alice and bob, see
+// README). Each test works in folders of its own, so reruns on a running server don't collide. The
+// server is read and seeded with MailKit directly, apart from the engine's own client.
+public class ImapTests
+{
+    private static readonly string Host = Environment.GetEnvironmentVariable("ALLELIX_IMAP_HOST") ?? "127.0.0.1";
+    private static readonly int Port = int.TryParse(Environment.GetEnvironmentVariable("ALLELIX_IMAP_PORT"), out var p) ? p : 10143;
+
+    [Fact]
+    public void EmlToImapAppendsTheFilesToTheFolder()
+    {
+        var folder = NewFolder();
+        var input = Temp();
+        for (var i = 1; i <= 3; i++)
+            Eml(i).WriteTo(Path.Combine(input, $"m{i}.eml"));
+
+        var options = Account("alice", "alice-pw");
+        options.TargetImapFolder = folder;
+        options.CloudFolderMode = "flat";
+        var (state, _) = RunJob("EML_TO_IMAP", input, Temp(), options);
+
+        Assert.Equal("Completed", state.GetProperty("status").GetString());
+        Assert.Equal(3, state.GetProperty("result").GetProperty("Files").GetInt32());
+        Assert.Equal(new[] { "IMAP message 1", "IMAP message 2", "IMAP message 3" }, Subjects("alice", "alice-pw", folder));
+    }
+
+    [Fact]
+    public void ImapToEmlWritesTheFolderBack()
+    {
+        var folder = NewFolder();
+        Seed("alice", "alice-pw", folder, 3);
+        var output = Temp();
+
+        var options = Account("alice", "alice-pw");
+        options.ImapFolder = folder;
+        var (state, _) = RunJob("IMAP_TO_EML", "imap", output, options);
+
+        Assert.Equal("Completed", state.GetProperty("status").GetString());
+        var subjects = Directory.GetFiles(output, "*.eml", SearchOption.AllDirectories)
+            .Select(f => MimeMessage.Load(f).Subject)
+            .OrderBy(s => s);
+        Assert.Equal(new[] { "IMAP message 1", "IMAP message 2", "IMAP message 3" }, subjects);
+    }
+
+    [Fact]
+    public void ImapToImapCopiesToTheOtherAccountOnce()
+    {
+        var source = NewFolder();
+        var target = NewFolder();
+        Seed("alice", "alice-pw", source, 3);
+
+        JsonElement Copy()
+        {
+            var options = Account("alice", "alice-pw");
+            options.ImapFolder = source;
+            options.TargetImapHost = Host;
+            options.TargetImapPort = Port;
+            options.TargetImapSsl = false;
+            options.TargetImapUser = "bob";
+            options.TargetImapPassword = "bob-pw";
+            options.TargetImapFolder = target;
+            options.CloudFolderMode = "flat";
+            return RunJob("IMAP_TO_IMAP", "imap", Temp(), options).State;
+        }
+
+        Assert.Equal(3, Copy().GetProperty("result").GetProperty("Files").GetInt32());
+        // The second run finds every Message-ID already in the target and copies nothing.
+        var again = Copy();
+        Assert.Equal("Completed", again.GetProperty("status").GetString());
+        Assert.Equal(0, again.GetProperty("result").GetProperty("Files").GetInt32());
+        Assert.Equal(new[] { "IMAP message 1", "IMAP message 2", "IMAP message 3" }, Subjects("bob", "bob-pw", target));
+    }
+
+    [Fact]
+    public void UploadToAPresetWithAWrongTargetPasswordAppendsNothing()
+    {
+        var input = Temp();
+        for (var i = 1; i <= 2; i++)
+            Eml(i).WriteTo(Path.Combine(input, $"m{i}.eml"));
+        var folder = NewFolder();
+
+        // A preset id with the target fields set goes to the target host, never to the provider.
+        var options = new JobOptions
+        {
+            TargetImapHost = Host, TargetImapPort = Port, TargetImapSsl = false,
+            TargetImapUser = "bob", TargetImapPassword = "wrong", TargetImapFolder = folder, CloudFolderMode = "flat",
+        };
+        var (state, events) = RunJob("EML_TO_GMAIL", input, Temp(), options);
+
+        // The upload converter counts each message it could not append and finishes the job.
+        Assert.Equal(0, state.GetProperty("result").GetProperty("Files").GetInt32());
+        Assert.Equal(2, state.GetProperty("result").GetProperty("Errors").GetInt32());
+        Assert.Contains(events, e => e.GetProperty("event").GetString() == "log"
+            && e.GetProperty("message").GetString() == "Append failed: Authentication failed.");
+        using var client = Open("bob", "bob-pw");
+        Assert.Throws<FolderNotFoundException>(() => client.GetFolder(folder));
+    }
+
+    private static JobOptions Account(string user, string password) => new()
+    {
+        ImapHost = Host, ImapPort = Port, ImapSsl = false, ImapUser = user, ImapPassword = password,
+    };
+
+    private static string NewFolder() => "Test " + Guid.NewGuid().ToString("N")[..8];
+
+    private static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "allelix-imap-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    private static MimeMessage Eml(int i)
+    {
+        var message = new MimeMessage { Subject = $"IMAP message {i}", Date = new DateTimeOffset(2024, 1, i, 10, 0, 0, TimeSpan.Zero) };
+        message.From.Add(new MailboxAddress($"Sender {i}", $"sender{i}@example.com"));
+        message.To.Add(new MailboxAddress("", "alice@example.com"));
+        message.MessageId = $"imap-test-{i}-{Guid.NewGuid():N}@example.com";
+        message.Body = new TextPart("plain") { Text = $"Body {i}" };
+        return message;
+    }
+
+    private static ServerClient Open(string user, string password)
+    {
+        var client = new ServerClient();
+        client.Connect(Host, Port, MailKit.Security.SecureSocketOptions.None);
+        client.Authenticate(user, password);
+        return client;
+    }
+
+    private static void Seed(string user, string password, string folder, int count)
+    {
+        using var client = Open(user, password);
+        var created = client.GetFolder(client.PersonalNamespaces[0]).Create(folder, true);
+        for (var i = 1; i <= count; i++)
+            created!.Append(Eml(i));
+        client.Disconnect(true);
+    }
+
+    private static List<string> Subjects(string user, string password, string folder)
+    {
+        using var client = Open(user, password);
+        var opened = client.GetFolder(folder);
+        opened.Open(FolderAccess.ReadOnly);
+        var subjects = opened.Count == 0
+            ? new List<string>()
+            : opened.Fetch(0, -1, MessageSummaryItems.Envelope).Select(m => m.Envelope?.Subject ?? "").OrderBy(s => s).ToList();
+        client.Disconnect(true);
+        return subjects;
+    }
+
+    private static (JsonElement State, List<JsonElement> Events) RunJob(string converter, string input, string output, JobOptions options)
+    {
+        var sink = new Sink();
+        var dispatcher = new JobDispatcher(new ConverterFactory(), sink);
+        // The evaluation cap the host puts on every job.
+        options.DemoLimit = 25;
+        dispatcher.Enqueue(new ConversionJob { JobId = "i1", Converter = converter, Input = input, Output = output, Options = options });
+        dispatcher.WaitForIdleAsync(TimeSpan.FromMinutes(2)).GetAwaiter().GetResult();
+        lock (sink.Events)
+            return (sink.Events.Last(e => e.GetProperty("event").GetString() == "jobState"), sink.Events.ToList());
+    }
+
+    private sealed class Sink : IEngineEventSink
+    {
+        public List<JsonElement> Events { get; } = new();
+
+        public void Emit(object payload)
+        {
+            lock (Events)
+                Events.Add(JsonSerializer.SerializeToElement(payload));
+        }
+    }
+}

@@ -1,0 +1,238 @@
+using System.Collections.Concurrent;
+using System.Formats.Tar;
+using System.IO.Compression;
+using System.Text;
+using System.Text.Json;
+using AlleLix.Engine.Contracts;
+using AlleLix.Engine.Converters;
+using AlleLix.Engine.Explorer;
+using AlleLix.Engine.Jobs;
+using AlleLix.Engine.Licensing;
+using AlleLix.Engine.Mbox;
+
+namespace AlleLixEngine.Tests;
+
+/// <summary>
+/// File-to-file mail conversions run as the host runs them: JobDispatcher over ConverterFactory,
+/// events caught by a sink, the trial cap taken from ProductLicenseService.
+/// </summary>
+public sealed class MailConversionTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), $"allelix-mail-{Guid.NewGuid():N}");
+
+    public MailConversionTests() => Directory.CreateDirectory(_root);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, recursive: true); } catch { }
+    }
+
+    [Fact]
+    public async Task EmlToPstAndBackKeepsSubjectsFoldersAndAttachment()
+    {
+        var input = Dir("eml");
+        WriteEml(input, "a.eml", "First note", "Body one");
+        WriteEml(input, "b.eml", "Report attached", "See file", ("report.txt", "hello attachment"));
+        WriteEml(Dir("eml/Work"), "c.eml", "Work item", "Body three");
+
+        var pst = await RunAsync("EML_TO_PST", input, Dir("pst"));
+        Assert.Equal("Completed", pst.Status);
+        Assert.Equal(3, pst.Result!.Value.GetProperty("files").GetInt32());
+        var pstPath = pst.Result.Value.GetProperty("outputPath").GetString()!;
+        Assert.EndsWith(".pst", pstPath);
+
+        var back = await RunAsync("PST_TO_EML", pstPath, Dir("back"));
+        Assert.Equal("Completed", back.Status);
+        var mails = LoadAll(Path.Combine(_root, "back"), "*.eml", MailFileLoader.LoadEml);
+        Assert.Equal(new[] { "First note", "Report attached", "Work item" }, mails.Keys.Order());
+        // The source sub-folder became a PST folder and comes back as a folder.
+        Assert.Equal("Work", Path.GetFileName(Path.GetDirectoryName(mails["Work item"].Path)));
+        var att = Assert.Single(mails["Report attached"].Mail.Attachments);
+        Assert.Equal("report.txt", att.Name);
+        using var ms = new MemoryStream();
+        att.Save(ms);
+        Assert.Equal("hello attachment", Encoding.UTF8.GetString(ms.ToArray()));
+    }
+
+    [Fact]
+    public async Task MboxToMsgAndMsgToMboxRoundTrip()
+    {
+        var mbox = Path.Combine(Dir("mbox"), "Inbox.mbox");
+        var text = new StringBuilder();
+        for (var i = 1; i <= 3; i++)
+            text.Append($"From s{i}@example.com Mon Jan  1 10:00:0{i} 2024\nFrom: s{i}@example.com\nTo: me@example.com\n" +
+                        $"Subject: Mbox {i}\nMessage-ID: <m{i}@example.com>\n\nBody {i}\n\n");
+        File.WriteAllText(mbox, text.ToString());
+
+        var msg = await RunAsync("MBOX_TO_MSG", mbox, Dir("msg"));
+        Assert.Equal("Completed", msg.Status);
+        var msgs = LoadAll(Path.Combine(_root, "msg"), "*.msg", MailFileLoader.LoadMsg);
+        Assert.Equal(new[] { "Mbox 1", "Mbox 2", "Mbox 3" }, msgs.Keys.Order());
+
+        var back = await RunAsync("MSG_TO_MBOX", Path.Combine(_root, "msg"), Dir("mbox-back"));
+        Assert.Equal("Completed", back.Status);
+        var outMbox = back.Result!.Value.GetProperty("outputPath").GetString()!;
+        Assert.EndsWith(".mbox", outMbox);
+        var subjects = new List<string>();
+        MailboxReadPipeline.ReadMailMessages(outMbox, (m, _) => { subjects.Add(m.Subject); return true; });
+        Assert.Equal(new[] { "Mbox 1", "Mbox 2", "Mbox 3" }, subjects.Order());
+    }
+
+    [Fact]
+    public async Task EmlToHtmlWritesHeaderAndBody()
+    {
+        var input = Dir("eml");
+        WriteEml(input, "a.eml", "Quarterly plan", "Numbers are in");
+
+        var run = await RunAsync("EML_TO_HTML", input, Dir("html"));
+        Assert.Equal("Completed", run.Status);
+        var html = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_root, "html"), "*.html", SearchOption.AllDirectories)));
+        Assert.Contains("Quarterly plan", html);
+        Assert.Contains("Numbers are in", html);
+    }
+
+    [Fact]
+    public async Task EmlToPdfWritesARealPdf()
+    {
+        var input = Dir("eml");
+        WriteEml(input, "a.eml", "Printable", "Paper body");
+
+        var run = await RunAsync("EML_TO_PDF", input, Dir("pdf"));
+        Assert.Equal("Completed", run.Status);
+        var pdf = Assert.Single(Directory.GetFiles(Path.Combine(_root, "pdf"), "*.pdf", SearchOption.AllDirectories));
+        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
+    }
+
+    [Fact]
+    public async Task TgzToEmlKeepsArchiveFolders()
+    {
+        var staged = Dir("tgz-src/Inbox");
+        WriteEml(staged, "one.eml", "Packed one", "x");
+        WriteEml(staged, "two.eml", "Packed two", "y");
+        var tgz = Path.Combine(_root, "backup.tgz");
+        using (var fs = File.Create(tgz))
+        using (var gz = new GZipStream(fs, CompressionLevel.Fastest))
+            TarFile.CreateFromDirectory(Path.Combine(_root, "tgz-src"), gz, includeBaseDirectory: false);
+
+        var run = await RunAsync("TGZ_TO_EML", tgz, Dir("from-tgz"));
+        Assert.Equal("Completed", run.Status);
+        var mails = LoadAll(Path.Combine(_root, "from-tgz"), "*.eml", MailFileLoader.LoadEml);
+        Assert.Equal(new[] { "Packed one", "Packed two" }, mails.Keys.Order());
+        Assert.All(mails.Values, m => Assert.Contains(Path.Combine("backup", "Inbox"), m.Path));
+    }
+
+    [Fact]
+    public async Task ExtractSavesAttachmentsOnly()
+    {
+        var input = Dir("eml");
+        WriteEml(input, "a.eml", "Invoice", "attached", ("invoice.pdf", "%PDF-fake"));
+
+        var run = await RunAsync("EML_TO_EXTRACT", input, Dir("extract"), new JobOptions { ExtractAttachments = true });
+        Assert.Equal("Completed", run.Status);
+        var outDir = Path.Combine(_root, "extract");
+        var saved = Assert.Single(Directory.GetFiles(outDir, "invoice.pdf", SearchOption.AllDirectories));
+        Assert.Equal("%PDF-fake", File.ReadAllText(saved));
+        Assert.Empty(Directory.GetFiles(outDir, "*.eml", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task TrialStopsAt25Of30Messages()
+    {
+        var input = Dir("many");
+        for (var i = 0; i < 30; i++)
+            WriteEml(input, $"m{i:D2}.eml", $"Message {i}", "b");
+
+        var run = await RunAsync("EML_TO_EML", input, Dir("capped"));
+        Assert.Equal("Completed", run.Status);
+        Assert.Equal(25, run.Result!.Value.GetProperty("files").GetInt32());
+        Assert.Equal(25, Directory.GetFiles(Path.Combine(_root, "capped"), "*.eml", SearchOption.AllDirectories).Length);
+        Assert.Contains(run.Logs, l => l.Level == "Warning" && l.Message.Contains("Trial version"));
+    }
+
+    [Fact]
+    public async Task DuplicatesAcrossFoldersAreWrittenOnce()
+    {
+        WriteEml(Dir("dups/A"), "x.eml", "Same mail", "b", id: "<same@example.com>");
+        WriteEml(Dir("dups/B"), "x.eml", "Same mail", "b", id: "<same@example.com>");
+
+        var run = await RunAsync("EML_TO_MSG", Path.Combine(_root, "dups"), Dir("dedup"), new JobOptions { RemoveDuplicates = true });
+        Assert.Equal("Completed", run.Status);
+        Assert.Equal(1, run.Result!.Value.GetProperty("files").GetInt32());
+        Assert.Single(Directory.GetFiles(Path.Combine(_root, "dedup"), "*.msg", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task MissingInputFolderFailsWithJobError()
+    {
+        var run = await RunAsync("EML_TO_PST", Path.Combine(_root, "no-such-folder"), Dir("never"));
+        Assert.Equal("Failed", run.Status);
+        Assert.Equal("CONVERSION_FAILED", run.Error!.Value.GetProperty("code").GetString());
+        Assert.Contains("Input not found", run.Error.Value.GetProperty("message").GetString());
+    }
+
+    // ---- helpers ----
+
+    private sealed record Run(string Status, JsonElement? Result, JsonElement? Error, List<(string Level, string Message)> Logs);
+
+    private sealed class CapturingSink : IEngineEventSink
+    {
+        public readonly ConcurrentQueue<JsonElement> Events = new();
+
+        // Serialized as the host writes its stdout lines, then read back.
+        public void Emit(object payload) =>
+            Events.Enqueue(JsonSerializer.SerializeToElement(payload, ProtocolJson.Options));
+    }
+
+    private static async Task<Run> RunAsync(string converter, string input, string output, JobOptions? options = null)
+    {
+        var lic = ProductLicenseService.Instance;
+        lic.ApplyDeveloperFlags(Array.Empty<string>(), codeForceDemo: true);
+        options ??= new JobOptions();
+        // As Program.HandleStartJob: the licence service sets the cap, whatever the client sent.
+        options.DemoLimit = lic.GetDemoLimitForConverter(converter);
+
+        var sink = new CapturingSink();
+        var dispatcher = new JobDispatcher(new ConverterFactory(), sink);
+        var jobId = Guid.NewGuid().ToString("N");
+        dispatcher.Enqueue(new ConversionJob { JobId = jobId, Converter = converter, Input = input, Output = output, Options = options });
+        await dispatcher.WaitForIdleAsync(TimeSpan.FromMinutes(3));
+
+        var events = sink.Events.Where(e => e.GetProperty("jobId").GetString() == jobId).ToList();
+        var final = events.Last(e => e.GetProperty("event").GetString() == "jobState");
+        var logs = events.Where(e => e.GetProperty("event").GetString() == "log")
+            .Select(e => (e.GetProperty("level").GetString()!, e.GetProperty("message").GetString()!))
+            .ToList();
+        return new Run(final.GetProperty("status").GetString()!, Optional(final, "result"), Optional(final, "error"), logs);
+    }
+
+    private static JsonElement? Optional(JsonElement e, string name) =>
+        e.TryGetProperty(name, out var v) && v.ValueKind != JsonValueKind.Null ? v : null;
+
+    private string Dir(string rel)
+    {
+        var path = Path.Combine(_root, rel);
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    private static Dictionary<string, (string Path, Aspose.Email.MailMessage Mail)> LoadAll(
+        string dir, string pattern, Func<string, Aspose.Email.MailMessage> load) =>
+        Directory.GetFiles(dir, pattern, SearchOption.AllDirectories)
+            .Select(f => (Path: f, Mail: load(f)))
+            .ToDictionary(x => x.Mail.Subject, x => x);
+
+    private static void WriteEml(string dir, string name, string subject, string body,
+        (string Name, string Content)? attachment = null, string? id = null)
+    {
+        var head = $"From: Sender <sender@example.com>\r\nTo: rcpt@example.com\r\nSubject: {subject}\r\n" +
+                   $"Date: Tue, 02 Jan 2024 10:00:00 +0000\r\nMessage-ID: {id ?? $"<{Guid.NewGuid():N}@example.com>"}\r\nMIME-Version: 1.0\r\n";
+        var text = attachment is not { } a
+            ? head + $"Content-Type: text/plain; charset=utf-8\r\n\r\n{body}\r\n"
+            : head + "Content-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n" +
+              $"--b1\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n{body}\r\n" +
+              $"--b1\r\nContent-Type: application/octet-stream; name=\"{a.Name}\"\r\n" +
+              $"Content-Disposition: attachment; filename=\"{a.Name}\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
+              Convert.ToBase64String(Encoding.UTF8.GetBytes(a.Content)) + "\r\n--b1--\r\n";
+        File.WriteAllText(Path.Combine(dir, name), text);
+    }
+}

@@ -1,0 +1,194 @@
+using System.Formats.Tar;
+using System.IO.Compression;
+using System.Text;
+using System.Text.Json;
+using AlleLix.Engine.Contracts;
+using AlleLix.Engine.Converters;
+using AlleLix.Engine.Converters.Core;
+using AlleLix.Engine.Explorer;
+using AlleLix.Engine.Jobs;
+
+namespace AlleLixEngine.Tests;
+
+/// <summary>
+/// Outlook .msg files, contacts and calendar items as the engine reads and writes them: .msg made by
+/// the converters and opened by the explorer, contacts carried through .msg, an Outlook appointment
+/// exported as .ics, and a .vcf the TGZ explorer opens.
+/// </summary>
+public sealed class MsgContactTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), $"allelix-msg-{Guid.NewGuid():N}");
+
+    public MsgContactTests() => Directory.CreateDirectory(_root);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, recursive: true); } catch { }
+    }
+
+    private const string Eml =
+        "From: Alice Example <alice@example.com>\r\nTo: Bob <bob@example.com>\r\nCc: carol@example.com\r\n" +
+        "Subject: =?UTF-8?B?UXVhcnRhbHNiZXJpY2h0IMO8YmVyIEvDtmxu?=\r\nDate: Tue, 05 Mar 2024 10:00:00 +0100\r\n" +
+        "Message-ID: <q1@example.com>\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"m\"\r\n\r\n" +
+        "--m\r\nContent-Type: multipart/alternative; boundary=\"a\"\r\n\r\n" +
+        "--a\r\nContent-Type: text/plain; charset=utf-8\r\n\r\nSee the figures.\r\n" +
+        "--a\r\nContent-Type: text/html; charset=utf-8\r\n\r\n<p>See the <b>figures</b>.</p>\r\n--a--\r\n" +
+        "--m\r\nContent-Type: application/octet-stream; name=\"figures.csv\"\r\n" +
+        "Content-Disposition: attachment; filename=\"figures.csv\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
+        "cTEsMTAKcTIsMjAK\r\n--m--\r\n";
+
+    [Fact]
+    public void EmlToMsgOpensInTheExplorerWithBodiesRecipientsAndAttachment()
+    {
+        var msgDir = EmlToMsg();
+        var msg = Directory.GetFiles(msgDir, "*.msg", SearchOption.AllDirectories).Single();
+        // An OLE compound file, as Outlook writes .msg.
+        Assert.Equal(new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }, File.ReadAllBytes(msg)[..8]);
+
+        using var explorer = new FileMailAdapter(ExplorerSourceKind.MsgFiles, MailSourceKind.MsgFiles, msgDir, recursive: true);
+        var summary = Assert.Single(explorer.ListItems("root", 0, 50, null).Items);
+        var detail = explorer.GetItem(summary.Id)!;
+        Assert.Equal("Quartalsbericht \u00fcber K\u00f6ln", detail.Subject);
+        Assert.Contains("alice@example.com", detail.From);
+        Assert.Contains("bob@example.com", detail.To);
+        Assert.Contains("carol@example.com", detail.Cc);
+        Assert.StartsWith("2024-03-05T09:00:00", detail.Date);
+        Assert.Contains("<b>figures</b>", detail.HtmlBody);
+        Assert.Equal("figures.csv", Assert.Single(detail.Attachments).Name);
+        Assert.Equal("q1,10\nq2,20\n", Encoding.UTF8.GetString(explorer.GetAttachment(summary.Id, 0)!.Data));
+    }
+
+    [Fact]
+    public void MailMsgGivesMsgToVcfAContactFromSubjectAndSender()
+    {
+        // An e-mail is neither a contact nor a list: its subject and sender stand in for one.
+        var output = Dir("vcf");
+        Completed(Run("MSG_TO_VCF", EmlToMsg(), output));
+
+        var card = File.ReadAllText(Directory.GetFiles(output, "*.vcf").Single());
+        Assert.Contains("FN:Quartalsbericht \u00fcber K\u00f6ln\r\n", card);
+        Assert.Contains("EMAIL;TYPE=INTERNET:alice@example.com\r\n", card);
+    }
+
+    [Fact]
+    public void VcardFieldsSurviveVcfToMsgAndBack()
+    {
+        var input = Path.Combine(Dir("in"), "kim.vcf");
+        File.WriteAllText(input,
+            "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Lee;Kim;;Dr.;\r\nFN:Kim Lee\r\nORG:Acme;Sales\r\nTITLE:Manager\r\n" +
+            "TEL;WORK;FAX:+49 221 100\r\nEMAIL;INTERNET:kim@example.com\r\n" +
+            "ADR;WORK;CHARSET=UTF-8;ENCODING=QUOTED-PRINTABLE:;;K=C3=B6nigstra=C3=9Fe 5;K=C3=B6ln;;50667;=\r\nGermany\r\n" +
+            "URL;WORK:https://acme.example\r\nBDAY:1980-05-17\r\nCATEGORIES:Friends,Work\r\n" +
+            "NOTE;ENCODING=QUOTED-PRINTABLE:First line=0D=0ASecond line\r\nEND:VCARD\r\n");
+        var msgDir = Dir("msg");
+        Completed(Run("VCF_TO_MSG", input, msgDir));
+
+        var output = Dir("out");
+        Completed(Run("MSG_TO_VCF", msgDir, output));
+
+        var card = File.ReadAllText(Directory.GetFiles(output, "*.vcf").Single());
+        Assert.Contains("N:Lee;Kim;;Dr.;\r\n", card);
+        Assert.Contains("ORG:Acme;Sales\r\n", card);
+        Assert.Contains("TITLE:Manager\r\n", card);
+        Assert.Contains("TEL;TYPE=WORK,FAX:+49 221 100\r\n", card);
+        Assert.Contains("ADR;TYPE=WORK:;;K\u00f6nigstra\u00dfe 5;K\u00f6ln;;50667;Germany\r\n", card);
+        Assert.Contains("URL;TYPE=WORK:https://acme.example\r\n", card);
+        Assert.Contains("BDAY:1980-05-17\r\n", card);
+        Assert.Contains("CATEGORIES:Friends,Work\r\n", card);
+        Assert.Contains("NOTE:First line\\nSecond line\r\n", card);
+    }
+
+    [Fact]
+    public void OutlookAppointmentMsgSideExportsAnIcsFile()
+    {
+        // An appointment written by another .msg writer (MsgKit), as Outlook keeps one.
+        var input = Dir("appt");
+        using (var appt = new MsgKit.Appointment(new MsgKit.Sender("org@example.com", "Org"),
+                   new MsgKit.Representing("org@example.com", "Org"), "Planning"))
+        {
+            appt.Location = "Room 7";
+            appt.MeetingStart = new DateTime(2024, 7, 1, 10, 0, 0, DateTimeKind.Utc);
+            appt.MeetingEnd = new DateTime(2024, 7, 1, 11, 0, 0, DateTimeKind.Utc);
+            appt.BodyText = "Agenda";
+            appt.Save(Path.Combine(input, "planning.msg"));
+        }
+
+        var output = Dir("eml-out");
+        Completed(Run("MSG_TO_EML", input, output, new JobOptions { ExportCalendarsIcs = true }));
+
+        var ics = File.ReadAllText(Directory.GetFiles(Path.Combine(output, "Calendars"), "*.ics", SearchOption.AllDirectories).Single());
+        Assert.Contains("SUMMARY:Planning\r\n", ics);
+        Assert.Contains("LOCATION:Room 7\r\n", ics);
+        Assert.Contains("DTSTART:20240701T100000Z\r\n", ics);
+        Assert.Contains("DTEND:20240701T110000Z\r\n", ics);
+    }
+
+    [Fact]
+    public void TgzExplorerReadsAVcfContactThroughTheVcardReader()
+    {
+        var staged = Dir("tgz-src/Backup");
+        File.WriteAllText(Path.Combine(staged, "ann.vcf"),
+            "BEGIN:VCARD\r\nVERSION:3.0\r\nN:Smith;Ann;;;\r\nFN:Ann Smith\r\nORG:Globex\r\nitem1.EMAIL;TYPE=INTERNET:ann@example.com\r\nEND:VCARD\r\n");
+        var tgz = Path.Combine(_root, "backup.tgz");
+        using (var fs = File.Create(tgz))
+        using (var gz = new GZipStream(fs, CompressionLevel.Fastest))
+            TarFile.CreateFromDirectory(Path.Combine(_root, "tgz-src"), gz, includeBaseDirectory: false);
+
+        using var explorer = new TgzAdapter(tgz);
+        var item = explorer.ListItems("root", 0, 50, null, kind: "all").Items.Single(i => i.Kind == "Contact");
+        var contact = explorer.GetItem(item.Id)!;
+        // The vCard reader, not the text fallback, built this preview (only it shows the company).
+        Assert.Equal("X-AlleLix-Source: tgz-vcf\r\n", contact.Headers);
+        Assert.Equal("Ann Smith", contact.Subject);
+        Assert.Equal("ann@example.com", contact.From);
+        Assert.Contains("Globex", contact.HtmlBody);
+    }
+
+    // ---- helpers ----
+
+    private string EmlToMsg()
+    {
+        var input = Dir("eml");
+        File.WriteAllText(Path.Combine(input, "report.eml"), Eml);
+        var output = Dir("msg-" + Guid.NewGuid().ToString("N")[..6]);
+        Completed(Run("EML_TO_MSG", input, output));
+        return output;
+    }
+
+    private static JsonElement Completed(List<JsonElement> events)
+    {
+        var state = events.Last(e => e.GetProperty("event").GetString() == "jobState");
+        Assert.True(state.GetProperty("status").GetString() == "Completed", state.ToString());
+        return state.GetProperty("result");
+    }
+
+    private static List<JsonElement> Run(string converter, string input, string output, JobOptions? options = null)
+    {
+        var sink = new Sink();
+        var dispatcher = new JobDispatcher(new ConverterFactory(), sink);
+        options ??= new JobOptions();
+        options.DemoLimit = 25;
+        dispatcher.Enqueue(new ConversionJob { JobId = "m1", Converter = converter, Input = input, Output = output, Options = options });
+        dispatcher.WaitForIdleAsync(TimeSpan.FromMinutes(1)).GetAwaiter().GetResult();
+        lock (sink.Events)
+            return sink.Events.ToList();
+    }
+
+    private string Dir(string rel)
+    {
+        var path = Path.Combine(_root, rel);
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    private sealed class Sink : IEngineEventSink
+    {
+        public List<JsonElement> Events { get; } = new();
+
+        public void Emit(object payload)
+        {
+            lock (Events)
+                Events.Add(JsonSerializer.SerializeToElement(payload, ProtocolJson.Options));
+        }
+    }
+}
