@@ -75,7 +75,7 @@ public class MapiMessage : IMapiMessageItem, IDisposable
 
     public static MapiMessage Load(Stream stream)
     {
-        var ms = new MemoryStream();
+        using var ms = new MemoryStream();
         stream.CopyTo(ms);
         ms.Position = 0;
         var message = MsgFile.Read(ms);

@@ -42,10 +42,11 @@ public class MapiPropertyCollection : Dictionary<long, MapiProperty>
         return TryGetValue(d.Tag, out var p) ? p : null;
     }
 
-    /// <summary>Sets a value; null, "" and empty lists remove it, so absent and empty read alike.</summary>
+    /// <summary>Sets a value; null, "" and empty lists remove it, so absent and empty read alike
+    /// (empty binary data, such as a 0-byte attachment, is kept).</summary>
     internal void Set(PropertyDescriptor d, object? value)
     {
-        var empty = value is null || value is string { Length: 0 } || value is Array { Length: 0 };
+        var empty = value is null or string { Length: 0 } or string[] { Length: 0 } or byte[][] { Length: 0 };
         if (d.IsNamed)
         {
             if (empty) Named.Remove(d.Key);
