@@ -132,7 +132,7 @@ public class GraphTests
         var copied = imap.GetFolder(folder);
         copied.Open(FolderAccess.ReadOnly);
         Assert.Equal(new[] { "Graph message 1", "Graph message 2" },
-            copied.Fetch(0, -1, MessageSummaryItems.Envelope).Select(m => m.Envelope.Subject).OrderBy(s => s));
+            copied.Fetch(0, -1, MessageSummaryItems.Envelope).Select(m => m.Envelope?.Subject).OrderBy(s => s));
     }
 
     internal static string NewToken() => "t" + Guid.NewGuid().ToString("N")[..12];
