@@ -1029,8 +1029,10 @@ internal static class Program
             });
         }
 
-        // Listing errors at any level are swallowed, so one unreadable subtree only trims the
-        // result. Recursion depth follows the server's folder nesting.
+        // Listing errors below the top level are swallowed, so one unreadable subtree only trims
+        // the result. The client logs in on first use, so a failing top level (login refused,
+        // no connection) is the test's answer and goes to the caller. Recursion depth follows the
+        // server's folder nesting.
         void Walk(string? parent)
         {
             Aspose.Email.Clients.Imap.ImapFolderInfoCollection collection;
@@ -1042,7 +1044,7 @@ internal static class Program
                     ? client.ListFolders()
                     : client.ListFolders(parent, true);
             }
-            catch
+            catch when (!string.IsNullOrEmpty(parent))
             {
                 return;
             }

@@ -44,7 +44,8 @@ public sealed class HostProcess : IDisposable
     /// <summary>Waits for the first event (seen before or arriving) of the given type that matches.</summary>
     public JsonElement WaitFor(string type, Func<JsonElement, bool>? match = null, int seconds = 120)
     {
-        bool Fits(JsonElement e) => (Prop(e, "type") ?? Prop(e, "event")) == type && (match?.Invoke(e) ?? true);
+        // notesStatus names itself under "kind".
+        bool Fits(JsonElement e) => (Prop(e, "type") ?? Prop(e, "event") ?? Prop(e, "kind")) == type && (match?.Invoke(e) ?? true);
         lock (_seen)
         {
             var i = _seen.FindIndex(e => Fits(e));

@@ -485,8 +485,10 @@ public sealed class MboxAdapter : ISourceAdapter
         }
 
         // Root's own count is dropped here: its badge is only the sum of its children, e.g.
-        // children 10 and 5 (with one grandchild of 3 included) give 15.
-        root.MessageCount = root.Children.Sum(Sum);
+        // children 10 and 5 (with one grandchild of 3 included) give 15. A root that is itself the
+        // store and has no children keeps the exact count DiscoverSources gave it.
+        if (root.Children.Count > 0)
+            root.MessageCount = root.Children.Sum(Sum);
     }
 
     private static string RootDisplayName(string path)
