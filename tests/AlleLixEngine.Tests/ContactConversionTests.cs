@@ -1,11 +1,9 @@
 using System.Text;
-using System.Text.Json;
 using AlleLix.Engine.Contracts;
-using AlleLix.Engine.Converters;
-using AlleLix.Engine.Jobs;
 using ClosedXML.Excel;
+using static AlleLixEngine.Tests.JobHarness;
 
-namespace AlleLixEngineTests;
+namespace AlleLixEngine.Tests;
 
 // The contact jobs through JobDispatcher and ConverterFactory as the host wires them, with the
 // evaluation cap the host sets (25).
@@ -151,26 +149,7 @@ public class ContactConversionTests
         var result = Completed(run);
         Assert.Equal(0, result.GetProperty("files").GetInt32());
         Assert.Equal(1, result.GetProperty("errors").GetInt32());
-        Assert.Contains(run, e => e.GetProperty("event").GetString() == "log" && e.GetProperty("message").GetString()!.Contains("skipped"));
-    }
-
-    private static JsonElement Completed(List<JsonElement> events)
-    {
-        var state = events.Last(e => e.GetProperty("event").GetString() == "jobState");
-        Assert.True(state.GetProperty("status").GetString() == "Completed", state.ToString());
-        return state.GetProperty("result");
-    }
-
-    private static List<JsonElement> Run(string converter, string input, string output, JobOptions? options = null)
-    {
-        var sink = new Sink();
-        var dispatcher = new JobDispatcher(new ConverterFactory(), sink);
-        options ??= new JobOptions();
-        options.DemoLimit = 25;
-        dispatcher.Enqueue(new ConversionJob { JobId = "c1", Converter = converter, Input = input, Output = output, Options = options });
-        dispatcher.WaitForIdleAsync(TimeSpan.FromMinutes(1)).GetAwaiter().GetResult();
-        lock (sink.Events)
-            return sink.Events.ToList();
+        Assert.Contains(Logs(run), l => l.Message.Contains("skipped"));
     }
 
     private static string Vcf(string text)
@@ -181,23 +160,5 @@ public class ContactConversionTests
         return path;
     }
 
-    private static string Temp()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "allelix-contacts-" + Guid.NewGuid().ToString("N")[..8]);
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     private static int Count(string text, string part) => text.Split(part).Length - 1;
-
-    private sealed class Sink : IEngineEventSink
-    {
-        public List<JsonElement> Events { get; } = new();
-
-        public void Emit(object payload)
-        {
-            lock (Events)
-                Events.Add(JsonSerializer.SerializeToElement(payload, ProtocolJson.Options));
-        }
-    }
 }

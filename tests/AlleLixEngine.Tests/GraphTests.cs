@@ -1,11 +1,9 @@
 using System.Text;
-using System.Text.Json;
 using AlleLix.Engine.Contracts;
-using AlleLix.Engine.Converters;
 using AlleLix.Engine.Converters.Core;
-using AlleLix.Engine.Jobs;
 using MailKit;
 using MimeKit;
+using static AlleLixEngine.Tests.JobHarness;
 
 namespace AlleLixEngine.Tests;
 
@@ -27,10 +25,10 @@ public class GraphTests
         var token = NewToken();
         var input = EmlFolder(3);
 
-        var state = RunJob("EML_TO_OFFICE365", input, Temp(), Upload(token));
+        var state = State(Run("EML_TO_OFFICE365", input, Temp(), Upload(token)));
 
         Assert.Equal("Completed", state.GetProperty("status").GetString());
-        Assert.Equal(3, state.GetProperty("result").GetProperty("Files").GetInt32());
+        Assert.Equal(3, state.GetProperty("result").GetProperty("files").GetInt32());
         var folder = Folders(token).Single(f => f.DisplayPath == "Imported");
         Assert.Equal(3, folder.TotalItemCount);
         using var client = new GraphMailClient(token);
@@ -45,8 +43,8 @@ public class GraphTests
         var token = NewToken();
         var input = EmlFolder(3);
 
-        RunJob("EML_TO_OFFICE365", input, Temp(), Upload(token));
-        var again = RunJob("EML_TO_OFFICE365", input, Temp(), Upload(token));
+        Run("EML_TO_OFFICE365", input, Temp(), Upload(token));
+        var again = State(Run("EML_TO_OFFICE365", input, Temp(), Upload(token)));
 
         Assert.Equal("Completed", again.GetProperty("status").GetString());
         Assert.Equal(3, Folders(token).Single(f => f.DisplayPath == "Imported").TotalItemCount);
@@ -59,8 +57,8 @@ public class GraphTests
         var folderId = Seed(token, "Projects", 3);
         var output = Temp();
 
-        var state = RunJob("OFFICE365_TO_EML", "office365", output,
-            new JobOptions { GraphAccessToken = token, SelectedFolderIds = new List<string> { folderId } });
+        var state = State(Run("OFFICE365_TO_EML", "office365", output,
+            new JobOptions { GraphAccessToken = token, SelectedFolderIds = new List<string> { folderId } }));
 
         Assert.Equal("Completed", state.GetProperty("status").GetString());
         var subjects = Directory.GetFiles(output, "*.eml", SearchOption.AllDirectories)
@@ -76,14 +74,14 @@ public class GraphTests
         var target = NewToken();
         var folderId = Seed(source, "Projects", 2);
 
-        var state = RunJob("OFFICE365_TO_OFFICE365", "office365", Temp(), new JobOptions
+        var state = State(Run("OFFICE365_TO_OFFICE365", "office365", Temp(), new JobOptions
         {
             GraphAccessToken = source,
             TargetGraphAccessToken = target,
             SelectedFolderIds = new List<string> { folderId },
             TargetImapFolder = "Copied",
             CloudFolderMode = "flat",
-        });
+        }));
 
         Assert.Equal("Completed", state.GetProperty("status").GetString());
         Assert.Equal(2, Folders(target).Single(f => f.DisplayPath == "Copied").TotalItemCount);
@@ -103,11 +101,11 @@ public class GraphTests
                 created.Append(MimeMessage.Load(new MemoryStream(Eml(i))));
         }
 
-        var state = RunJob("IMAP_TO_OFFICE365", "imap", Temp(), new JobOptions
+        var state = State(Run("IMAP_TO_OFFICE365", "imap", Temp(), new JobOptions
         {
             ImapHost = ImapHost, ImapPort = ImapPort, ImapSsl = false, ImapUser = "alice", ImapPassword = "alice-pw", ImapFolder = folder,
             TargetGraphAccessToken = token, TargetImapFolder = "From IMAP", CloudFolderMode = "flat",
-        });
+        }));
 
         Assert.Equal("Completed", state.GetProperty("status").GetString());
         Assert.Equal(2, Folders(token).Single(f => f.DisplayPath == "From IMAP").TotalItemCount);
@@ -120,12 +118,12 @@ public class GraphTests
         var folderId = Seed(token, "Projects", 2);
         var folder = "Graph " + token;
 
-        var state = RunJob("OFFICE365_TO_IMAP", "office365", Temp(), new JobOptions
+        var state = State(Run("OFFICE365_TO_IMAP", "office365", Temp(), new JobOptions
         {
             GraphAccessToken = token, SelectedFolderIds = new List<string> { folderId },
             TargetImapHost = ImapHost, TargetImapPort = ImapPort, TargetImapSsl = false, TargetImapUser = "bob", TargetImapPassword = "bob-pw",
             TargetImapFolder = folder, CloudFolderMode = "flat",
-        });
+        }));
 
         Assert.Equal("Completed", state.GetProperty("status").GetString());
         using var imap = Imap("bob", "bob-pw");
@@ -136,8 +134,6 @@ public class GraphTests
     }
 
     internal static string NewToken() => "t" + Guid.NewGuid().ToString("N")[..12];
-
-    internal static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "allelix-graph-" + Guid.NewGuid().ToString("N"))).FullName;
 
     internal static byte[] Eml(int i) => Encoding.UTF8.GetBytes(
         $"From: Sender {i} <sender{i}@example.com>\r\nTo: me@example.com\r\nSubject: Graph message {i}\r\n" +
@@ -185,28 +181,5 @@ public class GraphTests
     {
         using var client = new GraphMailClient(token);
         return client.ListAllMailFoldersAsync(default).GetAwaiter().GetResult();
-    }
-
-    // Runs one job as the host does (evaluation cap of 25 items) and returns its last jobState event.
-    private static JsonElement RunJob(string converter, string input, string output, JobOptions options)
-    {
-        var sink = new Sink();
-        var dispatcher = new JobDispatcher(new ConverterFactory(), sink);
-        options.DemoLimit = 25;
-        dispatcher.Enqueue(new ConversionJob { JobId = "g1", Converter = converter, Input = input, Output = output, Options = options });
-        dispatcher.WaitForIdleAsync(TimeSpan.FromMinutes(2)).GetAwaiter().GetResult();
-        lock (sink.Events)
-            return sink.Events.Last(e => e.TryGetProperty("event", out var ev) && ev.GetString() == "jobState");
-    }
-
-    private sealed class Sink : IEngineEventSink
-    {
-        public List<JsonElement> Events { get; } = new();
-
-        public void Emit(object payload)
-        {
-            lock (Events)
-                Events.Add(JsonSerializer.SerializeToElement(payload));
-        }
     }
 }

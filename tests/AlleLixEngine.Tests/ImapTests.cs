@@ -1,9 +1,8 @@
 using System.Text.Json;
 using AlleLix.Engine.Contracts;
-using AlleLix.Engine.Converters;
-using AlleLix.Engine.Jobs;
 using MailKit;
 using MimeKit;
+using static AlleLixEngine.Tests.JobHarness;
 using ServerClient = MailKit.Net.Imap.ImapClient;
 
 namespace AlleLixEngine.Tests;
@@ -27,10 +26,10 @@ public class ImapTests
         var options = Account("alice", "alice-pw");
         options.TargetImapFolder = folder;
         options.CloudFolderMode = "flat";
-        var (state, _) = RunJob("EML_TO_IMAP", input, Temp(), options);
+        var state = State(Run("EML_TO_IMAP", input, Temp(), options));
 
         Assert.Equal("Completed", state.GetProperty("status").GetString());
-        Assert.Equal(3, state.GetProperty("result").GetProperty("Files").GetInt32());
+        Assert.Equal(3, state.GetProperty("result").GetProperty("files").GetInt32());
         Assert.Equal(new[] { "IMAP message 1", "IMAP message 2", "IMAP message 3" }, Subjects("alice", "alice-pw", folder));
     }
 
@@ -43,7 +42,7 @@ public class ImapTests
 
         var options = Account("alice", "alice-pw");
         options.ImapFolder = folder;
-        var (state, _) = RunJob("IMAP_TO_EML", "imap", output, options);
+        var state = State(Run("IMAP_TO_EML", "imap", output, options));
 
         Assert.Equal("Completed", state.GetProperty("status").GetString());
         var subjects = Directory.GetFiles(output, "*.eml", SearchOption.AllDirectories)
@@ -70,14 +69,14 @@ public class ImapTests
             options.TargetImapPassword = "bob-pw";
             options.TargetImapFolder = target;
             options.CloudFolderMode = "flat";
-            return RunJob("IMAP_TO_IMAP", "imap", Temp(), options).State;
+            return State(Run("IMAP_TO_IMAP", "imap", Temp(), options));
         }
 
-        Assert.Equal(3, Copy().GetProperty("result").GetProperty("Files").GetInt32());
+        Assert.Equal(3, Copy().GetProperty("result").GetProperty("files").GetInt32());
         // The second run finds every Message-ID already in the target and copies nothing.
         var again = Copy();
         Assert.Equal("Completed", again.GetProperty("status").GetString());
-        Assert.Equal(0, again.GetProperty("result").GetProperty("Files").GetInt32());
+        Assert.Equal(0, again.GetProperty("result").GetProperty("files").GetInt32());
         Assert.Equal(new[] { "IMAP message 1", "IMAP message 2", "IMAP message 3" }, Subjects("bob", "bob-pw", target));
     }
 
@@ -95,13 +94,13 @@ public class ImapTests
             TargetImapHost = Host, TargetImapPort = Port, TargetImapSsl = false,
             TargetImapUser = "bob", TargetImapPassword = "wrong", TargetImapFolder = folder, CloudFolderMode = "flat",
         };
-        var (state, events) = RunJob("EML_TO_GMAIL", input, Temp(), options);
+        var events = Run("EML_TO_GMAIL", input, Temp(), options);
+        var state = State(events);
 
         // The upload converter counts each message it could not append and finishes the job.
-        Assert.Equal(0, state.GetProperty("result").GetProperty("Files").GetInt32());
-        Assert.Equal(2, state.GetProperty("result").GetProperty("Errors").GetInt32());
-        Assert.Contains(events, e => e.GetProperty("event").GetString() == "log"
-            && e.GetProperty("message").GetString() == "Append failed: Authentication failed.");
+        Assert.Equal(0, state.GetProperty("result").GetProperty("files").GetInt32());
+        Assert.Equal(2, state.GetProperty("result").GetProperty("errors").GetInt32());
+        Assert.Contains(Logs(events), l => l.Message == "Append failed: Authentication failed.");
         using var client = Open("bob", "bob-pw");
         Assert.Throws<FolderNotFoundException>(() => client.GetFolder(folder));
     }
@@ -112,8 +111,6 @@ public class ImapTests
     };
 
     private static string NewFolder() => "Test " + Guid.NewGuid().ToString("N")[..8];
-
-    private static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "allelix-imap-" + Guid.NewGuid().ToString("N"))).FullName;
 
     private static MimeMessage Eml(int i)
     {
@@ -152,28 +149,5 @@ public class ImapTests
             : opened.Fetch(0, -1, MessageSummaryItems.Envelope).Select(m => m.Envelope?.Subject ?? "").OrderBy(s => s).ToList();
         client.Disconnect(true);
         return subjects;
-    }
-
-    private static (JsonElement State, List<JsonElement> Events) RunJob(string converter, string input, string output, JobOptions options)
-    {
-        var sink = new Sink();
-        var dispatcher = new JobDispatcher(new ConverterFactory(), sink);
-        // The evaluation cap the host puts on every job.
-        options.DemoLimit = 25;
-        dispatcher.Enqueue(new ConversionJob { JobId = "i1", Converter = converter, Input = input, Output = output, Options = options });
-        dispatcher.WaitForIdleAsync(TimeSpan.FromMinutes(2)).GetAwaiter().GetResult();
-        lock (sink.Events)
-            return (sink.Events.Last(e => e.GetProperty("event").GetString() == "jobState"), sink.Events.ToList());
-    }
-
-    private sealed class Sink : IEngineEventSink
-    {
-        public List<JsonElement> Events { get; } = new();
-
-        public void Emit(object payload)
-        {
-            lock (Events)
-                Events.Add(JsonSerializer.SerializeToElement(payload));
-        }
     }
 }

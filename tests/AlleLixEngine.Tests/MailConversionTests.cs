@@ -1,20 +1,16 @@
-using System.Collections.Concurrent;
 using System.Formats.Tar;
 using System.IO.Compression;
 using System.Text;
-using System.Text.Json;
 using AlleLix.Engine.Contracts;
-using AlleLix.Engine.Converters;
 using AlleLix.Engine.Explorer;
-using AlleLix.Engine.Jobs;
-using AlleLix.Engine.Licensing;
 using AlleLix.Engine.Mbox;
+using static AlleLixEngine.Tests.JobHarness;
 
 namespace AlleLixEngine.Tests;
 
 /// <summary>
-/// File-to-file mail conversions run as the host runs them: JobDispatcher over ConverterFactory,
-/// events caught by a sink, the trial cap taken from ProductLicenseService.
+/// File-to-file mail conversions run as the host runs them (JobHarness): JobDispatcher over
+/// ConverterFactory, the trial cap taken from ProductLicenseService.
 /// </summary>
 public sealed class MailConversionTests : IDisposable
 {
@@ -28,21 +24,19 @@ public sealed class MailConversionTests : IDisposable
     }
 
     [Fact]
-    public async Task EmlToPstAndBackKeepsSubjectsFoldersAndAttachment()
+    public void EmlToPstAndBackKeepsSubjectsFoldersAndAttachment()
     {
         var input = Dir("eml");
         WriteEml(input, "a.eml", "First note", "Body one");
         WriteEml(input, "b.eml", "Report attached", "See file", ("report.txt", "hello attachment"));
         WriteEml(Dir("eml/Work"), "c.eml", "Work item", "Body three");
 
-        var pst = await RunAsync("EML_TO_PST", input, Dir("pst"));
-        Assert.Equal("Completed", pst.Status);
-        Assert.Equal(3, pst.Result!.Value.GetProperty("files").GetInt32());
-        var pstPath = pst.Result.Value.GetProperty("outputPath").GetString()!;
+        var pst = Completed(Run("EML_TO_PST", input, Dir("pst")));
+        Assert.Equal(3, pst.GetProperty("files").GetInt32());
+        var pstPath = pst.GetProperty("outputPath").GetString()!;
         Assert.EndsWith(".pst", pstPath);
 
-        var back = await RunAsync("PST_TO_EML", pstPath, Dir("back"));
-        Assert.Equal("Completed", back.Status);
+        Completed(Run("PST_TO_EML", pstPath, Dir("back")));
         var mails = LoadAll(Path.Combine(_root, "back"), "*.eml", MailFileLoader.LoadEml);
         Assert.Equal(new[] { "First note", "Report attached", "Work item" }, mails.Keys.Order());
         // The source sub-folder became a PST folder and comes back as a folder.
@@ -55,7 +49,7 @@ public sealed class MailConversionTests : IDisposable
     }
 
     [Fact]
-    public async Task MboxToMsgAndMsgToMboxRoundTrip()
+    public void MboxToMsgAndMsgToMboxRoundTrip()
     {
         var mbox = Path.Combine(Dir("mbox"), "Inbox.mbox");
         var text = new StringBuilder();
@@ -64,14 +58,12 @@ public sealed class MailConversionTests : IDisposable
                         $"Subject: Mbox {i}\nMessage-ID: <m{i}@example.com>\n\nBody {i}\n\n");
         File.WriteAllText(mbox, text.ToString());
 
-        var msg = await RunAsync("MBOX_TO_MSG", mbox, Dir("msg"));
-        Assert.Equal("Completed", msg.Status);
+        Completed(Run("MBOX_TO_MSG", mbox, Dir("msg")));
         var msgs = LoadAll(Path.Combine(_root, "msg"), "*.msg", MailFileLoader.LoadMsg);
         Assert.Equal(new[] { "Mbox 1", "Mbox 2", "Mbox 3" }, msgs.Keys.Order());
 
-        var back = await RunAsync("MSG_TO_MBOX", Path.Combine(_root, "msg"), Dir("mbox-back"));
-        Assert.Equal("Completed", back.Status);
-        var outMbox = back.Result!.Value.GetProperty("outputPath").GetString()!;
+        var back = Completed(Run("MSG_TO_MBOX", Path.Combine(_root, "msg"), Dir("mbox-back")));
+        var outMbox = back.GetProperty("outputPath").GetString()!;
         Assert.EndsWith(".mbox", outMbox);
         var subjects = new List<string>();
         MailboxReadPipeline.ReadMailMessages(outMbox, (m, _) => { subjects.Add(m.Subject); return true; });
@@ -79,32 +71,30 @@ public sealed class MailConversionTests : IDisposable
     }
 
     [Fact]
-    public async Task EmlToHtmlWritesHeaderAndBody()
+    public void EmlToHtmlWritesHeaderAndBody()
     {
         var input = Dir("eml");
         WriteEml(input, "a.eml", "Quarterly plan", "Numbers are in");
 
-        var run = await RunAsync("EML_TO_HTML", input, Dir("html"));
-        Assert.Equal("Completed", run.Status);
+        Completed(Run("EML_TO_HTML", input, Dir("html")));
         var html = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_root, "html"), "*.html", SearchOption.AllDirectories)));
         Assert.Contains("Quarterly plan", html);
         Assert.Contains("Numbers are in", html);
     }
 
     [Fact]
-    public async Task EmlToPdfWritesARealPdf()
+    public void EmlToPdfWritesARealPdf()
     {
         var input = Dir("eml");
         WriteEml(input, "a.eml", "Printable", "Paper body");
 
-        var run = await RunAsync("EML_TO_PDF", input, Dir("pdf"));
-        Assert.Equal("Completed", run.Status);
+        Completed(Run("EML_TO_PDF", input, Dir("pdf")));
         var pdf = Assert.Single(Directory.GetFiles(Path.Combine(_root, "pdf"), "*.pdf", SearchOption.AllDirectories));
         Assert.StartsWith("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
     }
 
     [Fact]
-    public async Task TgzToEmlKeepsArchiveFolders()
+    public void TgzToEmlKeepsArchiveFolders()
     {
         var staged = Dir("tgz-src/Inbox");
         WriteEml(staged, "one.eml", "Packed one", "x");
@@ -114,21 +104,19 @@ public sealed class MailConversionTests : IDisposable
         using (var gz = new GZipStream(fs, CompressionLevel.Fastest))
             TarFile.CreateFromDirectory(Path.Combine(_root, "tgz-src"), gz, includeBaseDirectory: false);
 
-        var run = await RunAsync("TGZ_TO_EML", tgz, Dir("from-tgz"));
-        Assert.Equal("Completed", run.Status);
+        Completed(Run("TGZ_TO_EML", tgz, Dir("from-tgz")));
         var mails = LoadAll(Path.Combine(_root, "from-tgz"), "*.eml", MailFileLoader.LoadEml);
         Assert.Equal(new[] { "Packed one", "Packed two" }, mails.Keys.Order());
         Assert.All(mails.Values, m => Assert.Contains(Path.Combine("backup", "Inbox"), m.Path));
     }
 
     [Fact]
-    public async Task ExtractSavesAttachmentsOnly()
+    public void ExtractSavesAttachmentsOnly()
     {
         var input = Dir("eml");
         WriteEml(input, "a.eml", "Invoice", "attached", ("invoice.pdf", "%PDF-fake"));
 
-        var run = await RunAsync("EML_TO_EXTRACT", input, Dir("extract"), new JobOptions { ExtractAttachments = true });
-        Assert.Equal("Completed", run.Status);
+        Completed(Run("EML_TO_EXTRACT", input, Dir("extract"), new JobOptions { ExtractAttachments = true }));
         var outDir = Path.Combine(_root, "extract");
         var saved = Assert.Single(Directory.GetFiles(outDir, "invoice.pdf", SearchOption.AllDirectories));
         Assert.Equal("%PDF-fake", File.ReadAllText(saved));
@@ -136,77 +124,39 @@ public sealed class MailConversionTests : IDisposable
     }
 
     [Fact]
-    public async Task TrialStopsAt25Of30Messages()
+    public void TrialStopsAt25Of30Messages()
     {
         var input = Dir("many");
         for (var i = 0; i < 30; i++)
             WriteEml(input, $"m{i:D2}.eml", $"Message {i}", "b");
 
-        var run = await RunAsync("EML_TO_EML", input, Dir("capped"));
-        Assert.Equal("Completed", run.Status);
-        Assert.Equal(25, run.Result!.Value.GetProperty("files").GetInt32());
+        var run = Run("EML_TO_EML", input, Dir("capped"));
+        Assert.Equal(25, Completed(run).GetProperty("files").GetInt32());
         Assert.Equal(25, Directory.GetFiles(Path.Combine(_root, "capped"), "*.eml", SearchOption.AllDirectories).Length);
-        Assert.Contains(run.Logs, l => l.Level == "Warning" && l.Message.Contains("Trial version"));
+        Assert.Contains(Logs(run), l => l.Level == "Warning" && l.Message.Contains("Trial version"));
     }
 
     [Fact]
-    public async Task DuplicatesAcrossFoldersAreWrittenOnce()
+    public void DuplicatesAcrossFoldersAreWrittenOnce()
     {
         WriteEml(Dir("dups/A"), "x.eml", "Same mail", "b", id: "<same@example.com>");
         WriteEml(Dir("dups/B"), "x.eml", "Same mail", "b", id: "<same@example.com>");
 
-        var run = await RunAsync("EML_TO_MSG", Path.Combine(_root, "dups"), Dir("dedup"), new JobOptions { RemoveDuplicates = true });
-        Assert.Equal("Completed", run.Status);
-        Assert.Equal(1, run.Result!.Value.GetProperty("files").GetInt32());
+        var result = Completed(Run("EML_TO_MSG", Path.Combine(_root, "dups"), Dir("dedup"), new JobOptions { RemoveDuplicates = true }));
+        Assert.Equal(1, result.GetProperty("files").GetInt32());
         Assert.Single(Directory.GetFiles(Path.Combine(_root, "dedup"), "*.msg", SearchOption.AllDirectories));
     }
 
     [Fact]
-    public async Task MissingInputFolderFailsWithJobError()
+    public void MissingInputFolderFailsWithJobError()
     {
-        var run = await RunAsync("EML_TO_PST", Path.Combine(_root, "no-such-folder"), Dir("never"));
-        Assert.Equal("Failed", run.Status);
-        Assert.Equal("CONVERSION_FAILED", run.Error!.Value.GetProperty("code").GetString());
-        Assert.Contains("Input not found", run.Error.Value.GetProperty("message").GetString());
+        var state = State(Run("EML_TO_PST", Path.Combine(_root, "no-such-folder"), Dir("never")));
+        Assert.Equal("Failed", state.GetProperty("status").GetString());
+        Assert.Equal("CONVERSION_FAILED", state.GetProperty("error").GetProperty("code").GetString());
+        Assert.Contains("Input not found", state.GetProperty("error").GetProperty("message").GetString());
     }
 
     // ---- helpers ----
-
-    private sealed record Run(string Status, JsonElement? Result, JsonElement? Error, List<(string Level, string Message)> Logs);
-
-    private sealed class CapturingSink : IEngineEventSink
-    {
-        public readonly ConcurrentQueue<JsonElement> Events = new();
-
-        // Serialized as the host writes its stdout lines, then read back.
-        public void Emit(object payload) =>
-            Events.Enqueue(JsonSerializer.SerializeToElement(payload, ProtocolJson.Options));
-    }
-
-    private static async Task<Run> RunAsync(string converter, string input, string output, JobOptions? options = null)
-    {
-        var lic = ProductLicenseService.Instance;
-        lic.ApplyDeveloperFlags(Array.Empty<string>(), codeForceDemo: true);
-        options ??= new JobOptions();
-        // As Program.HandleStartJob: the licence service sets the cap, whatever the client sent.
-        options.DemoLimit = lic.GetDemoLimitForConverter(converter);
-
-        var sink = new CapturingSink();
-        var dispatcher = new JobDispatcher(new ConverterFactory(), sink);
-        var jobId = Guid.NewGuid().ToString("N");
-        dispatcher.Enqueue(new ConversionJob { JobId = jobId, Converter = converter, Input = input, Output = output, Options = options });
-        await dispatcher.WaitForIdleAsync(TimeSpan.FromMinutes(3));
-
-        var events = sink.Events.Where(e => e.GetProperty("jobId").GetString() == jobId).ToList();
-        var final = events.Last(e => e.GetProperty("event").GetString() == "jobState");
-        var logs = events.Where(e => e.GetProperty("event").GetString() == "log")
-            .Select(e => (e.GetProperty("level").GetString()!, e.GetProperty("message").GetString()!))
-            .ToList();
-        return new Run(final.GetProperty("status").GetString()!, Optional(final, "result"), Optional(final, "error"), logs);
-    }
-
-    private static JsonElement? Optional(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind != JsonValueKind.Null ? v : null;
 
     private string Dir(string rel)
     {

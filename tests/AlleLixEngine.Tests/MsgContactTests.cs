@@ -1,12 +1,10 @@
 using System.Formats.Tar;
 using System.IO.Compression;
 using System.Text;
-using System.Text.Json;
 using AlleLix.Engine.Contracts;
-using AlleLix.Engine.Converters;
 using AlleLix.Engine.Converters.Core;
 using AlleLix.Engine.Explorer;
-using AlleLix.Engine.Jobs;
+using static AlleLixEngine.Tests.JobHarness;
 
 namespace AlleLixEngine.Tests;
 
@@ -155,40 +153,10 @@ public sealed class MsgContactTests : IDisposable
         return output;
     }
 
-    private static JsonElement Completed(List<JsonElement> events)
-    {
-        var state = events.Last(e => e.GetProperty("event").GetString() == "jobState");
-        Assert.True(state.GetProperty("status").GetString() == "Completed", state.ToString());
-        return state.GetProperty("result");
-    }
-
-    private static List<JsonElement> Run(string converter, string input, string output, JobOptions? options = null)
-    {
-        var sink = new Sink();
-        var dispatcher = new JobDispatcher(new ConverterFactory(), sink);
-        options ??= new JobOptions();
-        options.DemoLimit = 25;
-        dispatcher.Enqueue(new ConversionJob { JobId = "m1", Converter = converter, Input = input, Output = output, Options = options });
-        dispatcher.WaitForIdleAsync(TimeSpan.FromMinutes(1)).GetAwaiter().GetResult();
-        lock (sink.Events)
-            return sink.Events.ToList();
-    }
-
     private string Dir(string rel)
     {
         var path = Path.Combine(_root, rel);
         Directory.CreateDirectory(path);
         return path;
-    }
-
-    private sealed class Sink : IEngineEventSink
-    {
-        public List<JsonElement> Events { get; } = new();
-
-        public void Emit(object payload)
-        {
-            lock (Events)
-                Events.Add(JsonSerializer.SerializeToElement(payload, ProtocolJson.Options));
-        }
     }
 }
