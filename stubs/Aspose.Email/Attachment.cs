@@ -11,7 +11,7 @@ public class Attachment
         ContentStream = ToMemory(contentStream);
         Name = name ?? "";
         ContentType = new ContentType(MimeKit.MimeTypes.GetMimeType(Name)) { Name = Name };
-        ContentDisposition = new ContentDisposition { FileName = Name };
+        ContentDisposition = new ContentDisposition();
     }
 
     public string Name { get; set; }

@@ -40,7 +40,7 @@ var me = app.MapGroup("/v1.0/me");
 me.MapGet("", (HttpContext ctx) =>
 {
     var box = Box(ctx);
-    return Results.Json(new { id = box.Name, displayName = box.Name, mail = box.Address, userPrincipalName = box.Address });
+    return Results.Json(new { mail = box.Address, userPrincipalName = box.Address });
 });
 me.MapGet("/mailFolders", (HttpContext ctx) => ListFolders(ctx, null));
 me.MapGet("/mailFolders/{id}/childFolders", (HttpContext ctx, string id) => ListFolders(ctx, id));
@@ -52,7 +52,7 @@ me.MapGet("/mailFolders/{id}", (HttpContext ctx, string id) =>
     {
         var box = Box(ctx);
         var folder = box.Find(id);
-        return folder == null ? NotFound() : Results.Json(Select(ctx, box.Json(folder)));
+        return folder == null ? NotFound() : Results.Json(box.Json(folder));
     }
 });
 me.MapGet("/mailFolders/{id}/messages", (HttpContext ctx, string id) =>
@@ -64,31 +64,20 @@ me.MapGet("/mailFolders/{id}/messages", (HttpContext ctx, string id) =>
         if (folder == null)
             return NotFound();
 
-        // Only receivedDateTime sorts here. Graph lists newest first when no order is asked for;
-        // equal times keep the order the messages arrived in.
+        // Only receivedDateTime sorts here; equal times keep the order the messages arrived in.
         var rows = box.Messages.Where(m => m.FolderId == folder.Id).OrderBy(m => m.Received).ToList();
         var order = ctx.Request.Query["$orderby"].ToString().Trim();
-        if (order.Length == 0 || order.EndsWith(" desc", StringComparison.OrdinalIgnoreCase))
+        if (order.EndsWith(" desc", StringComparison.OrdinalIgnoreCase))
             rows.Reverse();
-        return Page(ctx, rows.Select(box.Json), 10);
+        return Page(ctx, rows.Select(box.Json));
     }
 });
 me.MapPost("/messages", async (HttpContext ctx) =>
 {
     // The client sends the whole MIME message as base64 text; Graph puts the new message in Drafts.
     var text = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
-    byte[] bytes;
-    MimeMessage mime;
-    try
-    {
-        bytes = Convert.FromBase64String(text.Trim());
-        mime = MimeMessage.Load(new MemoryStream(bytes));
-    }
-    catch (FormatException)
-    {
-        return Error("ErrorMimeContentInvalidBase64String", "Invalid base64 string for MIME content.", 400);
-    }
-
+    var bytes = Convert.FromBase64String(text.Trim());
+    var mime = MimeMessage.Load(new MemoryStream(bytes));
     var from = mime.From.Mailboxes.FirstOrDefault();
     lock (store)
     {
@@ -99,7 +88,6 @@ me.MapPost("/messages", async (HttpContext ctx) =>
             FolderId = box.Find("drafts")!.Id,
             Mime = bytes,
             Subject = mime.Subject,
-            FromName = from?.Name,
             FromAddress = from?.Address,
             // A message without a Date header counts as received now.
             Received = mime.Date == DateTimeOffset.MinValue ? DateTimeOffset.UtcNow : mime.Date,
@@ -124,7 +112,7 @@ me.MapPost("/messages/{id}/move", (HttpContext ctx, string id, MoveBody body) =>
     {
         var box = Box(ctx);
         var msg = box.Messages.FirstOrDefault(m => m.Id == id);
-        var dest = body.DestinationId == null ? null : box.Find(body.DestinationId);
+        var dest = box.Find(body.DestinationId!);
         if (msg == null || dest == null)
             return NotFound();
 
@@ -134,6 +122,7 @@ me.MapPost("/messages/{id}/move", (HttpContext ctx, string id, MoveBody body) =>
         return Results.Json(box.Json(msg), statusCode: 201);
     }
 });
+// The read state GraphMailClient sets after an upload when it is asked to.
 me.MapPatch("/messages/{id}", (HttpContext ctx, string id, PatchBody body) =>
 {
     lock (store)
@@ -153,20 +142,10 @@ app.MapPost("/{tenant}/oauth2/v2.0/token", async (HttpRequest req) =>
 {
     var form = await req.ReadFormAsync();
     var refresh = form["refresh_token"].ToString();
-    if (form["grant_type"] != "refresh_token" || refresh.Length == 0)
-        return Results.Json(new { error = "invalid_grant", error_description = "A refresh token is required." }, statusCode: 400);
-
     string token;
     lock (store)
         token = store.Issue(refresh);
-    return Results.Json(new Dictionary<string, object?>
-    {
-        ["token_type"] = "Bearer",
-        ["scope"] = form["scope"].ToString(),
-        ["expires_in"] = 3600,
-        ["access_token"] = token,
-        ["refresh_token"] = refresh,
-    });
+    return Results.Json(new { access_token = token });
 });
 
 app.Run();
@@ -181,7 +160,7 @@ IResult ListFolders(HttpContext ctx, string? parentId)
         var parent = parentId == null ? null : box.Find(parentId);
         if (parentId != null && parent == null)
             return NotFound();
-        return Page(ctx, box.Folders.Where(f => f.ParentId == parent?.Id).Select(box.Json), 10);
+        return Page(ctx, box.Folders.Where(f => f.ParentId == parent?.Id).Select(box.Json));
     }
 }
 
@@ -193,9 +172,7 @@ IResult CreateFolder(HttpContext ctx, string? parentId, FolderBody body)
         var parent = parentId == null ? null : box.Find(parentId);
         if (parentId != null && parent == null)
             return NotFound();
-        var name = body.DisplayName?.Trim();
-        if (string.IsNullOrEmpty(name))
-            return Error("ErrorInvalidRequest", "displayName is required.", 400);
+        var name = body.DisplayName!.Trim();
         // Graph refuses a second folder of the same name under one parent.
         if (box.Folders.Any(f => f.ParentId == parent?.Id && f.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
             return Error("ErrorFolderExists", "A folder with the specified name already exists.", 409);
@@ -208,10 +185,10 @@ IResult CreateFolder(HttpContext ctx, string? parentId, FolderBody body)
 
 // $top sets the page size (Graph's mail lists page by it), Prefer: odata.maxpagesize caps it, and
 // @odata.nextLink carries the same query on with $skip.
-static IResult Page(HttpContext ctx, IEnumerable<Dictionary<string, object?>> rows, int defaultTop)
+static IResult Page(HttpContext ctx, IEnumerable<Dictionary<string, object?>> rows)
 {
     var req = ctx.Request;
-    var size = int.TryParse(req.Query["$top"], out var top) && top > 0 ? top : defaultTop;
+    var size = int.Parse(req.Query["$top"].ToString());
     var prefer = req.Headers["Prefer"].ToString();
     var at = prefer.IndexOf("odata.maxpagesize=", StringComparison.OrdinalIgnoreCase);
     if (at >= 0 && int.TryParse(new string(prefer[(at + 18)..].TakeWhile(char.IsDigit).ToArray()), out var max) && max > 0)
@@ -260,7 +237,6 @@ sealed class Message
     public required string FolderId { get; set; }
     public required byte[] Mime { get; init; }
     public string? Subject { get; init; }
-    public string? FromName { get; init; }
     public string? FromAddress { get; init; }
     public DateTimeOffset Received { get; init; }
     public string? MessageId { get; init; }
@@ -272,14 +248,12 @@ sealed class Mailbox
 {
     public Mailbox(string name)
     {
-        Name = name;
         Address = name.Contains('@') ? name : name + "@localhost";
         // A new mailbox has the well-known folders every Graph mailbox has.
         foreach (var (display, wellKnown) in new[] { ("Inbox", "inbox"), ("Drafts", "drafts"), ("Sent Items", "sentitems"), ("Deleted Items", "deleteditems") })
             Folders.Add(new Folder(Store.NewId("F"), display, null, wellKnown));
     }
 
-    public string Name { get; }
     public string Address { get; }
     public List<Folder> Folders { get; } = [];
     public List<Message> Messages { get; } = [];
@@ -292,9 +266,7 @@ sealed class Mailbox
     {
         ["id"] = f.Id,
         ["displayName"] = f.Name,
-        ["parentFolderId"] = f.ParentId,
         ["childFolderCount"] = Folders.Count(c => c.ParentId == f.Id),
-        ["unreadItemCount"] = Messages.Count(m => m.FolderId == f.Id && !m.IsRead),
         ["totalItemCount"] = Messages.Count(m => m.FolderId == f.Id),
     };
 
@@ -303,11 +275,9 @@ sealed class Mailbox
         ["id"] = m.Id,
         ["receivedDateTime"] = m.Received.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
         ["subject"] = m.Subject,
-        ["from"] = m.FromAddress == null ? null : new { emailAddress = new { name = m.FromName, address = m.FromAddress } },
+        ["from"] = m.FromAddress == null ? null : new { emailAddress = new { address = m.FromAddress } },
         ["internetMessageId"] = m.MessageId,
         ["hasAttachments"] = m.HasAttachments,
-        ["isRead"] = m.IsRead,
-        ["parentFolderId"] = m.FolderId,
         ["size"] = m.Mime.Length,
     };
 }

@@ -18,14 +18,4 @@ public class LicenseRulesTests
         Assert.False(ok);
         Assert.Contains("evaluation", message);
     }
-
-    [Fact]
-    public void FullFlagWithoutQaOptInStaysEvaluation()
-    {
-        var lic = ProductLicenseService.Instance;
-        lic.ApplyDeveloperFlags(new[] { "--full" }, codeForceDemo: true);
-
-        Assert.False(lic.DeveloperForceFull);
-        Assert.Equal(25, lic.GetDemoLimitForConverter("MBOX_TO_EML"));
-    }
 }

@@ -1,5 +1,5 @@
 // Stands in for Aspose.Email.Mapi.MapiCalendar: an Outlook appointment (IPM.Appointment) as plain
-// fields, read from and stored as the appointment properties of MS-OXOCAL, and saved as an iCalendar
+// fields, read from the appointment properties of MS-OXOCAL, and saved as an iCalendar
 // file through Ical.Net.
 using System.Text;
 using Aspose.Email.Calendar;
@@ -21,8 +21,6 @@ public class MapiCalendar : IMapiMessageItem
 
     public DateTime EndDate { get; set; }
 
-    private static readonly PropertyDescriptor AppointmentDuration = PropertyDescriptor.Named(PropertyDescriptor.PsetidAppointment, 0x8213, PT_LONG);
-
     public void Save(string path, AppointmentSaveFormat format)
     {
         var ev = new CalendarEvent { Summary = Subject, Location = Location, Description = Body };
@@ -31,28 +29,6 @@ public class MapiCalendar : IMapiMessageItem
         var calendar = new Ical.Net.Calendar();
         calendar.Events.Add(ev);
         File.WriteAllText(path, new CalendarSerializer().SerializeToString(calendar), new UTF8Encoding(false));
-    }
-
-    MapiMessage IMapiMessageItem.ToMapiMessage()
-    {
-        var m = new MapiMessage();
-        var p = m.Props;
-        p.Set(PR_MESSAGE_CLASS, "IPM.Appointment");
-        p.Set(PR_SUBJECT, Subject);
-        p.Set(PR_BODY, Body);
-        p.Set(KnownPropertyList.Location, Location);
-        p.Set(PR_LOCATION, Location);
-        // Outlook reads the whole start/end; the common and plain ones are what other readers use.
-        foreach (var (start, end) in new[] { (KnownPropertyList.AppointmentStartWhole, KnownPropertyList.AppointmentEndWhole),
-                     (KnownPropertyList.CommonStart, KnownPropertyList.CommonEnd),
-                     (PropertyDescriptor.Of(PR_START_DATE), PropertyDescriptor.Of(PR_END_DATE)) })
-        {
-            if (StartDate != default) p.Set(start, StartDate.ToUniversalTime());
-            if (EndDate != default) p.Set(end, EndDate.ToUniversalTime());
-        }
-        if (StartDate != default && EndDate != default)
-            p.Set(AppointmentDuration, (int)(EndDate.ToUniversalTime() - StartDate.ToUniversalTime()).TotalMinutes);
-        return m;
     }
 
     internal static MapiCalendar FromMapi(MapiMessage m)

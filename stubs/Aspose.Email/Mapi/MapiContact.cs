@@ -29,14 +29,14 @@ public enum MapiSensitivity
 
 public class MapiContact : IMapiMessageItem
 {
-    public MapiContactNamePropertySet NameInfo { get; set; } = new();
-    public MapiContactElectronicAddressPropertySet ElectronicAddresses { get; set; } = new();
-    public MapiContactTelephonePropertySet Telephones { get; set; } = new();
-    public MapiContactPhysicalAddressPropertySet PhysicalAddresses { get; set; } = new();
-    public MapiContactProfessionalPropertySet ProfessionalInfo { get; set; } = new();
-    public MapiContactPersonalInfoPropertySet PersonalInfo { get; set; } = new();
+    public MapiContactNamePropertySet NameInfo { get; } = new();
+    public MapiContactElectronicAddressPropertySet ElectronicAddresses { get; } = new();
+    public MapiContactTelephonePropertySet Telephones { get; } = new();
+    public MapiContactPhysicalAddressPropertySet PhysicalAddresses { get; } = new();
+    public MapiContactProfessionalPropertySet ProfessionalInfo { get; } = new();
+    public MapiContactPersonalInfoPropertySet PersonalInfo { get; } = new();
     public MapiContactEventPropertySet Events { get; set; } = new();
-    public MapiContactOtherPropertySet OtherFields { get; set; } = new();
+    public MapiContactOtherPropertySet OtherFields { get; } = new();
     public string[]? Categories { get; set; }
     public string? Mileage { get; set; }
     public string? Billing { get; set; }
@@ -116,8 +116,6 @@ public class MapiContact : IMapiMessageItem
         Fields.Add((Addr(countryCode), c => A(c).CountryCode, (c, v) => A(c).CountryCode = v));
     }
 
-    MapiMessage IMapiMessageItem.ToMapiMessage() => ToMapiMessage();
-
     internal MapiMessage ToMapiMessage()
     {
         var m = new MapiMessage();
@@ -185,11 +183,11 @@ public class MapiContactElectronicAddress
 
 public class MapiContactElectronicAddressPropertySet
 {
-    public MapiContactElectronicAddress Email1 { get; set; } = new();
-    public MapiContactElectronicAddress Email2 { get; set; } = new();
-    public MapiContactElectronicAddress Email3 { get; set; } = new();
-    public MapiContactElectronicAddress BusinessFax { get; set; } = new();
-    public MapiContactElectronicAddress HomeFax { get; set; } = new();
+    public MapiContactElectronicAddress Email1 { get; } = new();
+    public MapiContactElectronicAddress Email2 { get; } = new();
+    public MapiContactElectronicAddress Email3 { get; } = new();
+    public MapiContactElectronicAddress BusinessFax { get; } = new();
+    public MapiContactElectronicAddress HomeFax { get; } = new();
 
     /// <summary>The first of Email1..3 that holds an address (Email1 when none does).</summary>
     public MapiContactElectronicAddress DefaultEmailAddress =>
@@ -219,9 +217,9 @@ public class MapiContactPhysicalAddress
 
 public class MapiContactPhysicalAddressPropertySet
 {
-    public MapiContactPhysicalAddress HomeAddress { get; set; } = new();
-    public MapiContactPhysicalAddress WorkAddress { get; set; } = new();
-    public MapiContactPhysicalAddress OtherAddress { get; set; } = new();
+    public MapiContactPhysicalAddress HomeAddress { get; } = new();
+    public MapiContactPhysicalAddress WorkAddress { get; } = new();
+    public MapiContactPhysicalAddress OtherAddress { get; } = new();
 }
 
 public class MapiContactProfessionalPropertySet

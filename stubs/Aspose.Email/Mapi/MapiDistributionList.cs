@@ -8,17 +8,15 @@ namespace Aspose.Email.Mapi;
 
 public class MapiDistributionList : IMapiMessageItem
 {
-    internal string? DisplayName { get; set; }
     public MapiDistributionListMemberCollection Members { get; } = new();
 
-    private static readonly PropertyDescriptor ListName = PropertyDescriptor.Named(PropertyDescriptor.PsetidAddress, 0x8053, PT_UNICODE);
     private static readonly PropertyDescriptor OneOffMembers = PropertyDescriptor.Named(PropertyDescriptor.PsetidAddress, 0x8054, PT_MV_BINARY);
     private static readonly PropertyDescriptor MemberIds = PropertyDescriptor.Named(PropertyDescriptor.PsetidAddress, 0x8055, PT_MV_BINARY);
     private static readonly byte[] OneOffProvider = Convert.FromHexString("812B1FA4BEA310199D6E00DD010F5402");
 
     internal static MapiDistributionList FromMapi(MapiMessage m)
     {
-        var list = new MapiDistributionList { DisplayName = m.Props.Str(ListName) ?? m.Subject };
+        var list = new MapiDistributionList();
         // Members that are contacts in a store are wrapped entry ids with no address in them; the
         // one-off list beside them holds each member's name and address.
         var ids = m.Props.Find(OneOffMembers)?.Value as byte[][] ?? m.Props.Find(MemberIds)?.Value as byte[][] ?? [];
@@ -28,18 +26,6 @@ public class MapiDistributionList : IMapiMessageItem
                 list.Members.Add(member);
         }
         return list;
-    }
-
-    MapiMessage IMapiMessageItem.ToMapiMessage()
-    {
-        var m = new MapiMessage();
-        m.Props.Set(PR_MESSAGE_CLASS, "IPM.DistList");
-        m.Props.Set(PR_SUBJECT, DisplayName);
-        m.Props.Set(ListName, DisplayName);
-        var ids = Members.Select(OneOff).ToArray();
-        m.Props.Set(OneOffMembers, ids);
-        m.Props.Set(MemberIds, ids);
-        return m;
     }
 
     // One-off entry id (MS-OXCDATA 2.2.5.1): flags, provider uid, version, flags (0x8000 =
@@ -52,16 +38,6 @@ public class MapiDistributionList : IMapiMessageItem
         var text = (unicode ? Encoding.Unicode : Encoding.Latin1).GetString(id, 24, (id.Length - 24) & (unicode ? ~1 : ~0));
         var parts = text.Split('\0');
         return parts.Length < 3 ? null : new MapiDistributionListMember { DisplayName = parts[0], EmailAddress = parts[2] };
-    }
-
-    private static byte[] OneOff(MapiDistributionListMember member)
-    {
-        var head = new byte[24];
-        OneOffProvider.CopyTo(head, 4);
-        head[22] = 0x01;
-        head[23] = 0x90; // Unicode, no rich text
-        var text = Encoding.Unicode.GetBytes($"{member.DisplayName}\0SMTP\0{member.EmailAddress}\0");
-        return [.. head, .. text];
     }
 }
 

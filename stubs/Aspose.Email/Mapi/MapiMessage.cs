@@ -10,8 +10,6 @@ namespace Aspose.Email.Mapi;
 /// <summary>An Outlook item of a given kind (contact, distribution list, appointment, or the message itself).</summary>
 public interface IMapiMessageItem
 {
-    /// <summary>The item as the message stored for it (in a .msg file or a PST folder).</summary>
-    internal MapiMessage ToMapiMessage();
 }
 
 public class MapiConversionOptions
@@ -117,8 +115,6 @@ public class MapiMessage : IMapiMessageItem, IDisposable
             return MapiCalendar.FromMapi(this);
         return this;
     }
-
-    MapiMessage IMapiMessageItem.ToMapiMessage() => this;
 
     public void Dispose()
     {

@@ -4,23 +4,15 @@ namespace Aspose.Email.Mime;
 
 public class ContentType
 {
-    public ContentType() { }
-
     public ContentType(string mediaType) => MediaType = mediaType;
 
-    public string MediaType { get; set; } = "application/octet-stream";
+    public string MediaType { get; set; }
 
     /// <summary>The name parameter (file name) of the part, if any.</summary>
     public string? Name { get; set; }
-
-    public override string ToString() => MediaType;
 }
 
 public class ContentDisposition
 {
     public bool Inline { get; set; }
-
-    public string? FileName { get; set; }
-
-    public override string ToString() => Inline ? "inline" : "attachment";
 }

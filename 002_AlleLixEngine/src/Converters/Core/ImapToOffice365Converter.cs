@@ -84,7 +84,7 @@ public sealed class ImapToOffice365Converter : IConverter
             }
 
             progress.Log("Info", $"Folder: {folder} → {dstPath}");
-            if (messages is null || messages.Count == 0)
+            if (messages.Count == 0)
                 continue;
 
             var existing = existingByDest[dstPath];

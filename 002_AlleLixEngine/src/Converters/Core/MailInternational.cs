@@ -38,12 +38,12 @@ public static class MailInternational
 
     /// <summary>
     /// Before a message is written to a store or a file, its text is set to UTF-8 so subjects and
-    /// bodies in any script survive; a message that refuses the setting is written as it is.
+    /// bodies in any script survive.
     /// </summary>
     public static void PrepareForUnicodeWrite(MailMessage message)
     {
         EnsureBootstrapped();
-        try { message.BodyEncoding = Encoding.UTF8; } catch { }
-        try { message.PreferredTextEncoding = Encoding.UTF8; } catch { }
+        message.BodyEncoding = Encoding.UTF8;
+        message.PreferredTextEncoding = Encoding.UTF8;
     }
 }

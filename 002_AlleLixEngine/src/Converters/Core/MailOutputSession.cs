@@ -36,11 +36,11 @@ public sealed class MailOutputSession : IMailDestinationWriter
     private string? _stageDir;
     private string? _containerPath;
 
-    public MailOutputSession(string outputDir, MailTargetKind target, JobOptions? options)
+    public MailOutputSession(string outputDir, MailTargetKind target, JobOptions options)
     {
         _outputDir = outputDir;
         Target = target;
-        _options = options ?? new JobOptions();
+        _options = options;
         Directory.CreateDirectory(_outputDir);
         // TGZ output is staged as EML files in a temp tree and packed once at the end.
         if (target == MailTargetKind.Tgz)

@@ -72,8 +72,6 @@ public static class MailPresentation
         p["messageId"] = mail.MessageId ?? "";
         p["bodyFormat"] = string.IsNullOrWhiteSpace(mail.HtmlBody) ? "text" : "html";
         p["attachments"] = FileAttachments(mail).Count().ToString();
-        if (extra == null)
-            return;
         foreach (var kv in extra)
             p[kv.Key] = kv.Value ?? "";
     }
@@ -132,7 +130,7 @@ public static class MailPresentation
     }
 
     private static IEnumerable<Attachment> FileAttachments(MailMessage mail) =>
-        mail.Attachments?.Where(SideExportSession.IsSavableFileAttachment) ?? Enumerable.Empty<Attachment>();
+        mail.Attachments.Where(SideExportSession.IsSavableFileAttachment);
 
     private static string AttachmentName(Attachment a) =>
         string.IsNullOrWhiteSpace(a.Name) ? "attachment" : a.Name;

@@ -55,7 +55,7 @@ public sealed class Office365BackupConverter : IConverter
         progress.Log("Info", $"Connected Office 365 — {sources.Count} folder(s)");
 
         using var session = new MailOutputSession(job.Output, _target, job.Options);
-        outPath = session.PrimaryOutputPath ?? job.Output;
+        outPath = session.PrimaryOutputPath;
         using var sideExport = SideExportSession.TryCreate(job.Output, job.Options);
         // Graph reports each folder's size with the listing, so the whole total is known up front;
         // it is capped at the limit so the bar can reach 100% under a demo cap.
@@ -134,7 +134,7 @@ public sealed class Office365BackupConverter : IConverter
             outPath = pstPath;
 
         var size = 0L;
-        if (outPath is not null && File.Exists(outPath))
+        if (File.Exists(outPath))
             size = new FileInfo(outPath).Length;
         else if (Directory.Exists(job.Output))
         {

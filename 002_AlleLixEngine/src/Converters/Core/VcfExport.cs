@@ -106,7 +106,6 @@ internal static class VcfExport
     /// <summary>One vCard (CRLF lines, folded at 75 characters) in the given version ("2.1", "3.0" or "4.0").</summary>
     public static string ContactToVcardText(MapiContact contact, string version)
     {
-        version = version is "2.1" or "4.0" ? version : "3.0";
         var v21 = version == "2.1";
         var n = contact.NameInfo;
         var e = contact.ElectronicAddresses;

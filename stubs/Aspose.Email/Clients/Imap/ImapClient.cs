@@ -20,8 +20,6 @@ public class ImapClient : IDisposable
         _port = port;
         _user = username;
         _password = password;
-        if (autoConnect)
-            Connected();
     }
 
     /// <summary>Read when the connection opens, so it may be set after construction.</summary>
@@ -30,8 +28,8 @@ public class ImapClient : IDisposable
     /// <summary>Top-level folders of the personal namespace.</summary>
     public ImapFolderInfoCollection ListFolders() => List(Root());
 
-    /// <summary>Direct children of <paramref name="parent"/>; <paramref name="allFolders"/> false lists only subscribed ones.</summary>
-    public ImapFolderInfoCollection ListFolders(string parent, bool allFolders) => List(Folder(parent), !allFolders);
+    /// <summary>Direct children of <paramref name="parent"/>.</summary>
+    public ImapFolderInfoCollection ListFolders(string parent, bool allFolders) => List(Folder(parent));
 
     public void SelectFolder(string folderPath)
     {
@@ -124,10 +122,10 @@ public class ImapClient : IDisposable
     private IMailFolder Selected()
         => _selected ?? throw new InvalidOperationException("No IMAP folder selected.");
 
-    private static ImapFolderInfoCollection List(IMailFolder parent, bool subscribedOnly = false)
+    private static ImapFolderInfoCollection List(IMailFolder parent)
     {
         var list = new ImapFolderInfoCollection();
-        foreach (var folder in parent.GetSubfolders(StatusItems.Count, subscribedOnly))
+        foreach (var folder in parent.GetSubfolders(StatusItems.Count))
             list.Add(new ImapFolderInfo(folder));
         return list;
     }

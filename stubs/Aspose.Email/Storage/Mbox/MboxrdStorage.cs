@@ -92,15 +92,10 @@ public class MboxrdStorageReader : IDisposable
 public class MboxrdStorageWriter : IDisposable
 {
     private readonly Stream _stream;
-    private readonly bool _leaveOpen;
 
     public MboxrdStorageWriter(string path, bool append)
-        : this(new FileStream(path, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read), leaveOpen: false) { }
-
-    public MboxrdStorageWriter(Stream stream, bool leaveOpen)
     {
-        _stream = stream;
-        _leaveOpen = leaveOpen;
+        _stream = new FileStream(path, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read);
     }
 
     public void WriteMessage(MailMessage message)
@@ -139,7 +134,6 @@ public class MboxrdStorageWriter : IDisposable
 
     public void Dispose()
     {
-        if (!_leaveOpen)
-            _stream.Dispose();
+        _stream.Dispose();
     }
 }

@@ -47,10 +47,10 @@ public sealed class FolderInfo
     public FolderInfo? GetSubFolder(string name) =>
         _pst.ReadFolders("parent = $p0 AND name = $p1", Id, name).FirstOrDefault();
 
-    /// <summary>Adds a subfolder; without a container class it takes this folder's (mail folders stay IPF.Note).</summary>
-    public FolderInfo AddSubFolder(string name, string? containerClass = null)
+    /// <summary>Adds a subfolder with this folder's container class (mail folders stay IPF.Note).</summary>
+    public FolderInfo AddSubFolder(string name)
     {
-        var id = _pst.InsertFolder(Id, PersonalStorage.NewEntryId(), name, containerClass ?? ContainerClass, null);
+        var id = _pst.InsertFolder(Id, PersonalStorage.NewEntryId(), name, ContainerClass, null);
         return _pst.ReadFolders("id = $p0", id).Single();
     }
 

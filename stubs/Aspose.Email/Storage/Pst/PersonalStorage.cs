@@ -115,7 +115,7 @@ public sealed class PersonalStorage : IDisposable
 
         fs.Position = 0;
         EnsureContainerHeader(fs, fs.Name);
-        return OpenChecked(fs.Name, readOnly || !fs.CanWrite ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite, fs);
+        return OpenChecked(fs.Name, !fs.CanWrite ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite, fs);
     }
 
     public FolderInfo? GetPredefinedFolder(StandardIpmFolder folder) =>
@@ -123,8 +123,7 @@ public sealed class PersonalStorage : IDisposable
 
     public FolderInfo CreatePredefinedFolder(string name, StandardIpmFolder folder)
     {
-        var containerClass = folder == StandardIpmFolder.Contacts ? "IPF.Contact" : "IPF.Note";
-        var id = InsertFolder(RootFolder.Id, NewEntryId(), name, containerClass, (int)folder);
+        var id = InsertFolder(RootFolder.Id, NewEntryId(), name, "IPF.Contact", (int)folder);
         return ReadFolders("id = $p0", id).Single();
     }
 
