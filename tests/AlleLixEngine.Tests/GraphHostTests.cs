@@ -10,6 +10,7 @@ public class GraphHostTests : IClassFixture<HostProcess>
     [Fact]
     public void ListAndPeekGraphFolderSeeTheMailbox()
     {
+        GraphTests.RequireStandIn();
         var token = GraphTests.NewToken();
         GraphTests.Seed(token, "Projects", 3);
 

@@ -12,12 +12,13 @@ namespace AlleLixEngine.Tests;
 // tokens, so it works in mailboxes of its own.
 public class GraphTests
 {
-    public GraphTests()
-    {
+    public GraphTests() => RequireStandIn();
+
+    // Without the setting the engine would call the real Microsoft address, so the tests stop first.
+    public static void RequireStandIn() =>
         Assert.False(
             string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ALLELIX_GRAPH_BASE_URL")),
             "Start stubs/GraphMailServer and set ALLELIX_GRAPH_BASE_URL / ALLELIX_GRAPH_LOGIN_URL (see README).");
-    }
 
     [Fact]
     public async Task EmlToOffice365UploadsIntoTheChosenFolder()
