@@ -65,6 +65,13 @@ public sealed class HostProcess : IDisposable
         throw new TimeoutException($"no '{type}' event; seen: {string.Join(" | ", _seen.Select(s => s.ToString()))}");
     }
 
+    /// <summary>Whether an event that nothing waited for yet matches.</summary>
+    public bool Saw(string type, Func<JsonElement, bool> match)
+    {
+        lock (_seen)
+            return _seen.Any(e => (Prop(e, "type") ?? Prop(e, "event")) == type && match(e));
+    }
+
     public static string? Prop(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
@@ -180,6 +187,32 @@ public class HostProtocolTests : IClassFixture<HostProcess>
             Assert.Equal("Completed", HostProcess.Prop(done, "status"));
             Assert.Contains("Subject: Batch", File.ReadAllText(Directory.GetFiles(Path.Combine(_host.Work, id), "*.mbox", SearchOption.AllDirectories).Single()));
         }
+    }
+
+    [Fact]
+    public void CancellingStopsTheRunningJobAndCancelActiveClearsTheQueue()
+    {
+        var input = Path.Combine(_host.Work, "cancel-in");
+        Directory.CreateDirectory(input);
+        for (var i = 0; i < 25; i++)
+            File.WriteAllText(Path.Combine(input, $"m{i}.eml"), $"From: a@example.com\r\nSubject: Slow {i}\r\n\r\nBody\r\n");
+        object Job(string id, string converter) => new { jobId = id, converter, input, output = Path.Combine(_host.Work, id) };
+        bool Is(JsonElement e, string id, string status) => HostProcess.Prop(e, "jobId") == id && HostProcess.Prop(e, "status") == status;
+
+        _host.Send(new { type = "startBatchJob", jobs = new[] { Job("x1", "EML_TO_PDF"), Job("x2", "EML_TO_EML") } });
+        _host.WaitFor("jobState", e => Is(e, "x1", "Running"));
+        _host.Send(new { type = "cancelActiveJob" });
+        _host.WaitFor("jobState", e => Is(e, "x1", "Cancelled"));
+
+        _host.Send(new { type = "startJob", jobId = "x3", converter = "EML_TO_PDF", input, output = Path.Combine(_host.Work, "x3") });
+        _host.WaitFor("jobState", e => Is(e, "x3", "Running"));
+        _host.Send(new { type = "cancelJob", jobId = "x3" });
+        _host.WaitFor("jobState", e => Is(e, "x3", "Cancelled"));
+
+        // Jobs run in order, so once a later job has completed the cleared one would have started.
+        _host.Send(new { type = "startJob", jobId = "x4", converter = "EML_TO_EML", input, output = Path.Combine(_host.Work, "x4") });
+        _host.WaitFor("jobState", e => Is(e, "x4", "Completed"));
+        Assert.False(_host.Saw("jobState", e => Is(e, "x2", "Running")));
     }
 
     private static IEnumerable<JsonElement> Flatten(JsonElement folders) =>
