@@ -53,7 +53,7 @@ public class ContactConversionTests
     [Fact]
     public void VcfToCsvReadsMultiCardAndLegacyEncodedFiles()
     {
-        var input = Vcf(Ann + Bob);
+        var input = Vcf(Ann + Bob.Replace("END:VCARD", "TEL;WORK;FAX:+1 555 0299\r\nEND:VCARD"));
         // A card saved in Windows-1252 by an older program: its é must come through.
         File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(input)!, "jose.vcf"), Encoding.Latin1.GetBytes("BEGIN:VCARD\r\nVERSION:3.0\r\nN:Garc\u00eda;Jos\u00e9;;;\r\nFN:Jos\u00e9 Garc\u00eda\r\nEMAIL:jose@example.com\r\nEND:VCARD\r\n"));
         var output = Temp();
@@ -64,6 +64,8 @@ public class ContactConversionTests
         Assert.StartsWith("DisplayName,FirstName,LastName,Title,Email,", lines[0]);
         Assert.Equal(new[] { "Ann Smith,Ann,Smith,,ann@example.com", "Bob Jones,Bob,Jones,,bob@example.com", "José García,José,García,,jose@example.com" },
             lines.Skip(1).Select(l => string.Join(',', l.Split(',').Take(5))).Order());
+        var fax = Array.IndexOf(lines[0].Split(','), "Fax");
+        Assert.Equal("+1 555 0299", lines.Single(l => l.StartsWith("Bob")).Split(',')[fax]);
     }
 
     [Theory]
@@ -98,17 +100,22 @@ public class ContactConversionTests
     }
 
     [Fact]
-    public void VcfMergeJoinsFilesInOneVersion()
+    public void VcfMergeJoinsCardsInOneVersionUpToTheCap()
     {
         var input = Temp();
         File.WriteAllText(Path.Combine(input, "a.vcf"), Ann);
-        File.WriteAllText(Path.Combine(input, "b.vcf"), Bob);
+        // 30 cards in one Windows-1252 file, its first one "Zoë Müller": the cap counts cards, not files.
+        var many = "BEGIN:VCARD\r\nVERSION:2.1\r\nN:M\u00fcller;Zo\u00eb\r\nFN:Zo\u00eb M\u00fcller\r\nEND:VCARD\r\n" + Bob +
+                   string.Concat(Enumerable.Range(3, 28).Select(i => Ann.Replace("Ann", $"Person{i}")));
+        File.WriteAllBytes(Path.Combine(input, "b.vcf"), Encoding.Latin1.GetBytes(many));
         var output = Temp();
 
-        Completed(Run("VCF_MERGE", input, output, new JobOptions { VcardVersion = "2.1" }));
+        var result = Completed(Run("VCF_MERGE", input, output, new JobOptions { VcardVersion = "2.1" }));
 
+        Assert.Equal(25, result.GetProperty("files").GetInt32());
         var text = File.ReadAllText(Directory.GetFiles(output, "merged_*.vcf").Single());
-        Assert.Equal(2, Count(text, "VERSION:2.1\r\n"));
+        Assert.Equal(25, Count(text, "VERSION:2.1\r\n"));
+        Assert.Contains("Zo\u00eb M\u00fcller", text);
         Assert.Contains("EMAIL;INTERNET:ann@example.com\r\nTEL;CELL:+1 555 0100\r\n", text);
         Assert.Contains("TEL;WORK;VOICE:+1 555 0200\r\n", text);
     }
@@ -139,6 +146,21 @@ public class ContactConversionTests
         var text = File.ReadAllText(Path.Combine(output, "deduped_contacts.vcf"));
         Assert.Equal(1, Count(text, "ann@example.com"));
         Assert.Equal(1, Count(text, "bob@example.com"));
+    }
+
+    [Fact]
+    public void ContactSideExportStopsAtTheTrialCap()
+    {
+        // Two stores of 15 contacts each: 30 items, over the cap of 25.
+        var pstDir = Temp();
+        for (var run = 0; run < 2; run++)
+            Completed(Run("VCF_TO_PST", Vcf(string.Concat(Enumerable.Range(1, 15).Select(i => Ann.Replace("Ann", $"P{run}x{i}")))), pstDir));
+        var output = Temp();
+
+        var result = Completed(Run("PST_TO_EML", pstDir, output, new JobOptions { ExportContactsVcf = true }));
+
+        Assert.Equal(25, result.GetProperty("files").GetInt32());
+        Assert.Equal(25, Directory.GetFiles(output, "*.vcf", SearchOption.AllDirectories).Length);
     }
 
     [Fact]

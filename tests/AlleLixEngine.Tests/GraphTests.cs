@@ -21,21 +21,26 @@ public class GraphTests
             "Start stubs/GraphMailServer and set ALLELIX_GRAPH_BASE_URL / ALLELIX_GRAPH_LOGIN_URL (see README).");
 
     [Fact]
-    public async Task EmlToOffice365UploadsIntoTheChosenFolder()
+    public async Task EmlToOffice365UploadsIntoTheChosenFolderKeepingSubFolders()
     {
         var token = NewToken();
         var input = EmlFolder(3);
+        File.Move(Path.Combine(input, "m3.eml"), Path.Combine(Directory.CreateDirectory(Path.Combine(input, "Projects")).FullName, "m3.eml"));
+        var options = Upload(token);
+        options.CloudFolderMode = null;
 
-        var state = State(Run("EML_TO_OFFICE365", input, Temp(), Upload(token)));
+        var state = State(Run("EML_TO_OFFICE365", input, Temp(), options));
 
         Assert.Equal("Completed", state.GetProperty("status").GetString());
         Assert.Equal(3, state.GetProperty("result").GetProperty("files").GetInt32());
-        var folder = Folders(token).Single(f => f.DisplayPath == "Imported");
-        Assert.Equal(3, folder.TotalItemCount);
+        var folders = Folders(token);
+        var folder = folders.Single(f => f.DisplayPath == "Imported");
+        Assert.Equal(2, folder.TotalItemCount);
+        Assert.Equal(1, folders.Single(f => f.DisplayPath == "Imported/Projects").TotalItemCount);
         using var client = new GraphMailClient(token);
         var previews = await client.PeekFolderMessagesAsync(folder.Id, 10, default);
-        Assert.Equal(new[] { "Graph message 3", "Graph message 2", "Graph message 1" }, previews.Select(p => p.Subject));
-        Assert.Equal("sender3@example.com", previews[0].From);
+        Assert.Equal(new[] { "Graph message 1", "Graph message 2" }, previews.Select(p => p.Subject).Order());
+        Assert.Equal("sender2@example.com", previews.Single(p => p.Subject == "Graph message 2").From);
     }
 
     [Fact]

@@ -16,21 +16,22 @@ public class ImapTests
     private static readonly int Port = int.TryParse(Environment.GetEnvironmentVariable("ALLELIX_IMAP_PORT"), out var p) ? p : 10143;
 
     [Fact]
-    public void EmlToImapAppendsTheFilesToTheFolder()
+    public void EmlToImapAppendsTheFilesToTheFolderKeepingSubFolders()
     {
         var folder = NewFolder();
         var input = Temp();
-        for (var i = 1; i <= 3; i++)
+        for (var i = 1; i <= 2; i++)
             Eml(i).WriteTo(Path.Combine(input, $"m{i}.eml"));
+        Eml(3).WriteTo(Path.Combine(Directory.CreateDirectory(Path.Combine(input, "Sub")).FullName, "m3.eml"));
 
         var options = Account("alice", "alice-pw");
         options.TargetImapFolder = folder;
-        options.CloudFolderMode = "flat";
         var state = State(Run("EML_TO_IMAP", input, Temp(), options));
 
         Assert.Equal("Completed", state.GetProperty("status").GetString());
         Assert.Equal(3, state.GetProperty("result").GetProperty("files").GetInt32());
-        Assert.Equal(new[] { "IMAP message 1", "IMAP message 2", "IMAP message 3" }, Subjects("alice", "alice-pw", folder));
+        Assert.Equal(new[] { "IMAP message 1", "IMAP message 2" }, Subjects("alice", "alice-pw", folder));
+        Assert.Equal(new[] { "IMAP message 3" }, Subjects("alice", "alice-pw", folder + "/Sub"));
     }
 
     [Fact]

@@ -94,11 +94,14 @@ public sealed class MailConversionTests : IDisposable
     }
 
     [Fact]
-    public void TgzToEmlKeepsArchiveFolders()
+    public void TgzToEmlKeepsArchiveFoldersAndReadsMboxFiles()
     {
         var staged = Dir("tgz-src/Inbox");
         WriteEml(staged, "one.eml", "Packed one", "x");
         WriteEml(staged, "two.eml", "Packed two", "y");
+        File.WriteAllText(Path.Combine(Dir("tgz-src/Takeout/Mail"), "All mail.mbox"),
+            "From a@example.com Mon Jan  1 10:00:00 2024\nFrom: a@example.com\nSubject: Boxed one\n\nBody\n\n" +
+            "From b@example.com Mon Jan  1 10:00:01 2024\nFrom: b@example.com\nSubject: Boxed two\n\nBody\n\n");
         var tgz = Path.Combine(_root, "backup.tgz");
         using (var fs = File.Create(tgz))
         using (var gz = new GZipStream(fs, CompressionLevel.Fastest))
@@ -106,8 +109,26 @@ public sealed class MailConversionTests : IDisposable
 
         Completed(Run("TGZ_TO_EML", tgz, Dir("from-tgz")));
         var mails = LoadAll(Path.Combine(_root, "from-tgz"), "*.eml", MailFileLoader.LoadEml);
-        Assert.Equal(new[] { "Packed one", "Packed two" }, mails.Keys.Order());
-        Assert.All(mails.Values, m => Assert.Contains(Path.Combine("backup", "Inbox"), m.Path));
+        Assert.Equal(new[] { "Boxed one", "Boxed two", "Packed one", "Packed two" }, mails.Keys.Order());
+        Assert.Contains(Path.Combine("backup", "Inbox"), mails["Packed one"].Path);
+        Assert.Contains(Path.Combine("from-tgz", "backup"), mails["Boxed one"].Path);
+    }
+
+    [Fact]
+    public void AppleMailBundleUnderATmpFolderIsRead()
+    {
+        // The bundle lies in a folder named cache (and under the temp folder), outside the package.
+        var messages = Dir("cache/Projects.mbox/Messages");
+        for (var i = 1; i <= 2; i++)
+        {
+            WriteEml(messages, "m.eml", $"Apple {i}", "b");
+            var mail = File.ReadAllBytes(Path.Combine(messages, "m.eml"));
+            File.WriteAllBytes(Path.Combine(messages, $"{i}.emlx"), [.. Encoding.ASCII.GetBytes($"{mail.Length}\n"), .. mail, .. "<plist/>"u8]);
+            File.Delete(Path.Combine(messages, "m.eml"));
+        }
+
+        Completed(Run("MBOX_TO_EML", Path.GetDirectoryName(messages)!, Dir("apple")));
+        Assert.Equal(new[] { "Apple 1", "Apple 2" }, LoadAll(Path.Combine(_root, "apple"), "*.eml", MailFileLoader.LoadEml).Keys.Order());
     }
 
     [Fact]
@@ -137,14 +158,17 @@ public sealed class MailConversionTests : IDisposable
     }
 
     [Fact]
-    public void DuplicatesAcrossFoldersAreWrittenOnce()
+    public void DuplicatesAcrossFoldersAreWrittenAndExtractedOnce()
     {
-        WriteEml(Dir("dups/A"), "x.eml", "Same mail", "b", id: "<same@example.com>");
-        WriteEml(Dir("dups/B"), "x.eml", "Same mail", "b", id: "<same@example.com>");
+        WriteEml(Dir("dups/A"), "x.eml", "Same mail", "b", ("bericht.txt", "Bericht"), id: "<same@example.com>");
+        WriteEml(Dir("dups/B"), "x.eml", "Same mail", "b", ("bericht.txt", "Bericht"), id: "<same@example.com>");
 
-        var result = Completed(Run("EML_TO_MSG", Path.Combine(_root, "dups"), Dir("dedup"), new JobOptions { RemoveDuplicates = true }));
+        var result = Completed(Run("EML_TO_MSG", Path.Combine(_root, "dups"), Dir("dedup"),
+            new JobOptions { RemoveDuplicates = true, ExtractAttachments = true }));
         Assert.Equal(1, result.GetProperty("files").GetInt32());
         Assert.Single(Directory.GetFiles(Path.Combine(_root, "dedup"), "*.msg", SearchOption.AllDirectories));
+        // The side export runs only for the message the writer wrote.
+        Assert.Single(Directory.GetFiles(Path.Combine(_root, "dedup"), "bericht*", SearchOption.AllDirectories));
     }
 
     [Fact]

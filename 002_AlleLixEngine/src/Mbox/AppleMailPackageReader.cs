@@ -47,7 +47,7 @@ internal static class AppleMailPackageReader
         var msgDir = Path.Combine(root, "Messages");
         if (Directory.Exists(msgDir))
         {
-            foreach (var f in EnumerateLooseMailInDir(msgDir, recursive: false))
+            foreach (var f in EnumerateLooseMailInDir(msgDir, recursive: false, root))
             {
                 if (!seen.Add(f)) continue;
                 yield return f;
@@ -56,7 +56,7 @@ internal static class AppleMailPackageReader
         }
 
         // Flat layout: *.eml / *.emlx at root
-        foreach (var f in EnumerateLooseMailInDir(root, recursive: false))
+        foreach (var f in EnumerateLooseMailInDir(root, recursive: false, root))
         {
             if (!seen.Add(f)) continue;
             yield return f;
@@ -88,7 +88,7 @@ internal static class AppleMailPackageReader
                     || MailboxStoreEnumerator.IsAppleMailPackage(sub))
                     continue;
 
-                foreach (var f in EnumerateLooseMailInDir(sub, recursive: true))
+                foreach (var f in EnumerateLooseMailInDir(sub, recursive: true, root))
                 {
                     if (!seen.Add(f)) continue;
                     yield return f;
@@ -168,7 +168,7 @@ internal static class AppleMailPackageReader
             || name.EndsWith(".wdseml", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static IEnumerable<string> EnumerateLooseMailInDir(string dir, bool recursive)
+    private static IEnumerable<string> EnumerateLooseMailInDir(string dir, bool recursive, string packageRoot)
     {
         if (!Directory.Exists(dir))
             yield break;
@@ -181,16 +181,18 @@ internal static class AppleMailPackageReader
         foreach (var f in files)
         {
             if (!IsLooseMailPath(f)) continue;
-            if (IsSkippedNoise(f)) continue;
+            if (IsSkippedNoise(f, packageRoot)) continue;
             yield return f;
         }
     }
 
-    private static bool IsSkippedNoise(string path)
+    private static bool IsSkippedNoise(string path, string packageRoot)
     {
         if (MacOsSidecar.ShouldSkipPath(path)) return true;
-        // Slashes are normalized so cache/ and tmp/ segments match on either separator style.
-        var norm = path.Replace('/', '\\');
+        // Only the part of the path inside the package is tested, so a package under any tmp or
+        // cache folder still reads. Slashes are normalized so cache/ and tmp/ segments match on
+        // either separator style.
+        var norm = "\\" + Path.GetRelativePath(packageRoot, path).Replace('/', '\\');
         return norm.Contains("\\cache\\", StringComparison.OrdinalIgnoreCase)
             || norm.Contains("\\tmp\\", StringComparison.OrdinalIgnoreCase);
     }

@@ -75,7 +75,6 @@ public class MapiContact : IMapiMessageItem
         (Tag(0x3A1C), c => c.Telephones.MobileTelephoneNumber, (c, v) => c.Telephones.MobileTelephoneNumber = v),
         (Tag(0x3A21), c => c.Telephones.PagerTelephoneNumber, (c, v) => c.Telephones.PagerTelephoneNumber = v),
         (Tag(0x3A1A), c => c.Telephones.PrimaryTelephoneNumber, (c, v) => c.Telephones.PrimaryTelephoneNumber = v),
-        (Tag(0x3A1D), c => c.Telephones.RadioTelephoneNumber, (c, v) => c.Telephones.RadioTelephoneNumber = v),
         (Addr(0x8083), c => c.ElectronicAddresses.Email1.EmailAddress, (c, v) => c.ElectronicAddresses.Email1.EmailAddress = v),
         (Addr(0x8093), c => c.ElectronicAddresses.Email2.EmailAddress, (c, v) => c.ElectronicAddresses.Email2.EmailAddress = v),
         (Addr(0x80A3), c => c.ElectronicAddresses.Email3.EmailAddress, (c, v) => c.ElectronicAddresses.Email3.EmailAddress = v),
@@ -201,7 +200,6 @@ public class MapiContactTelephonePropertySet
     public string? MobileTelephoneNumber { get; set; }
     public string? PagerTelephoneNumber { get; set; }
     public string? PrimaryTelephoneNumber { get; set; }
-    public string? RadioTelephoneNumber { get; set; }
 }
 
 public class MapiContactPhysicalAddress

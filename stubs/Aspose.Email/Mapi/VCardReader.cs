@@ -137,7 +137,6 @@ internal static class VCardReader
         else if (types.Contains("PAGER")) t.PagerTelephoneNumber ??= number;
         else if (types.Contains("WORK")) t.BusinessTelephoneNumber ??= number;
         else if (types.Contains("HOME")) t.HomeTelephoneNumber ??= number;
-        else if (types.Contains("X-RADIO") || types.Contains("RADIO")) t.RadioTelephoneNumber ??= number;
         else t.PrimaryTelephoneNumber ??= number;
     }
 

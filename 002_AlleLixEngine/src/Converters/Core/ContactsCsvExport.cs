@@ -139,8 +139,7 @@ internal static class ContactsCsvExport
         var mobile = t?.MobileTelephoneNumber ?? "";
         var home_phone = t?.HomeTelephoneNumber ?? "";
         var work_phone = t?.BusinessTelephoneNumber ?? t?.PrimaryTelephoneNumber ?? "";
-        // The fax column is filled from the radio telephone number.
-        var fax = t?.RadioTelephoneNumber ?? "";
+        var fax = e?.BusinessFax?.FaxNumber ?? "";
         var pager = t?.PagerTelephoneNumber ?? "";
         // Picks the first non-blank of primary, work, mobile and home, for the single Phone
         // column.

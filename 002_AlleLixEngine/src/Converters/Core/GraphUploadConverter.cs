@@ -76,6 +76,7 @@ public sealed class GraphUploadConverter : IConverter
                              _source,
                              ct,
                              job.Options,
+                             relativeRoot: job.Input,
                              onMapiMessage: sideExport is null ? null : (mapi, folder, idx) =>
                                  sideExport.ProcessMapiMessage(mapi, folder, idx)))
                 {

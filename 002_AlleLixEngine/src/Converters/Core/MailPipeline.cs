@@ -367,7 +367,12 @@ public static class MailPipeline
                     foreach (var mailFile in TgzHelper.FindMailFiles(tempExtracted))
                     {
                         ct.ThrowIfCancellationRequested();
-                        foreach (var row in LoadMessages(mailFile, MailSourceKind.LooseMailFiles, ct, options,
+                        // An .mbox / .mbx file in the archive is a mailbox; any other is one message.
+                        var ext = Path.GetExtension(mailFile);
+                        var kind = ext.Equals(".mbox", StringComparison.OrdinalIgnoreCase) || ext.Equals(".mbx", StringComparison.OrdinalIgnoreCase)
+                            ? MailSourceKind.MboxFiles
+                            : MailSourceKind.LooseMailFiles;
+                        foreach (var row in LoadMessages(mailFile, kind, ct, options,
                                      pstState, relativeRoot: tempExtracted, onMapiMessage: onMapiMessage))
                         {
                             // Every row is placed under the archive name. For "backup.tgz" with an

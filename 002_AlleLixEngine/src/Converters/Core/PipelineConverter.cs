@@ -89,8 +89,10 @@ public sealed class PipelineConverter : IConverter
                 ct.ThrowIfCancellationRequested();
                 inputBytes += SizeOf(input);
                 var pstState = new PstConversionState();
+                // The reader hands on an item before the limit check below sees it, so no side
+                // export runs once the limit is reached.
                 foreach (var (rel, sourceId, message) in _reader.LoadMessages(input, ct, job.Options, pstState, relativeRoot,
-                             sideExport == null ? null : (mapi, f, i) => sideExport.ProcessMapiMessage(mapi, f, i)))
+                             sideExport == null ? null : (mapi, f, i) => { if (ok < limit) sideExport.ProcessMapiMessage(mapi, f, i); }))
                 {
                     using (message)
                     {
@@ -131,14 +133,16 @@ public sealed class PipelineConverter : IConverter
 
                         try
                         {
-                            // Side exports are best-effort: an attachment or contact problem never
-                            // blocks the main write.
-                            try { sideExport?.ProcessMailMessage(message, rel, ok); } catch { }
                             var outcome = session.Write(message, rel, ok);
                             if (outcome == MessageWriteOutcome.Skipped)
                                 warn++;
                             else
+                            {
+                                // Side exports run only for a written message, and are
+                                // best-effort: an attachment or contact problem never fails it.
+                                try { sideExport?.ProcessMailMessage(message, rel, ok); } catch { }
                                 ok++;
+                            }
                             progress.ReportProgress(ok, Math.Max(total, ok), message.Subject);
                         }
                         catch (Exception ex)

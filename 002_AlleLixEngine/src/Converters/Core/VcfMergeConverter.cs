@@ -33,25 +33,29 @@ public sealed class VcfMergeConverter : IConverter
         // A demo limit of zero or less means no cap.
         int limit = job.Options.DemoLimit > 0 ? job.Options.DemoLimit : int.MaxValue;
         var version = VcfExport.NormalizeVersion(job.Options);
-        // The total is clamped to at least 1 so an empty input never reports progress against
-        // zero.
-        progress.ReportProgress(0, Math.Max(sources.Count, 1));
+        // Progress is measured in cards; the total is clamped to at least 1 so an empty input
+        // never reports progress against zero.
+        int totalUnits = Math.Max(sources.Sum(VcfExport.CountCards), 1);
+        progress.ReportProgress(0, totalUnits);
         progress.Log("Info", $"VCF merge — vCard {version}");
         foreach (var file in sources)
         {
             ct.ThrowIfCancellationRequested();
-            // The limit counts source files, not the cards inside them, so one multi-card file
-            // still counts as one.
+            // The limit counts cards, not source files, so a multi-card file stops at it too.
             if (contacts >= limit) break;
             try
             {
                 bytesRead += new FileInfo(file).Length;
-                var text = VcfExport.ApplyVersion(File.ReadAllText(file).Trim(), version);
-                sb.AppendLine(text.TrimEnd());
-                // A blank line separates the appended files in the merged text.
-                sb.AppendLine();
-                contacts++;
-                progress.ReportProgress(contacts, Math.Max(sources.Count, 1), Path.GetFileName(file));
+                foreach (var card in VcfExport.SplitVcards(VcfExport.ReadAllTextSniff(file)))
+                {
+                    if (contacts >= limit) break;
+                    var text = VcfExport.ApplyVersion(card.Trim(), version);
+                    sb.AppendLine(text.TrimEnd());
+                    // A blank line separates the cards in the merged text.
+                    sb.AppendLine();
+                    contacts++;
+                    progress.ReportProgress(contacts, totalUnits, Path.GetFileName(file));
+                }
             }
             catch (Exception ex)
             {

@@ -98,6 +98,7 @@ public sealed class ImapUploadConverter : IConverter
                              _source,
                              ct,
                              job.Options,
+                             relativeRoot: job.Input,
                              onMapiMessage: sideExport is null ? null : (mapi, folder, idx) =>
                                  sideExport.ProcessMapiMessage(mapi, folder, idx)))
                 {
