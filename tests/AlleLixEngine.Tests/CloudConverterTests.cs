@@ -3,7 +3,7 @@ using AlleLix.Engine.Converters;
 
 namespace AlleLixEngine.Tests;
 
-// Each Office 365 / NSF-to-IMAP family refuses a job that lacks its sign-in before anything is
+// Each Office 365 family refuses a job that lacks its sign-in before anything is
 // contacted; the converters come from the factory as the dispatcher gets them.
 public class CloudConverterTests
 {
@@ -23,7 +23,6 @@ public class CloudConverterTests
     [Fact]
     public void Office365BackupNeedsTheSourceToken()
     {
-        Assert.Contains("graphAccessToken", ValidationError("OFFICE365_TO_EML", new JobOptions()));
         Assert.Contains("graphAccessToken", ValidationError("OFFICEBACKUP_TO_PST", new JobOptions { TargetGraphAccessToken = "t" }));
     }
 
@@ -61,16 +60,6 @@ public class CloudConverterTests
     [Fact]
     public void Office365ToOffice365RefusesToFallBackOnTheSourceMailbox()
     {
-        Assert.Equal("OFFICETOOFFICE", Factory.Create("OFFICETOOFFICE").Name);
         Assert.Contains("targetGraphAccessToken", ValidationError("OFFICE365_TO_OFFICE365", new JobOptions { GraphAccessToken = "t" }));
-    }
-
-    [Fact]
-    public void NsfToImapEndsInTheNotesProbeOffWindows()
-    {
-        if (OperatingSystem.IsWindows()) return;
-        var o = new JobOptions { ImapUser = "u", ImapPassword = "p" };
-        Assert.Equal("NSF read/convert requires Windows + HCL/IBM Notes client.", ValidationError("NSF_TO_IMAP", o));
-        Assert.Equal("NSF read/convert requires Windows + HCL/IBM Notes client.", ValidationError("NSF_TO_GMAIL", o));
     }
 }

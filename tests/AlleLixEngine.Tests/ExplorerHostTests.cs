@@ -84,16 +84,18 @@ public class ExplorerHostTests : IClassFixture<HostProcess>
         Browse(session, HostProcess.Prop(Flatten(folders).Single(f => HostProcess.Prop(f, "name") == "Inbox"), "id")!);
         Close(session);
 
-        // An archive of thousands of entries takes long enough to extract for the cancel to land.
+        // An archive of 10000 entries takes seconds to extract, so a cancel sent on the first
+        // extraction progress lands while it runs.
         var big = Path.Combine(_host.Work, "big.tgz");
         using (var gz = new GZipStream(File.Create(big), CompressionLevel.Fastest))
         using (var tar = new TarWriter(gz))
-            for (var i = 0; i < 3000; i++)
+            for (var i = 0; i < 10000; i++)
                 tar.WriteEntry(new UstarTarEntry(TarEntryType.RegularFile, $"Inbox/m{i}.eml")
                 {
                     DataStream = new MemoryStream(Encoding.ASCII.GetBytes($"Subject: n{i}\r\n\r\nx\r\n")),
                 });
         _host.Send(new { type = "openSource", requestId = "big", sourceKind = "tgz", path = big });
+        _host.WaitFor("sourceOpenProgress", e => HostProcess.Prop(e, "requestId") == "big" && e.GetProperty("processed").GetInt32() > 0);
         _host.Send(new { type = "cancelOpenSource", requestId = "big" });
         var error = _host.WaitFor("explorerError", e => HostProcess.Prop(e, "requestId") == "big", 60);
         Assert.Equal("CANCELLED", error.GetProperty("error").GetProperty("code").GetString());

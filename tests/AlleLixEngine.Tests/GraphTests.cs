@@ -49,10 +49,10 @@ public class GraphTests
         var token = NewToken();
         var input = EmlFolder(3);
 
-        Run("EML_TO_OFFICE365", input, Temp(), Upload(token));
-        var again = State(Run("EML_TO_OFFICE365", input, Temp(), Upload(token)));
+        Assert.Equal(3, Completed(Run("EML_TO_OFFICE365", input, Temp(), Upload(token))).GetProperty("files").GetInt32());
+        var again = Completed(Run("EML_TO_OFFICE365", input, Temp(), Upload(token)));
 
-        Assert.Equal("Completed", again.GetProperty("status").GetString());
+        Assert.Equal((0, 3), (again.GetProperty("files").GetInt32(), again.GetProperty("warnings").GetInt32()));
         Assert.Equal(3, Folders(token).Single(f => f.DisplayPath == "Imported").TotalItemCount);
     }
 

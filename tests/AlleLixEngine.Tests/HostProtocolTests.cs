@@ -134,7 +134,7 @@ public class HostProtocolTests : IClassFixture<HostProcess>
     }
 
     [Fact]
-    public void StartJobRunsAndItsOutputCanBeBrowsed()
+    public void StartJobRunsUnderTheTrialLimitAndRefusesAJobWithoutOutput()
     {
         var input = Path.Combine(_host.Work, "in");
         Directory.CreateDirectory(input);
@@ -153,21 +153,6 @@ public class HostProtocolTests : IClassFixture<HostProcess>
         Assert.Equal("Completed", HostProcess.Prop(done, "status"));
         var pst = done.GetProperty("result").GetProperty("outputPath").GetString()!;
         Assert.True(File.Exists(pst), pst);
-
-        _host.Send(new { type = "openSource", requestId = "o1", sourceKind = "pst", path = pst });
-        var opened = _host.WaitFor("sourceOpened", e => HostProcess.Prop(e, "requestId") == "o1");
-        var session = HostProcess.Prop(opened, "sessionId");
-        _host.Send(new { type = "listFolders", requestId = "f1", sessionId = session, depth = 5 });
-        var folders = _host.WaitFor("folderList", e => HostProcess.Prop(e, "requestId") == "f1").GetProperty("folders");
-        var withMail = Flatten(folders).First(f => f.GetProperty("messageCount").GetInt32() == 3);
-        _host.Send(new { type = "listItems", requestId = "l1", sessionId = session, folderId = HostProcess.Prop(withMail, "id"), offset = 0, limit = 50 });
-        var items = _host.WaitFor("itemList", e => HostProcess.Prop(e, "requestId") == "l1").GetProperty("items");
-        var second = items.EnumerateArray().Single(i => HostProcess.Prop(i, "subject") == "Host 2");
-        _host.Send(new { type = "getItem", requestId = "g1", sessionId = session, itemId = HostProcess.Prop(second, "id") });
-        var detail = _host.WaitFor("itemDetail", e => HostProcess.Prop(e, "requestId") == "g1");
-        Assert.Contains("Body 2", detail.ToString());
-        _host.Send(new { type = "closeSource", requestId = "c1", sessionId = session });
-        _host.WaitFor("sourceClosed", e => HostProcess.Prop(e, "requestId") == "c1");
     }
 
     [Fact]
@@ -199,13 +184,14 @@ public class HostProtocolTests : IClassFixture<HostProcess>
         object Job(string id, string converter) => new { jobId = id, converter, input, output = Path.Combine(_host.Work, id) };
         bool Is(JsonElement e, string id, string status) => HostProcess.Prop(e, "jobId") == id && HostProcess.Prop(e, "status") == status;
 
+        // 25 PDFs take seconds to render, so a cancel sent on the job's first progress lands while it runs.
         _host.Send(new { type = "startBatchJob", jobs = new[] { Job("x1", "EML_TO_PDF"), Job("x2", "EML_TO_EML") } });
-        _host.WaitFor("jobState", e => Is(e, "x1", "Running"));
+        _host.WaitFor("progress", e => HostProcess.Prop(e, "jobId") == "x1");
         _host.Send(new { type = "cancelActiveJob" });
         _host.WaitFor("jobState", e => Is(e, "x1", "Cancelled"));
 
         _host.Send(new { type = "startJob", jobId = "x3", converter = "EML_TO_PDF", input, output = Path.Combine(_host.Work, "x3") });
-        _host.WaitFor("jobState", e => Is(e, "x3", "Running"));
+        _host.WaitFor("progress", e => HostProcess.Prop(e, "jobId") == "x3");
         _host.Send(new { type = "cancelJob", jobId = "x3" });
         _host.WaitFor("jobState", e => Is(e, "x3", "Cancelled"));
 
@@ -214,9 +200,6 @@ public class HostProtocolTests : IClassFixture<HostProcess>
         _host.WaitFor("jobState", e => Is(e, "x4", "Completed"));
         Assert.False(_host.Saw("jobState", e => Is(e, "x2", "Running")));
     }
-
-    private static IEnumerable<JsonElement> Flatten(JsonElement folders) =>
-        folders.EnumerateArray().SelectMany(f => new[] { f }.Concat(Flatten(f.GetProperty("children"))));
 }
 
 public class HostShutdownTests

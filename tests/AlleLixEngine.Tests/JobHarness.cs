@@ -10,13 +10,19 @@ namespace AlleLixEngine.Tests;
 // JobDispatcher over ConverterFactory, and each event serialized as the host writes it to stdout.
 internal static class JobHarness
 {
+    // As Program.cs starts: the edition flags (none given, so the evaluation edition), then the
+    // licence service.
+    static JobHarness()
+    {
+        ProductLicenseService.Instance.ApplyDeveloperFlags(Array.Empty<string>(), codeForceDemo: true);
+        ProductLicenseService.Instance.Initialize();
+    }
+
     public static List<JsonElement> Run(string converter, string input, string output, JobOptions? options = null)
     {
-        var lic = ProductLicenseService.Instance;
-        lic.ApplyDeveloperFlags(Array.Empty<string>(), codeForceDemo: true);
         options ??= new JobOptions();
         // The licence service sets the cap, whatever the client sent.
-        options.DemoLimit = lic.GetDemoLimitForConverter(converter);
+        options.DemoLimit = ProductLicenseService.Instance.GetDemoLimitForConverter(converter);
 
         var sink = new Sink();
         var dispatcher = new JobDispatcher(new ConverterFactory(), sink);

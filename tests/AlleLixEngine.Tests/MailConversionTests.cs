@@ -78,7 +78,9 @@ public sealed class MailConversionTests : IDisposable
 
         Completed(Run("EML_TO_HTML", input, Dir("html")));
         var html = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_root, "html"), "*.html", SearchOption.AllDirectories)));
-        Assert.Contains("Quarterly plan", html);
+        // The header block above the body, not only the <title>.
+        Assert.Matches(@"Subject:\s*</span><span[^>]*>Quarterly plan</span>", html);
+        Assert.Matches(@"From:\s*</span><span[^>]*>Sender &lt;sender@example.com&gt;</span>", html);
         Assert.Contains("Numbers are in", html);
     }
 

@@ -262,8 +262,6 @@ public sealed class MailOutputSession : IMailDestinationWriter
                 // Only a store left from an earlier run can be here (overwrite mode kept its name).
                 if (File.Exists(pstPath))
                     File.Delete(pstPath);
-                // The stand-in store has a single (Unicode) layout, so unicodePst has no ANSI
-                // alternative to choose; the text itself is always written as UTF-8.
                 pst = PersonalStorage.Create(pstPath, FileFormatVersion.Unicode);
                 _pstPaths.Add(pstPath);
                 _ownFiles.Add(pstPath);
@@ -400,7 +398,7 @@ public sealed class MailOutputSession : IMailDestinationWriter
         if (!_ownFiles.Contains(path))
         {
             var mode = (_options.FileConflictMode ?? "rename").Trim().ToLowerInvariant();
-            if (mode is "overwrite" or "replace")
+            if (mode == "overwrite")
                 return path;
             if (mode == "skip")
                 return null;
@@ -413,7 +411,7 @@ public sealed class MailOutputSession : IMailDestinationWriter
     private string ResolveContainerPath(string path)
     {
         var mode = (_options.FileConflictMode ?? "rename").Trim().ToLowerInvariant();
-        if (!File.Exists(path) || (mode is "overwrite" or "replace" && !_ownFiles.Contains(path)))
+        if (!File.Exists(path) || (mode == "overwrite" && !_ownFiles.Contains(path)))
             return path;
         return UniquePath(Path.GetDirectoryName(path)!, Path.GetFileNameWithoutExtension(path), Path.GetExtension(path));
     }
@@ -439,5 +437,5 @@ public sealed class MailOutputSession : IMailDestinationWriter
     }
 
     private static bool IsPerFolder(string? mode) =>
-        (mode ?? "").Trim().ToLowerInvariant().Replace("_", "").Replace("-", "") is "perfolder" or "folder" or "multiple" or "separate";
+        string.Equals(mode?.Trim(), "perFolder", StringComparison.OrdinalIgnoreCase);
 }

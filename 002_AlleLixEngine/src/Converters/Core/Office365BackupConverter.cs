@@ -171,7 +171,7 @@ public sealed class Office365BackupConverter : IConverter
 
     /// <summary>
     /// Picks are Graph folder ids as listGraphFolders returns them; a display path such as
-    /// "Inbox/Projects" is accepted too. No pick, or the single "*" / "all" / "entire" sentinel,
+    /// "Inbox/Projects" is accepted too. No pick, or the single "*" (AllFoldersSentinel),
     /// takes every folder of the mailbox.
     /// </summary>
     internal static List<GraphMailFolder> ResolveGraphSourceFolders(
@@ -183,9 +183,7 @@ public sealed class Office365BackupConverter : IConverter
             .Select(id => id.Trim())
             .Distinct(StringComparer.Ordinal)
             .ToList();
-        if (picks is not { Count: > 0 } || (picks.Count == 1 && (picks[0] == CloudFolderMigrate.AllFoldersSentinel
-                || picks[0].Equals("all", StringComparison.OrdinalIgnoreCase)
-                || picks[0].Equals("entire", StringComparison.OrdinalIgnoreCase))))
+        if (picks is not { Count: > 0 } || (picks.Count == 1 && picks[0] == CloudFolderMigrate.AllFoldersSentinel))
             return all;
 
         var chosen = new List<GraphMailFolder>();

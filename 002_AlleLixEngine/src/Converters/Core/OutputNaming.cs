@@ -30,15 +30,15 @@ public static class OutputNaming
         if (string.IsNullOrWhiteSpace(from))
             from = "unknown";
         // Unknown conventions fall back to the JobOptions default, subject_id.
-        var convention = (options?.NamingConvention ?? "subject_id").Trim().ToLowerInvariant().Replace('-', '_');
+        var convention = (options?.NamingConvention ?? "subject_id").Trim().ToLowerInvariant();
         var name = convention switch
         {
             "subject" => subject,
-            "subject_inc" or "subject_index" => $"{subject}_{index + 1}",
+            "subject_inc" => $"{subject}_{index + 1}",
             "date_subject" => $"{date}_{subject}",
             "subject_date" => $"{subject}_{date}",
             "from_subject" => $"{from}_{subject}",
-            "index" or "inc" => (index + 1).ToString("D5"),
+            "index" => (index + 1).ToString("D5"),
             _ => $"{subject}_{ShortId(message, index)}"
         };
         return sanitize ? SanitizeFolderSegment(name) : name;
