@@ -123,10 +123,8 @@ public sealed class MailConversionTests : IDisposable
         var messages = Dir("cache/Projects.mbox/Messages");
         for (var i = 1; i <= 2; i++)
         {
-            WriteEml(messages, "m.eml", $"Apple {i}", "b");
-            var mail = File.ReadAllBytes(Path.Combine(messages, "m.eml"));
+            var mail = Encoding.ASCII.GetBytes($"From: a@example.com\r\nSubject: Apple {i}\r\n\r\nBody\r\n");
             File.WriteAllBytes(Path.Combine(messages, $"{i}.emlx"), [.. Encoding.ASCII.GetBytes($"{mail.Length}\n"), .. mail, .. "<plist/>"u8]);
-            File.Delete(Path.Combine(messages, "m.eml"));
         }
 
         Completed(Run("MBOX_TO_EML", Path.GetDirectoryName(messages)!, Dir("apple")));
