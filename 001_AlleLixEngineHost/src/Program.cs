@@ -487,11 +487,12 @@ internal static class Program
             finally
             {
                 // The entry is removed before Dispose, so HandleCancelOpenSource cannot fetch a
-                // source that is already disposed after this point.
-                OpenSourceCancellations.TryRemove(rid, out var removed);
+                // source that is already disposed after this point. Only this open's own entry is
+                // removed: a later open with the same requestId keeps its source.
+                OpenSourceCancellations.TryRemove(new KeyValuePair<string, CancellationTokenSource>(rid, cts));
                 try
                 {
-                    removed?.Dispose();
+                    cts.Dispose();
                 }
                 catch
                 {
@@ -1032,7 +1033,10 @@ internal static class Program
         // Listing errors below the top level are swallowed, so one unreadable subtree only trims
         // the result. The client logs in on first use, so a failing top level (login refused,
         // no connection) is the test's answer and goes to the caller. Recursion depth follows the
-        // server's folder nesting.
+        // server's folder nesting; each folder is walked once, so a server that lists a folder
+        // again under itself or another parent does not loop.
+        var walked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         void Walk(string? parent)
         {
             Aspose.Email.Clients.Imap.ImapFolderInfoCollection collection;
@@ -1055,7 +1059,7 @@ internal static class Program
             foreach (Aspose.Email.Clients.Imap.ImapFolderInfo info in collection)
             {
                 Add(info);
-                if (!string.IsNullOrWhiteSpace(info.Name))
+                if (!string.IsNullOrWhiteSpace(info.Name) && walked.Add(info.Name.Trim()))
                     Walk(info.Name);
             }
         }
