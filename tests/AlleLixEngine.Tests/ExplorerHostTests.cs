@@ -67,6 +67,16 @@ public class ExplorerHostTests : IClassFixture<HostProcess>
         var session = HostProcess.Prop(opened, "sessionId")!;
         Browse(session, "root");
         Close(session);
+
+        // A mailbox of 250 is indexed 200 rows at a time; its root badge keeps the whole count.
+        var big = Path.Combine(_host.Work, "big.mbox");
+        File.WriteAllText(big, string.Concat(Enumerable.Range(1, 250).Select(i =>
+            $"From a@example.com Mon Jan  1 10:00:00 2024\nFrom: a@example.com\nSubject: n{i}\n\nx\n\n")));
+        var (bigSession, _) = Open("mbox", big);
+        Ask(new { type = "listItems", sessionId = bigSession, folderId = "root", offset = 0, limit = 50 }, "itemList");
+        var root = Ask(new { type = "listFolders", sessionId = bigSession }, "folderList").GetProperty("folders")[0];
+        Assert.Equal(250, root.GetProperty("messageCount").GetInt32());
+        Close(bigSession);
     }
 
     [Fact]

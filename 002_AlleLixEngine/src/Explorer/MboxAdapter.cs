@@ -183,9 +183,10 @@ public sealed class MboxAdapter : ISourceAdapter
                 lock (_gate) { CacheDetail(itemId, detail); }
             return detail;
         }
-        catch
+        catch (Exception ex)
         {
-            return null;
+            throw new InvalidOperationException(
+                $"Failed reading message {hit.MessageIndex + 1} from {System.IO.Path.GetFileName(hit.SourcePath)}: {ex.Message}", ex);
         }
     }
 
@@ -550,16 +551,14 @@ public sealed class MboxAdapter : ISourceAdapter
 
         var a = GetMailboxAnalysis(sourcePath);
         // The exact count from analysis wins over the loaded count, so a partly indexed folder
-        // keeps its full badge instead of shrinking to the rows read so far.
-        folder.MessageCount = a.ExactMessageCount ?? indexedCount;
-        if (_folders.TryGetValue("root", out var rootNode))
-        {
-            // Root's badge is the sum of its direct children, which already hold their subtrees;
-            // with no children it counts rows indexed into root.
-            rootNode.MessageCount = rootNode.Children.Count > 0
-                ? rootNode.Children.Sum(c => c.MessageCount)
-                : _index.Count(m => m.Summary.FolderId == "root");
-        }
+        // keeps its full badge instead of shrinking to the rows read so far; without one, a
+        // partly indexed folder keeps its quick count until the source is read to the end.
+        folder.MessageCount = a.ExactMessageCount
+            ?? (a.Complete ? indexedCount : Math.Max(folder.MessageCount, indexedCount));
+        // Root's badge is the sum of its direct children, which already hold their subtrees; a
+        // root with no children is the store itself and keeps the badge set just above.
+        if (_folders.TryGetValue("root", out var rootNode) && rootNode.Children.Count > 0)
+            rootNode.MessageCount = rootNode.Children.Sum(c => c.MessageCount);
     }
 
     private void IndexOneSource(string sourcePath, FolderNode folder, int required, int alreadyLoaded)
@@ -660,7 +659,8 @@ public sealed class MboxAdapter : ISourceAdapter
                     // A block with neither subject nor From counts as unreadable and adds to
                     // Skipped; one with only a missing subject gets a placeholder and is not
                     // counted.
-                    if (string.IsNullOrWhiteSpace(subject) && string.IsNullOrWhiteSpace(from))
+                    var unreadable = string.IsNullOrWhiteSpace(subject) && string.IsNullOrWhiteSpace(from);
+                    if (unreadable)
                     {
                         corrupted++;
                         subject = $"(unreadable message {msgIndex + 1})";
@@ -689,7 +689,7 @@ public sealed class MboxAdapter : ISourceAdapter
                         Size = raw?.Length ?? 0,
                         HasAttachment = hasAttachment,
                         Path = $"{sourcePath}#{msgIndex}"
-                    }, sourcePath, msgIndex, corrupted > 0 && string.IsNullOrWhiteSpace(from)));
+                    }, sourcePath, msgIndex, unreadable));
 
                     if (index >= required)
                     {
@@ -851,23 +851,27 @@ public sealed class MboxAdapter : ISourceAdapter
         MailPresentation.FillAttachments(detail, mail);
 
         // Expose analysis fields in the Properties tab so the user can see
-        // how the mailbox format was detected.
-        var analysis = GetMailboxAnalysis(sourcePath);
-        MailPresentation.FillStandardProperties(detail, mail, new Dictionary<string, string>
+        // how the mailbox format was detected. GetItem calls this outside the lock, so the shared
+        // analysis is read under it.
+        lock (_gate)
         {
-            ["path"] = sourcePath,
-            ["messageIndex"] = index.ToString(),
-            ["source"] = "mailbox",
-            ["detectedFormat"] = analysis.DisplayName,
-            ["detection"] = analysis.Reason,
-            ["confidence"] = $"{analysis.Confidence}%",
-            ["reader"] = analysis.Reader,
-            ["encoding"] = analysis.EncodingHint ?? "Per-message MIME charset",
-            ["status"] = analysis.StatusLabel,
-            ["messages"] = (analysis.ExactMessageCount ?? analysis.Recovered).ToString(),
-            ["recovered"] = analysis.Recovered.ToString(),
-            ["skipped"] = analysis.Skipped.ToString()
-        });
+            var analysis = GetMailboxAnalysis(sourcePath);
+            MailPresentation.FillStandardProperties(detail, mail, new Dictionary<string, string>
+            {
+                ["path"] = sourcePath,
+                ["messageIndex"] = index.ToString(),
+                ["source"] = "mailbox",
+                ["detectedFormat"] = analysis.DisplayName,
+                ["detection"] = analysis.Reason,
+                ["confidence"] = $"{analysis.Confidence}%",
+                ["reader"] = analysis.Reader,
+                ["encoding"] = analysis.EncodingHint ?? "Per-message MIME charset",
+                ["status"] = analysis.StatusLabel,
+                ["messages"] = (analysis.ExactMessageCount ?? analysis.Recovered).ToString(),
+                ["recovered"] = analysis.Recovered.ToString(),
+                ["skipped"] = analysis.Skipped.ToString()
+            });
+        }
         return detail;
     }
 
