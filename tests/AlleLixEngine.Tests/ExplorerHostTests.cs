@@ -94,6 +94,19 @@ public class ExplorerHostTests : IClassFixture<HostProcess>
         Browse(session, HostProcess.Prop(Flatten(folders).Single(f => HostProcess.Prop(f, "name") == "Inbox"), "id")!);
         Close(session);
 
+        // A mailbox store inside the archive: a message's source is that message, not the whole store.
+        var mbox = Convert("EML_TO_MBOX", Input());
+        var withStore = Path.Combine(_host.Work, "store.tgz");
+        using (var gz = new GZipStream(File.Create(withStore), CompressionLevel.Fastest))
+        using (var tar = new TarWriter(gz))
+            tar.WriteEntry(mbox, "Mail/Inbox.mbox");
+        (session, _) = Open("tgz", withStore);
+        folders = Ask(new { type = "listFolders", sessionId = session }, "folderList").GetProperty("folders");
+        var source = HostProcess.Prop(Browse(session, HostProcess.Prop(Flatten(folders).Single(f => HostProcess.Prop(f, "name") == "Inbox.mbox"), "id")!), "rawSource");
+        Assert.Contains("Subject: Msg 2", source);
+        Assert.DoesNotContain("Msg 1", source);
+        Close(session);
+
         // An archive of 10000 entries takes seconds to extract, so a cancel sent on the first
         // extraction progress lands while it runs.
         var big = Path.Combine(_host.Work, "big.tgz");
@@ -195,8 +208,8 @@ public class ExplorerHostTests : IClassFixture<HostProcess>
         Assert.StartsWith(probe, error.GetProperty("error").GetProperty("message").GetString());
     }
 
-    // Lists the folder, searches it, and reads the second message and its attachment.
-    private void Browse(string session, string folderId)
+    // Lists the folder, searches it, and reads the second message and its attachment; returns that message.
+    private JsonElement Browse(string session, string folderId)
     {
         var list = Ask(new { type = "listItems", sessionId = session, folderId, offset = 0, limit = 50 }, "itemList");
         Assert.Equal(new[] { "Msg 1", "Msg 2", "Msg 3" }, list.GetProperty("items").EnumerateArray().Select(i => HostProcess.Prop(i, "subject")).Order());
@@ -210,6 +223,7 @@ public class ExplorerHostTests : IClassFixture<HostProcess>
 
         var attachment = Ask(new { type = "getAttachment", sessionId = session, itemId, attachmentIndex = 0 }, "attachmentResult");
         Assert.Equal("attached 2", Encoding.UTF8.GetString(System.Convert.FromBase64String(HostProcess.Prop(attachment, "dataBase64")!)));
+        return item;
     }
 
     private (string Session, string Kind) Open(string sourceKind, string path)

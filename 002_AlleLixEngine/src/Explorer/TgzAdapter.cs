@@ -1,6 +1,7 @@
 using System.Net;
 using System.Runtime.Versioning;
 using System.Text;
+using System.Text.RegularExpressions;
 using AlleLix.Engine.Converters.Core;
 using AlleLix.Engine.Mbox;
 using Aspose.Email.Calendar;
@@ -77,8 +78,13 @@ public sealed class TgzAdapter : ISourceAdapter
         }
 
         // The token is checked again after a successful extraction, so a cancel that arrives late
-        // still stops the session before indexing starts.
-        cancellationToken.ThrowIfCancellationRequested();
+        // still stops the session before indexing starts; no instance exists to Dispose then, so
+        // the extracted directory is removed here.
+        if (cancellationToken.IsCancellationRequested)
+        {
+            try { Directory.Delete(_extractRoot, recursive: true); } catch { }
+            cancellationToken.ThrowIfCancellationRequested();
+        }
         Discover();
     }
 
@@ -223,7 +229,7 @@ public sealed class TgzAdapter : ISourceAdapter
                 {
                     if (msgIndex < hit.MboxIndex)
                         return true;
-                    detail = ToExplorerDetail(itemId, mail, hit.FilePath);
+                    detail = ToExplorerDetail(itemId, mail, hit.FilePath, inStore: true);
                     return false;
                 });
                 // A null detail means the mailbox had fewer messages than MboxIndex. Null is then
@@ -775,12 +781,9 @@ public sealed class TgzAdapter : ISourceAdapter
 
     private static string UnescapeIcs(string s)
     {
-        // Only the "\n" escape is matched ignoring case, so "\N" also becomes a newline. The
-        // double backslash is handled last so that the escaped characters above are not misread.
-        return s.Replace("\\n", "\n", StringComparison.OrdinalIgnoreCase)
-            .Replace("\\,", ",")
-            .Replace("\\;", ";")
-            .Replace("\\\\", "\\");
+        // Only the "\n" escape is matched ignoring case, so "\N" also becomes a newline. One pass
+        // reads each escape once, so an escaped backslash before "n" stays a backslash and an "n".
+        return Regex.Replace(s, @"\\([nN,;\\])", m => m.Groups[1].Value is "n" or "N" ? "\n" : m.Groups[1].Value);
     }
 
     /// <summary>
@@ -1375,7 +1378,7 @@ public sealed class TgzAdapter : ISourceAdapter
 
                 // Eager caching is bounded by MaxCachedDetails, so for large stores the early
                 // messages are evicted and later reloaded on demand.
-                try { CacheDetail(id, ToExplorerDetail(id, mail, mboxPath)); }
+                try { CacheDetail(id, ToExplorerDetail(id, mail, mboxPath, inStore: true)); }
                 catch { /* lazy load on demand */ }
                 return true;
             });
@@ -1506,7 +1509,7 @@ public sealed class TgzAdapter : ISourceAdapter
         _detailCache[id] = detail;
     }
 
-    private static MailItemDetail ToExplorerDetail(string id, Aspose.Email.MailMessage mail, string path)
+    private static MailItemDetail ToExplorerDetail(string id, Aspose.Email.MailMessage mail, string path, bool inStore = false)
     {
         var detail = new MailItemDetail { Id = id };
         detail.Subject = mail.Subject ?? "";
@@ -1518,7 +1521,11 @@ public sealed class TgzAdapter : ISourceAdapter
         // This must run after ApplyExplorerBodies, because the rescue only triggers when those
         // bodies came out empty.
         RescueBodiesFromDiskIfNeeded(detail, mail, path);
-        TryAttachRawSourceFromFile(detail, path);
+        // A store message's file is the whole mailbox, so its source is taken from the message.
+        if (inStore)
+            detail.RawSource = MailPresentation.CaptureRawSource(mail);
+        else
+            TryAttachRawSourceFromFile(detail, path);
         MailPresentation.FillAttachments(detail, mail);
         MailPresentation.FillStandardProperties(detail, mail, new Dictionary<string, string>
         {
