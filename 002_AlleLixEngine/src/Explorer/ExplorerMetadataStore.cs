@@ -80,9 +80,10 @@ ON CONFLICT(entry_id) DO UPDATE SET
                 using (var cmd = _conn.CreateCommand())
                 {
                     // LIKE wildcards in the query are escaped with a backslash so that a literal %
-                    // or _ matches itself; the ESCAPE '\' clause below depends on this exact
-                    // character. A null query throws here.
-                    var term = "%" + query.Replace("%", "\\%").Replace("_", "\\_") + "%";
+                    // or _ matches itself, and a backslash is escaped first so it matches itself
+                    // too; the ESCAPE '\' clause below depends on this exact character. A null
+                    // query throws here.
+                    var term = "%" + query.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
                     cmd.CommandText = @"SELECT entry_id, folder_id, subject, from_addr, date_iso, has_attachment, size_bytes
 FROM message_summary
 WHERE ($fid = '' OR folder_id = $fid)

@@ -407,7 +407,8 @@ internal static class MailInlineImageRewriter
                 ? (bytes[0] == 0x89 ? "image/png"
                    : bytes[0] == 0xFF ? "image/jpeg"
                    : bytes[0] == 0x47 ? "image/gif"
-                   : "image/png")
+                   : bytes[0] == 0x42 ? "image/bmp"
+                   : "image/webp")
                 : "application/octet-stream",
         };
     }

@@ -331,8 +331,9 @@ internal static class ZimbraMetaParser
         return sb.Length > 0 ? sb.ToString() : null;
     }
 
+    // One pass reads each escape once, so an escaped backslash before "n" or "t" stays a backslash.
     private static string UnescapeJson(string s) =>
-        s.Replace("\\\"", "\"").Replace("\\\\", "\\").Replace("\\n", "\n").Replace("\\t", "\t");
+        Regex.Replace(s, @"\\([""\\nt])", m => m.Groups[1].Value switch { "n" => "\n", "t" => "\t", var c => c });
 
     /// <summary>
     /// Scans for "key&lt;len&gt;:&lt;value&gt;" by text search and does not fully decode the
