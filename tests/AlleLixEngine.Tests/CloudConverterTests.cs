@@ -1,5 +1,6 @@
 using AlleLix.Engine.Contracts;
 using AlleLix.Engine.Converters;
+using AlleLix.Engine.Converters.Core;
 
 namespace AlleLixEngine.Tests;
 
@@ -61,5 +62,35 @@ public class CloudConverterTests
     public void Office365ToOffice365RefusesToFallBackOnTheSourceMailbox()
     {
         Assert.Contains("targetGraphAccessToken", ValidationError("OFFICE365_TO_OFFICE365", new JobOptions { GraphAccessToken = "t" }));
+    }
+
+    // NSF_TO_OFFICE365 (and every NSF job) opens an encrypted database with a Notes ID and its
+    // password. No NSF job runs here (the Notes probe refuses off Windows), so the identity step is
+    // called directly: what it writes through SetEnvironmentVar lands in the client's ini file,
+    // which must get the ID path but never the password (Initialize carries that).
+    [Fact]
+    public void NotesIdentityKeepsThePasswordOutOfTheIniFile()
+    {
+        var id = Path.GetTempFileName();
+        try
+        {
+            var session = new IniRecorder();
+#pragma warning disable CA1416 // ApplyOptionalIdentity itself uses no Windows API.
+            DominoCom.ApplyOptionalIdentity(session, id, "id-secret");
+#pragma warning restore CA1416
+            Assert.Equal(id, session.Ini["KeyFileName"]);
+            Assert.DoesNotContain("id-secret", session.Ini.Values);
+        }
+        finally
+        {
+            File.Delete(id);
+        }
+    }
+
+    private sealed class IniRecorder
+    {
+        public Dictionary<string, string> Ini { get; } = new();
+
+        public void SetEnvironmentVar(string name, string value, bool isSystem) => Ini[name] = value;
     }
 }

@@ -441,7 +441,7 @@ public static class DominoCom
     }
 
     /// <summary>
-    /// Optional Notes user ID (<c>.id</c>) + password via KeyFileName / KeyFilePassword,
+    /// Optional Notes user ID (<c>.id</c>) via KeyFileName (its password goes to Initialize),
     /// needed for encrypted or ACL-protected NSFs where plain GetDatabase returns null.
     /// </summary>
     public static void ApplyOptionalIdentity(object session, string? idFilePath, string? password)
@@ -461,11 +461,9 @@ public static class DominoCom
                 return;
             }
 
+            // Only the ID path goes into the client's ini file; the password reaches the ID through
+            // session.Initialize, so it is never written to disk in plain text.
             TrySetEnvironmentVar(session, "KeyFileName", full, isSystem: true);
-            if (!string.IsNullOrEmpty(password))
-            {
-                TrySetEnvironmentVar(session, "KeyFilePassword", password!, isSystem: true);
-            }
         }
         catch
         {
@@ -491,9 +489,10 @@ public static class DominoCom
 
     /// <summary>
     /// With createIfMissing, the existence check is skipped and the flag is passed to GetDatabase
-    /// for every path candidate.
+    /// for every path candidate. Without allowAliasCopy the temp alias copy is never opened, as a
+    /// database written through it would not change the file at nsfPath.
     /// </summary>
-    public static object OpenDatabase(object session, string nsfPath, bool createIfMissing = false)
+    public static object OpenDatabase(object session, string nsfPath, bool createIfMissing = false, bool allowAliasCopy = true)
     {
         if (string.IsNullOrWhiteSpace(nsfPath))
         {
@@ -539,7 +538,7 @@ public static class DominoCom
             }
 
             // Alias fallback: Notes often rejects ".." in file names and very long paths.
-            if (db == null && NeedsNotesFriendlyAlias(full))
+            if (db == null && allowAliasCopy && NeedsNotesFriendlyAlias(full))
             {
                 try
                 {
@@ -955,7 +954,7 @@ public static class DominoCom
                     TryRelease(templateDb);
                 }
             }
-            catch (Exception ex) when (ex is not InvalidOperationException and not FileNotFoundException)
+            catch (Exception ex)
             {
                 copyByNotesError = ex;
             }
@@ -984,8 +983,9 @@ public static class DominoCom
             }
 
             // This runs outside SessionGate, but OpenDatabase takes the lock itself; a
-            // missing-file failure is wrapped into the combined error message.
-            var created = OpenDatabase(session, target);
+            // missing-file failure is wrapped into the combined error message. The output must be
+            // the target itself, so no alias copy is opened in its place.
+            var created = OpenDatabase(session, target, allowAliasCopy: false);
             return new CreatedNsf(target, created);
         }
         catch (Exception fileCopyEx)
