@@ -567,7 +567,10 @@ public static class NsfDocumentMapper
                             string sub = "";
                             try { sub = (string)child.ContentSubType ?? ""; } catch { /* ignore */ }
 
+                            // Each part is decoded as the single-part entity below, so a
+                            // base64 or quoted-printable part is read as text.
                             string? txt = null;
+                            try { child.DecodeContent(); } catch { /* ignore */ }
                             try { txt = (string)child.ContentAsText; }
                             catch { txt = null; }
 
