@@ -93,6 +93,7 @@ public sealed class NsfSourceConverter : IConverter
                 progress.Log("Info", $"Trial limit: {limit} message(s) per NSF database (not per whole job)");
 
             var nsfIndex = 0;
+            var stopping = false;
             foreach (var nsfPath in nsfFiles)
             {
                 ct.ThrowIfCancellationRequested();
@@ -152,9 +153,11 @@ public sealed class NsfSourceConverter : IConverter
                                 // so side-export names stay unique across databases.
                                 sideExports?.ProcessMailMessage(msg, nsfItem.RelativeFolder, files);
                             }
-                            catch
+                            catch (Exception sideEx)
                             {
-                                // Side-export failures are ignored.
+                                // A side-export failure does not fail the message, but is shown.
+                                warnings++;
+                                progress.Log("Warning", "Side export failed: " + sideEx.Message);
                             }
 
                             var outcome = output.Write(msg, nsfItem.RelativeFolder, files);
@@ -181,9 +184,8 @@ public sealed class NsfSourceConverter : IConverter
                             {
                                 errors++;
                                 progress.Log("Error", "Stopping — NSF item failed: " + ex.Message);
-                                // Rethrowing ends the run. The database's catch below counts one
-                                // more error and logs it as an open failure, then moves on to the
-                                // next database.
+                                // Rethrowing ends the run; the database's catch below lets it pass.
+                                stopping = true;
                                 throw;
                             }
 
@@ -215,7 +217,7 @@ public sealed class NsfSourceConverter : IConverter
                             $"NSF '{Path.GetFileName(nsfPath)}' scanned {stats.Scanned}, mapped {stats.Mapped}, written {perDbWritten}");
                     }
                 }
-                catch (Exception dbEx)
+                catch (Exception dbEx) when (!stopping)
                 {
                     errors++;
                     progress.Log("Error", "NSF open failed " + nsfPath + ": " + dbEx.Message);

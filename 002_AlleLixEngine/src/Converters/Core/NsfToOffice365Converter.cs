@@ -71,6 +71,7 @@ public sealed class NsfToOffice365Converter : IConverter
                 progress.Log("Info", $"NSF → Office 365 — {nsfs.Count} database(s) → {targetPath} (preserve={job.Options.PreserveFolderStructure})");
                 progress.ReportProgress(0, Math.Max(nsfs.Count, 1), null);
 
+                var stopping = false;
                 foreach (var nsf in nsfs)
                 {
                     ct.ThrowIfCancellationRequested();
@@ -103,7 +104,7 @@ public sealed class NsfToOffice365Converter : IConverter
                                             SideExportAmbient.Index = ok;
                                             exportSession?.ProcessMailMessage(envItem.Message, envItem.RelativeFolder, ok);
                                         }
-                                        catch { }
+                                        catch (Exception sideEx) { warn++; progress.Log("Warning", "Side export failed: " + sideEx.Message); }
                                         var folderPath = CloudFolderMigrate.ResolveCloudDestPath(job.Options, envItem.RelativeFolder);
                                         string? folderId = ResolveFolder(folderPath);
                                         var existing = ExistingFor(folderPath, folderId);
@@ -117,7 +118,7 @@ public sealed class NsfToOffice365Converter : IConverter
                                 }
                                 catch (Exception ex)
                                 {
-                                    if (invalidPolicy == "stop") { err++; progress.Log("Error", "Stopping — Graph upload failed: " + ex.Message); throw; }
+                                    if (invalidPolicy == "stop") { err++; progress.Log("Error", "Stopping — Graph upload failed: " + ex.Message); stopping = true; throw; }
                                     if (invalidPolicy == "log_only") { warn++; progress.Log("Warning", "Graph upload skipped: " + ex.Message); }
                                     else { err++; progress.Log("Error", "Graph upload failed: " + ex.Message); }
                                 }
@@ -125,7 +126,7 @@ public sealed class NsfToOffice365Converter : IConverter
                         }
                         finally { (e1 as IDisposable)?.Dispose(); }
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!stopping)
                     {
                         err++;
                         progress.Log("Error", "NSF open failed " + nsf + ": " + ex.Message);
