@@ -58,7 +58,7 @@ public sealed class NsfTargetConverter : IConverter
                 progress.Log("Info", $"Opening Domino session for {inputs.Count} input(s)…");
                 session = DominoCom.CreateSession(job.Options.NotesIdPath, job.Options.NotesIdPassword);
                 progress.Log("Info", "Creating NSF from mail template…");
-                dynamic created = DominoCom.CreateAndOpenOutputNsf(session, job.Output, job.Options.NsfTemplate == "names" ? "NSF_Names" : "NSF_Mails", job.Options.NsfTemplate);
+                dynamic created = DominoCom.CreateAndOpenOutputNsf(session, job.Output, string.Equals(job.Options.NsfTemplate, "names", StringComparison.OrdinalIgnoreCase) ? "NSF_Names" : "NSF_Mails", job.Options.NsfTemplate);
                 outPath = ((string)created.Path);
                 db = created.Database;
                 progress.Log("Info", "Writing NSF " + outPath);
@@ -125,34 +125,36 @@ public sealed class NsfTargetConverter : IConverter
         sw.Stop();
         return new JobResult
         {
-            OutputPath = File.Exists(outPath) ? outPath : Directory.EnumerateFiles(job.Output, "*.nsf").FirstOrDefault() ?? job.Output,
+            OutputPath = outPath,
             Files = ok,
             DurationMs = sw.ElapsedMilliseconds,
             InputBytes = bytes,
-            OutputBytes = File.Exists(outPath) ? new FileInfo(outPath).Length :
-                          Directory.EnumerateFiles(job.Output, "*.nsf").Sum(f => new FileInfo(f).Length),
+            OutputBytes = File.Exists(outPath) ? new FileInfo(outPath).Length : 0,
             Warnings = 0,
             Errors = failed
         };
     }
 
     /// <summary>
-    /// Round-trips the message through EML to get a separate, normalized copy. Any failure returns
-    /// the same instance instead, which callers must check before disposing.
+    /// Round-trips the message through EML to get a separate, normalized copy. Any failure disposes
+    /// a loaded copy and returns the same instance instead, which callers must check before
+    /// disposing.
     /// </summary>
     private static Aspose.Email.MailMessage StabilizeForDomino(Aspose.Email.MailMessage source)
     {
+        Aspose.Email.MailMessage? copy = null;
         try
         {
             using var ms = new MemoryStream();
             source.Save(ms, Aspose.Email.SaveOptions.DefaultEml);
             ms.Position = 0;
-            var copy = Aspose.Email.MailMessage.Load(ms, MailInternational.EmlLoadOptions());
+            copy = Aspose.Email.MailMessage.Load(ms, MailInternational.EmlLoadOptions());
             EmlMimeBodyNormalizer.Normalize(copy);
             return copy;
         }
         catch
         {
+            copy?.Dispose();
             return source;
         }
     }

@@ -50,6 +50,7 @@ public sealed class VcfToNsfConverter : IConverter
         var cap = job.Options.DemoLimit > 0 ? job.Options.DemoLimit : int.MaxValue;
         dynamic? session = null;
         dynamic? nsf = null;
+        string? outputPath = null;
         try
         {
             session = DominoCom.CreateSession(job.Options.NotesIdPath, job.Options.NotesIdPassword);
@@ -58,7 +59,7 @@ public sealed class VcfToNsfConverter : IConverter
                 job.Output,
                 "NSF_Contacts",
                 "names");
-            var outputPath = opened.Path;
+            outputPath = (string)opened.Path;
             nsf = opened.Database;
             progress.Log("Info", $"Writing NSF {outputPath}");
             progress.Log(
@@ -86,14 +87,14 @@ public sealed class VcfToNsfConverter : IConverter
                 }
 
                 // Each card is processed one at a time; temporary per-card files are deleted in
-                // the finally block, and also when the cap stops the loop early, so none are left
-                // behind.
+                // the finally block, and also when the cap or a cancellation stops the loop early,
+                // so none are left behind.
                 foreach (var (path, isTemp) in VcfExport.ExpandCards(f))
                 {
-                    ct.ThrowIfCancellationRequested();
-                    if (done >= cap)
+                    if (done >= cap || ct.IsCancellationRequested)
                     {
                         VcfExport.DeleteIfTemp(path, isTemp);
+                        ct.ThrowIfCancellationRequested();
                         break;
                     }
                     try
@@ -147,11 +148,11 @@ public sealed class VcfToNsfConverter : IConverter
         sw.Stop();
         return new JobResult
         {
-            OutputPath = Directory.EnumerateFiles(job.Output, "*.nsf").FirstOrDefault() ?? job.Output,
+            OutputPath = outputPath ?? job.Output,
             Files = done,
             DurationMs = sw.ElapsedMilliseconds,
             InputBytes = inBytes,
-            OutputBytes = Directory.EnumerateFiles(job.Output, "*.nsf").Sum(f => new FileInfo(f).Length),
+            OutputBytes = File.Exists(outputPath) ? new FileInfo(outputPath).Length : 0,
             Warnings = 0,
             Errors = errors
         };
