@@ -206,6 +206,10 @@ public sealed partial class NsfAdapter : ISourceAdapter, IDisposable
             nsfNode.MessageCount += node.MessageCount;
         }
 
+        // The folder nodes keep only view names, so the collected view handles are released.
+        foreach (var view in views)
+            DominoCom.TryRelease(view);
+
         // Every view may have been filtered out. A single "All Documents" folder keeps the
         // database from showing no folders.
         if (nsfNode.Children.Count == 0)

@@ -492,10 +492,10 @@ internal static class NsfExplorerDetailBuilder
         ph("To", detail.To);
         ph("Cc", detail.Cc);
         ph("Subject", detail.Subject);
-        // A date that parses is written in RFC 1123 form ("r"). Otherwise the stored date string
-        // is used unchanged.
+        // A date that parses is written in RFC 1123 form ("r"), which labels the time GMT, so it is
+        // converted to UTC first. Otherwise the stored date string is used unchanged.
         if (!string.IsNullOrWhiteSpace(detail.Date) && DateTime.TryParse(detail.Date, out var dt))
-            ph("Date", dt.ToString("r"));
+            ph("Date", dt.ToUniversalTime().ToString("r"));
         else
             ph("Date", detail.Date);
         return sb.ToString().TrimEnd();

@@ -16,7 +16,8 @@ internal static class NsfInlineImageRewriter
 {
     private const int MaxDataUriBytes = 5 * 1024 * 1024;
 
-    private const int EmbedOle = 1452;
+    // EMBED_OBJECT; 1452 is EMBED_OBJECTLINK and 1454 EMBED_ATTACHMENT.
+    private const int EmbedOle = 1453;
 
     private const int ItemTypeAttachment = 1084;
 
@@ -843,6 +844,10 @@ internal static class NsfInlineImageRewriter
             if (!string.IsNullOrEmpty(oKey) && oKey == keyNorm)
                 return o;
         }
+
+        // A bare number is an index token, resolved by the caller's index logic, not by substring.
+        if (fileOnly.All(char.IsDigit))
+            return null;
 
         foreach (var o in ordered)
         {

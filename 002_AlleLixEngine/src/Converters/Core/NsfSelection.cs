@@ -369,7 +369,8 @@ namespace AlleLix.Engine.Converters.Core
             // display name map to the sentinel and not to a real view name.
             catalog.IdToView[allDocId] = "__ALL_DOCUMENTS__";
             catalog.DisplayToView["All Documents"] = "__ALL_DOCUMENTS__";
-            foreach (dynamic view in CollectViews(dbObj))
+            var views = CollectViews(dbObj);
+            foreach (dynamic view in views)
             {
                 string name = null;
                 try
@@ -430,6 +431,11 @@ namespace AlleLix.Engine.Converters.Core
                 {
                     catalog.MailViews.Add(name);
                 }
+            }
+            // The catalog keeps only names, so every collected view handle is released.
+            foreach (var view in views)
+            {
+                DominoCom.TryRelease(view);
             }
             return catalog;
         }
