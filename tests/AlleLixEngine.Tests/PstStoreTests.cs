@@ -54,6 +54,19 @@ public sealed class PstStoreTests : IDisposable
         Assert.Equal("OPEN_FAILED", PersonalStorageOpener.ErrorCodeFor(ex));
     }
 
+    [Fact]
+    public void PstJobWithAFolderNamePathSelectionConvertsThatFolderOnly()
+    {
+        var pstPath = WritePst(new JobOptions(), ("Inbox", Eml("In inbox")), ("Archive", Eml("In archive")));
+        var output = Path.Combine(_root, "eml");
+
+        var result = JobHarness.Completed(JobHarness.Run("PST_TO_EML", pstPath, output,
+            new JobOptions { SelectedFolderNamePaths = new() { "Archive" } }));
+
+        Assert.Equal(1, result.GetProperty("files").GetInt32());
+        Assert.Contains("Subject: In archive", File.ReadAllText(Directory.GetFiles(output, "*.eml", SearchOption.AllDirectories).Single()));
+    }
+
     /// <summary>Writes the messages as a PST job does and returns the store's path.</summary>
     private string WritePst(JobOptions options, params (string? Folder, string EmlPath)[] messages)
     {

@@ -238,6 +238,7 @@ public static class SelectionFilter
 
         var items = ToSet(options!.SelectedItemIds);
         var folders = ToSet(options.SelectedFolderIds);
+        var names = ToSet(options.SelectedFolderNamePaths);
         var entryId = ExtractEntryId(messagePath);
 
         // Items match by entry id or by the full message path.
@@ -250,6 +251,8 @@ public static class SelectionFilter
                 || folders.Contains("all")
                 || IsAncestorSelected(folderId, folders)
                 || MatchesDisplayPath(folderDisplayPath, folders)))
+            return true;
+        if (MatchesDisplayPath(folderDisplayPath, names))
             return true;
 
         if (items.Count > 0 && folders.Count == 0)
