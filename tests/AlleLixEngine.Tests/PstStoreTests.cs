@@ -2,6 +2,7 @@ using System.Text;
 using AlleLix.Engine.Contracts;
 using AlleLix.Engine.Converters.Core;
 using AlleLix.Engine.Explorer;
+using Microsoft.Data.Sqlite;
 
 namespace AlleLixEngine.Tests;
 
@@ -66,6 +67,67 @@ public sealed class PstStoreTests : IDisposable
         Assert.Equal(1, result.GetProperty("files").GetInt32());
         Assert.Contains("Subject: In archive", File.ReadAllText(Directory.GetFiles(output, "*.eml", SearchOption.AllDirectories).Single()));
     }
+
+    [Fact]
+    public void ExplorerSearchKeepsTheTextFilterInAFolderOfTheSearchedKind()
+    {
+        var vcf = Path.Combine(_root, "contacts.vcf");
+        File.WriteAllText(vcf, "BEGIN:VCARD\r\nVERSION:3.0\r\nN:Smith;Ann;;;\r\nFN:Ann Smith\r\nEND:VCARD\r\n" +
+                               "BEGIN:VCARD\r\nVERSION:3.0\r\nN:Jones;Bob;;;\r\nFN:Bob Jones\r\nEND:VCARD\r\n");
+        var pstDir = Path.Combine(_root, "pst");
+        JobHarness.Completed(JobHarness.Run("VCF_TO_PST", vcf, pstDir));
+        var session = ExplorerSessionManager.Instance.Open("pst", Directory.GetFiles(pstDir, "*.pst").Single());
+        try
+        {
+            var page = session.SearchItems(FolderId(session, "Contacts"), 0, 50, "Ann", null, "contacts");
+
+            Assert.Equal(new[] { "Ann Smith" }, page.Items.Select(i => i.Subject));
+        }
+        finally
+        {
+            ExplorerSessionManager.Instance.Close(session.SessionId);
+        }
+    }
+
+    [Fact]
+    public void LargeMailboxSearchReportsEveryHitSoFurtherPagesCanBeRead()
+    {
+        var pstPath = WritePst(new JobOptions(), ("Inbox", Eml("Report 1")), ("Inbox", Eml("Report 2")), ("Inbox", Eml("Report 3")));
+        // 1,000 more folders make the explorer treat the store as a large mailbox; they go into the container's
+        // folder table in one statement (one at a time through the store takes half a minute of disk syncs).
+        using (var db = new SqliteConnection($"Data Source={pstPath};Pooling=False"))
+        {
+            db.Open();
+            using var cmd = db.CreateCommand();
+            cmd.CommandText = """
+                WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 1000)
+                INSERT INTO folders(parent, entry_id, name, container_class)
+                SELECT f.id, lower(hex(randomblob(16))), 'Folder ' || n.i, 'IPF.Note' FROM folders f, n WHERE f.parent IS NULL
+                """;
+            cmd.ExecuteNonQuery();
+        }
+
+        var session = ExplorerSessionManager.Instance.Open("pst", pstPath);
+        try
+        {
+            Assert.True(session.Analyze().LargeMailboxMode);
+            var inbox = FolderId(session, "Inbox");
+            // Listing the folder fills the index that large-mailbox search reads.
+            Assert.Equal(3, session.ListItems(inbox, 0, 50, null).Items.Count);
+
+            var page = session.SearchItems(inbox, 0, 2, "Report");
+
+            Assert.Equal(2, page.Items.Count);
+            Assert.Equal(3, page.Total);
+        }
+        finally
+        {
+            ExplorerSessionManager.Instance.Close(session.SessionId);
+        }
+    }
+
+    private static string FolderId(ISourceAdapter session, string name) =>
+        session.ListFolders(null, 1).Single().Children.Single(c => c.Name == name).Id;
 
     /// <summary>Writes the messages as a PST job does and returns the store's path.</summary>
     private string WritePst(JobOptions options, params (string? Folder, string EmlPath)[] messages)

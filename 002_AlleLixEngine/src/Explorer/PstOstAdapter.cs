@@ -352,12 +352,13 @@ public sealed class PstOstAdapter : ISourceAdapter, IDisposable
         var kindNorm = NormalizeKindFilter(kind);
         var folderKindHint = KindHintFromFolder(folder);
         // Kind filtering can use the fast paged read only when the folder's own kind (from
-        // container class or name) already matches the filter. In that case every item is assumed
-        // to match and the filter is dropped.
+        // container class or name) already matches the filter and no text or attachment filter is
+        // set. In that case every item is assumed to match and the filter is dropped.
         var useSubtree = kindNorm is not null && folderKindHint is not null && KindMatches(folderKindHint, kindNorm);
-        var hasQueryOrFilter = !string.IsNullOrWhiteSpace(query) || hasAttachment.HasValue || kindNorm is not null;
+        var hasTextOrAttachment = !string.IsNullOrWhiteSpace(query) || hasAttachment.HasValue;
+        var hasQueryOrFilter = hasTextOrAttachment || kindNorm is not null;
 
-        if (useSubtree && !hasSubtree)
+        if (useSubtree && !hasSubtree && !hasTextOrAttachment)
         {
             // kindFilter is null because the folder hint already satisfies the requested kind.
             // This avoids resolving each item's message class.
@@ -370,7 +371,7 @@ public sealed class PstOstAdapter : ISourceAdapter, IDisposable
 
         // Text or attachment filters have no paged store query, so they always fall back to a full
         // subtree scan. The same happens when the folder kind does not prove the kind filter.
-        if (hasSubtree || (hasQueryOrFilter && !useSubtree))
+        if (hasSubtree || hasTextOrAttachment || (hasQueryOrFilter && !useSubtree))
         {
             return ListItemsSubtree(folder, folderId, offset, limit, query, hasAttachment, subtreeTotal, kindNorm);
         }
@@ -529,14 +530,14 @@ public sealed class PstOstAdapter : ISourceAdapter, IDisposable
         if (_metadata is not null && !string.IsNullOrWhiteSpace(query))
         {
             // In large-mailbox mode, text search goes to the metadata store first. It holds only
-            // summaries that earlier listings upserted.
-            var hits = _metadata.SearchSummaries(folderId, query.Trim(), offset, limit, MaxSearchMatchesLarge);
+            // summaries that earlier listings upserted. Every hit up to the cap is read, so the
+            // total counts them all and the page is cut from the filtered hits.
+            var hits = _metadata.SearchSummaries(folderId, query.Trim(), 0, MaxSearchMatchesLarge, MaxSearchMatchesLarge);
             // The store result is used when it has hits, or when the store holds any rows at all.
             // An empty store falls through to the live folder scan below.
             if (hits.Count > 0 || _metadata.CountSummaries() > 0)
             {
-                // Attachment and kind filters are applied after the store returns its page, so a
-                // page can come back shorter than limit.
+                // Attachment and kind filters are applied to the store's hits before paging.
                 IEnumerable<MailItemSummary> filtered = hits;
                 if (hasAttachment == true)
                 {
@@ -552,13 +553,13 @@ public sealed class PstOstAdapter : ISourceAdapter, IDisposable
                     filtered = filtered.Where(s => KindMatches(s.Kind, kindNorm));
                 }
 
-                var page = filtered.ToList();
+                var all = filtered.ToList();
                 return new ItemPage
                 {
-                    Items = page,
+                    Items = all.Skip(offset).Take(limit).ToList(),
                     Offset = offset,
                     Limit = limit,
-                    Total = Math.Min(page.Count + offset, MaxSearchMatchesLarge),
+                    Total = all.Count,
                 };
             }
         }
