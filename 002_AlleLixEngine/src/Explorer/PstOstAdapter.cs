@@ -1110,7 +1110,7 @@ public sealed class PstOstAdapter : ISourceAdapter, IDisposable
                 var kind = PstMessageInfoHelper.ClassifyKind(mapi.MessageClass);
 
                 // If conversion fails, mail stays null and the fields fall back to raw MAPI
-                // properties. HTML, raw source and attachments are then empty.
+                // properties. HTML, headers, raw source and attachments are then empty.
                 global::Aspose.Email.MailMessage? mail = null;
                 try
                 {
@@ -1120,6 +1120,9 @@ public sealed class PstOstAdapter : ISourceAdapter, IDisposable
                 {
                     mail = null; // fall back to raw MAPI below
                 }
+
+                // Disposed on every way out of this block, also when filling the detail throws.
+                using var ownedMail = mail;
 
                 var detail = new MailItemDetail
                 {
@@ -1133,7 +1136,7 @@ public sealed class PstOstAdapter : ISourceAdapter, IDisposable
                          : mapi.ClientSubmitTime != default ? mapi.ClientSubmitTime.ToUniversalTime().ToString("O") : "",
                     HtmlBody = mail is not null ? AsposeEvaluationWatermark.Strip(mail.HtmlBody) : "",
                     TextBody = mail is not null ? AsposeEvaluationWatermark.Strip(mail.Body) : mapi.Body ?? "",
-                    Headers = mail is not null ? MailPresentation.FormatHeaders(mail) : mapi.Body ?? "",
+                    Headers = mail is not null ? MailPresentation.FormatHeaders(mail) : "",
                     RawSource = mail is not null ? MailPresentation.CaptureRawSource(mail) : "",
                 };
 
@@ -1164,9 +1167,6 @@ public sealed class PstOstAdapter : ISourceAdapter, IDisposable
                             ["kind"] = kind,
                             ["source"] = Kind == ExplorerSourceKind.OstFile ? "ost" : "pst",
                         });
-                    // mail is disposed here explicitly because it is not in a using block. In the
-                    // fallback branch it is null and nothing needs disposing.
-                    mail.Dispose();
                 }
                 else
                 {
@@ -1518,9 +1518,10 @@ public sealed class PstOstAdapter : ISourceAdapter, IDisposable
         var startLabel = start is null || start == default ? "" : start.Value.ToLocalTime().ToString("g");
         var endLabel = end is null || end == default ? "" : end.Value.ToLocalTime().ToString("g");
 
+        // The card encodes the body as text, so an HTML body is used only with its tags stripped.
         var body = FirstNonEmpty(
-            mapi.BodyHtml,
             mapi.Body,
+            WebUtility.HtmlDecode(StripTags(mapi.BodyHtml)),
             detail.TextBody) ?? "";
 
         detail.Subject = subject;
