@@ -84,7 +84,7 @@ public sealed partial class NsfAdapter : ISourceAdapter, IDisposable
             {
                 detail = NsfExplorerDetailBuilder.Build(doc, _session, itemId, Path);
                 CacheDetail(itemId, detail);
-                RememberAliases(doc, itemId);
+                RememberAliases(itemId, doc);
             }
             return detail;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using AlleLix.Engine.Converters.Core;
 
 namespace AlleLix.Engine.Explorer;
 
@@ -113,6 +114,10 @@ public sealed partial class NsfAdapter
             _folders[folderId] = node;
             _folderIdToViewName[folderId] = name;
         }
+
+        // The folder nodes keep only view names, so the collected view handles are released.
+        foreach (var view in views)
+            DominoCom.TryRelease(view);
 
         // Every accepted view adds a mapping, so an empty map means all views were skipped or
         // unnamed.

@@ -68,6 +68,7 @@ public sealed class NsfToImapConverter : IConverter
             if (limit != int.MaxValue)
                 progress.Log("Info", $"Trial limit: {limit} message(s) per NSF database (not per whole job)");
 
+            var stopping = false;
             foreach (var nsf in nsfs)
             {
                 ct.ThrowIfCancellationRequested();
@@ -103,9 +104,11 @@ public sealed class NsfToImapConverter : IConverter
                                     SideExportAmbient.Index = ok;
                                     exportSession?.ProcessMailMessage(item.Message, item.RelativeFolder, ok);
                                 }
-                                catch
+                                catch (Exception sideEx)
                                 {
-                                    // Side-export failures are ignored.
+                                    // A side-export failure does not fail the message, but is shown.
+                                    warn++;
+                                    progress.Log("Warning", "Side export failed: " + sideEx.Message);
                                 }
 
                                 var dest = CloudFolderMigrate.ResolveCloudDestPath(job.Options, item.RelativeFolder);
@@ -130,6 +133,8 @@ public sealed class NsfToImapConverter : IConverter
                             {
                                 err++;
                                 progress.Log("Error", "Stopping — IMAP append failed: " + ex.Message);
+                                // Rethrowing ends the run; the database's catch below lets it pass.
+                                stopping = true;
                                 throw;
                             }
 
@@ -146,7 +151,7 @@ public sealed class NsfToImapConverter : IConverter
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!stopping)
                 {
                     err++;
                     progress.Log("Error", "NSF open failed " + nsf + ": " + ex.Message);
