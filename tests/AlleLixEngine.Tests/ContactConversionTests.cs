@@ -69,15 +69,21 @@ public class ContactConversionTests
     }
 
     [Theory]
-    [InlineData("CSV_TO_VCF")]
-    [InlineData("EXCEL_TO_VCF")]
-    public void TabularToVcfMapsColumnsByTheirHeaders(string converter)
+    [InlineData("CSV_TO_VCF", ".csv")]
+    [InlineData("EXCEL_TO_VCF", ".xlsx")]
+    [InlineData("EXCEL_TO_VCF", ".xls")]
+    public void TabularToVcfMapsColumnsByTheirHeaders(string converter, string extension)
     {
         var input = Temp();
-        string[][] rows = [["First Name", "Last Name", "E-mail Address", "Mobile Phone"], ["Ann", "Smith", "ann@example.com", "+1 555 0100"], ["Bob", "Jones", "bob@example.com", ""]];
-        if (converter == "CSV_TO_VCF")
+        // Ann's notes run over two lines, as contact exports often have them.
+        string[][] rows = [["First Name", "Last Name", "E-mail Address", "Mobile Phone", "Notes"], ["Ann", "Smith", "ann@example.com", "+1 555 0100", "Met in Oslo\nCall back"], ["Bob", "Jones", "bob@example.com", "", ""]];
+        if (extension == ".csv")
         {
-            File.WriteAllLines(Path.Combine(input, "people.csv"), rows.Select(r => string.Join(',', r)));
+            File.WriteAllLines(Path.Combine(input, "people.csv"), rows.Select(r => string.Join(',', r.Select(v => v.Contains('\n') ? $"\"{v}\"" : v))));
+        }
+        else if (extension == ".xls")
+        {
+            WriteExcel21Sheet(Path.Combine(input, "people.xls"), rows);
         }
         else
         {
@@ -96,7 +102,9 @@ public class ContactConversionTests
         Assert.Contains("N:Smith;Ann;;;\r\n", ann);
         Assert.Contains("EMAIL;TYPE=INTERNET:ann@example.com\r\n", ann);
         Assert.Contains("TEL;TYPE=CELL:+1 555 0100\r\n", ann);
+        Assert.Contains("NOTE:Met in Oslo\\nCall back\r\n", ann);
         Assert.Contains("EMAIL;TYPE=INTERNET:bob@example.com\r\n", File.ReadAllText(Path.Combine(output, "Bob Jones.vcf")));
+        Assert.Equal(2, Directory.GetFiles(output).Length);
     }
 
     [Fact]
@@ -139,13 +147,17 @@ public class ContactConversionTests
     {
         var output = Temp();
 
-        var result = Completed(Run("VCF_DEDUP", Vcf(Ann + Bob + Ann.Replace("FN:Ann Smith", "FN:Ann S.")), output, new JobOptions { ContactsVcfMode = "single" }));
+        // Two cards with only a phone number and no name or e-mail: nothing makes them duplicates.
+        const string phoneOnly = "BEGIN:VCARD\r\nVERSION:3.0\r\nTEL;TYPE=CELL:+1 555 0300\r\nEND:VCARD\r\n";
+        var result = Completed(Run("VCF_DEDUP", Vcf(Ann + Bob + Ann.Replace("FN:Ann Smith", "FN:Ann S.") + phoneOnly + phoneOnly.Replace("0300", "0400")), output, new JobOptions { ContactsVcfMode = "single" }));
 
-        Assert.Equal(2, result.GetProperty("files").GetInt32());
+        Assert.Equal(4, result.GetProperty("files").GetInt32());
         Assert.Equal(1, result.GetProperty("warnings").GetInt32());
         var text = File.ReadAllText(Path.Combine(output, "deduped_contacts.vcf"));
         Assert.Equal(1, Count(text, "ann@example.com"));
         Assert.Equal(1, Count(text, "bob@example.com"));
+        Assert.Equal(1, Count(text, "+1 555 0300"));
+        Assert.Equal(1, Count(text, "+1 555 0400"));
     }
 
     [Fact]
@@ -172,6 +184,28 @@ public class ContactConversionTests
         Assert.Equal(0, result.GetProperty("files").GetInt32());
         Assert.Equal(1, result.GetProperty("errors").GetInt32());
         Assert.Contains(Logs(run), l => l.Message.Contains("skipped"));
+    }
+
+    // An Excel 2.1 worksheet, the old binary .xls format: a BOF record, one LABEL record (8-bit
+    // text) per non-blank cell, then EOF.
+    private static void WriteExcel21Sheet(string path, string[][] rows)
+    {
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write([0x09, 0x00, 0x04, 0x00, 0x00, 0x00, 0x10, 0x00]);
+        for (var r = 0; r < rows.Length; r++)
+            for (var c = 0; c < rows[r].Length; c++)
+            {
+                if (rows[r][c].Length == 0) continue;
+                var text = Encoding.Latin1.GetBytes(rows[r][c]);
+                w.Write((ushort)0x0004);
+                w.Write((ushort)(8 + text.Length));
+                w.Write((ushort)r);
+                w.Write((ushort)c);
+                w.Write(new byte[3]);
+                w.Write((byte)text.Length);
+                w.Write(text);
+            }
+        w.Write([0x0A, 0x00, 0x00, 0x00]);
     }
 
     private static string Vcf(string text)

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Aspose.Email.Mapi;
 using ClosedXML.Excel;
+using ExcelDataReader;
 using AlleLix.Engine.Contracts;
 
 namespace AlleLix.Engine.Converters.Core;
@@ -185,7 +186,8 @@ public static class TabularContactMap
     /// </summary>
     public static List<Dictionary<string, string>> LoadCsvRows(string path)
     {
-        // Each physical line is treated as one record, and the first line is the header row.
+        // The first line is the header row. A record runs over several physical lines while a
+        // quoted field in it holds line breaks.
         string[] lines = File.ReadAllLines(path, Encoding.UTF8);
         // An empty file yields no rows rather than an error.
         if (lines.Length == 0)
@@ -202,7 +204,14 @@ public static class TabularContactMap
             {
                 continue;
             }
-            List<string> values = SplitCsvLine(lines[i]);
+            string record = lines[i];
+            // An odd count of quotes means a quoted field is still open, so the next line belongs
+            // to it (doubled quotes inside a field count two).
+            while (record.Count(ch => ch == '"') % 2 == 1 && i + 1 < lines.Length)
+            {
+                record += "\n" + lines[++i];
+            }
+            List<string> values = SplitCsvLine(record);
             Dictionary<string, string> row = new(StringComparer.OrdinalIgnoreCase);
             // A short row simply lacks keys for its missing trailing columns. Values beyond the
             // header count are dropped.
@@ -221,7 +230,7 @@ public static class TabularContactMap
     /// </summary>
     public static List<Dictionary<string, string>> LoadExcelRows(string path)
     {
-        using XLWorkbook wb = new(path);
+        using XLWorkbook wb = OpenWorkbook(path);
         // Only the first worksheet is read; other sheets are ignored.
         IXLWorksheet ws = wb.Worksheets.First();
         IXLRange used = ws.RangeUsed();
@@ -292,7 +301,7 @@ public static class TabularContactMap
     /// <summary>Reads one spreadsheet row as the header list (same trim/blank rule as peek CSV).</summary>
     private static List<string> PeekExcelHeaders(string path)
     {
-        using XLWorkbook wb = new(path);
+        using XLWorkbook wb = OpenWorkbook(path);
         IXLWorksheet ws = wb.Worksheets.First();
         IXLRange used = ws.RangeUsed();
         if (used is null)
@@ -311,6 +320,33 @@ public static class TabularContactMap
         // Keeps the same Column{N} and suffix names that LoadExcelRows keys on, so a mapping
         // picked in the UI finds the row values.
         return headers.Where(h => !string.IsNullOrWhiteSpace(h)).ToList();
+    }
+
+    /// <summary>
+    /// Opens an .xlsx with ClosedXML. ClosedXML reads only the Open XML format, so an old binary
+    /// .xls is read with ExcelDataReader and its first sheet copied cell by cell into a workbook.
+    /// </summary>
+    private static XLWorkbook OpenWorkbook(string path)
+    {
+        if (!path.EndsWith(".xls", StringComparison.OrdinalIgnoreCase))
+        {
+            return new XLWorkbook(path);
+        }
+        // Binary workbooks carry text in Windows code pages, which .NET offers only through this
+        // provider.
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        using FileStream stream = File.OpenRead(path);
+        using IExcelDataReader reader = ExcelReaderFactory.CreateBinaryReader(stream);
+        XLWorkbook wb = new();
+        IXLWorksheet ws = wb.AddWorksheet();
+        for (int r = 1; reader.Read(); r++)
+        {
+            for (int c = 0; c < reader.FieldCount; c++)
+            {
+                ws.Cell(r, c + 1).Value = XLCellValue.FromObject(reader.GetValue(c));
+            }
+        }
+        return wb;
     }
 
     /// <summary>

@@ -28,6 +28,8 @@ public sealed class VcfDedupConverter : IConverter
         var seenEmails = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int written = 0, skipped = 0, errors = 0;
         long bytesRead = 0;
+        // Counts only the files this job writes; the output folder may hold others.
+        long bytesWritten = 0;
         int limit = job.Options.DemoLimit > 0 ? job.Options.DemoLimit : int.MaxValue;
         var version = VcfExport.NormalizeVersion(job.Options);
         bool single = VcfExport.IsSingleFile(job.Options);
@@ -48,13 +50,14 @@ public sealed class VcfDedupConverter : IConverter
             // every exit from the loop.
             foreach (var (vpath, temp) in VcfExport.ExpandCards(file))
             {
-                ct.ThrowIfCancellationRequested();
-                // Breaking here skips the finally below, so the temp file is deleted by hand.
+                // Cancelling or breaking here skips the finally below, so the temp file is deleted
+                // by hand.
+                if (ct.IsCancellationRequested) { VcfExport.DeleteIfTemp(vpath, temp); ct.ThrowIfCancellationRequested(); }
                 if (written >= limit) { VcfExport.DeleteIfTemp(vpath, temp); break; }
                 try
                 {
                     var contact = VcfExport.LoadContact(vpath);
-                    string key = DedupKey(contact, Path.GetFileName(file), match);
+                    string key = DedupKey(contact, vpath, match);
                     if (!seenEmails.Add(key))
                     {
                         skipped++;
@@ -80,6 +83,7 @@ public sealed class VcfDedupConverter : IConverter
                         // overwriting each other.
                         var dest = Path.Combine(outPath, $"{safeName}_{written}.vcf");
                         VcfExport.WriteVcfFile(dest, cardText);
+                        bytesWritten += new FileInfo(dest).Length;
                     }
                     written++;
                     progress.ReportProgress(written + skipped, totalUnits, safeName);
@@ -90,35 +94,41 @@ public sealed class VcfDedupConverter : IConverter
         }
         // An empty run in single-file mode writes no file.
         if (single && sbDedup != null && sbDedup.Length > 0)
-            VcfExport.WriteVcfFile(VcfExport.SingleOutputPath(job.Output, "deduped_contacts"), sbDedup.ToString());
+        {
+            var singlePath = VcfExport.SingleOutputPath(job.Output, "deduped_contacts");
+            VcfExport.WriteVcfFile(singlePath, sbDedup.ToString());
+            bytesWritten += new FileInfo(singlePath).Length;
+        }
         if (skipped > 0) progress.Log("Info", $"Skipped {skipped} duplicate contact(s)");
         sw.Stop();
         // Duplicates are reported as warnings.
-        return new JobResult { OutputPath = job.Output, Files = written, DurationMs = sw.ElapsedMilliseconds, InputBytes = bytesRead, OutputBytes = Directory.EnumerateFiles(job.Output, "*.vcf").Sum(f => new FileInfo(f).Length), Warnings = skipped, Errors = errors };
+        return new JobResult { OutputPath = job.Output, Files = written, DurationMs = sw.ElapsedMilliseconds, InputBytes = bytesRead, OutputBytes = bytesWritten, Warnings = skipped, Errors = errors };
     }
 
     /// <summary>
     /// Builds the key that decides whether two contacts are the same; the prefix keeps an e-mail
-    /// key from ever matching a name key with equal text.
+    /// key from ever matching a name key with equal text. The fallback is the card's own path,
+    /// the name key of a contact that has no name at all.
     /// </summary>
     private static string DedupKey(MapiContact contact, string fallback, string match)
     {
         var email = (contact.ElectronicAddresses?.Email1?.EmailAddress ?? contact.ElectronicAddresses?.DefaultEmailAddress?.EmailAddress ?? "").Trim().ToLowerInvariant();
-        // With no display name, given name and surname are joined; if both are missing the key is
-        // a lone space trimmed to empty, so all such contacts collapse into one.
+        // With no display name, given name and surname are joined; if both are missing too, the
+        // card's path stands in, so nameless contacts are never taken for one another.
         var display = (contact.NameInfo?.DisplayName ?? (contact.NameInfo?.GivenName + " " + contact.NameInfo?.Surname)).Trim().ToLowerInvariant();
+        var name = display.Length > 0 ? "name:" + display : "card:" + fallback;
         var first = (contact.NameInfo?.GivenName ?? "").Trim().ToLowerInvariant();
         var last = (contact.NameInfo?.Surname ?? "").Trim().ToLowerInvariant();
         // The primary number stands in when there is no mobile one.
         var mobile = (contact.Telephones?.MobileTelephoneNumber ?? contact.Telephones?.PrimaryTelephoneNumber ?? "").Trim().ToLowerInvariant();
         return match switch
         {
-            "email" => !string.IsNullOrEmpty(email) ? "email:" + email : "name:" + display,
-            "name" => "name:" + display,
+            "email" => !string.IsNullOrEmpty(email) ? "email:" + email : name,
+            "name" => name,
             "first_last" => "fl:" + first + "|" + last,
-            "mobile" => string.IsNullOrEmpty(mobile) ? "name:" + display : "mob:" + mobile,
+            "mobile" => string.IsNullOrEmpty(mobile) ? name : "mob:" + mobile,
             "all" => "all:" + email + "|" + first + "|" + last + "|" + mobile + "|" + display,
-            _ => !string.IsNullOrEmpty(email) ? "email:" + email : "name:" + display,
+            _ => !string.IsNullOrEmpty(email) ? "email:" + email : name,
         };
     }
 }
