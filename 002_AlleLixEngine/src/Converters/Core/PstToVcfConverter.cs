@@ -41,6 +41,8 @@ public sealed class PstToVcfConverter : IConverter
 
         int ok = 0, errors = 0, contactsFound = 0;
         long inputBytes = 0;
+        // Counts only the files this job writes; the output folder may hold others.
+        long outputBytes = 0;
         int targetCount = job.Options.DemoLimit > 0 ? job.Options.DemoLimit : int.MaxValue;
         bool limitReached = false;
 
@@ -79,9 +81,6 @@ public sealed class PstToVcfConverter : IConverter
 
                 foreach (var contact in EnumerateContactsBellano(pst, pst.RootFolder, ct, progress, contactsScanned))
                 {
-                    // Reads the number of contact folders found so far; the enumerator updates it
-                    // as it walks the tree.
-                    contactsFound = contactsScanned.Value;
                     // The limit is checked before the next contact is converted, and the flag then
                     // stops the outer loop over the remaining stores as well.
                     if (ok >= targetCount)
@@ -110,6 +109,7 @@ public sealed class PstToVcfConverter : IConverter
                             if (outPath == null) { ok++; continue; }
 
                             VcfExport.WriteVcfFile(outPath, vcard);
+                            outputBytes += new FileInfo(outPath).Length;
                             ok++;
                             progress.ReportProgress(ok, Math.Max(ok + 10, total), Path.GetFileName(outPath));
                         }
@@ -123,6 +123,9 @@ public sealed class PstToVcfConverter : IConverter
                         if (string.Equals(job.Options.OnInvalidMessage, "stop", StringComparison.OrdinalIgnoreCase)) throw;
                     }
                 }
+                // Adds the contact folders this store's walk counted, also when they held no
+                // contact at all.
+                contactsFound += contactsScanned.Value;
 
                 if (singleFile && combined is { Length: > 0 })
                 {
@@ -130,6 +133,7 @@ public sealed class PstToVcfConverter : IConverter
                     // that store.
                     string outPath = VcfExport.SingleOutputPath(job.Output, Path.GetFileName(inputPath));
                     VcfExport.WriteVcfFile(outPath, combined.ToString());
+                    outputBytes += new FileInfo(outPath).Length;
                     progress.Log("Info", "Wrote single VCF → " + Path.GetFileName(outPath));
                 }
             }
@@ -158,7 +162,7 @@ public sealed class PstToVcfConverter : IConverter
             Files = ok,
             DurationMs = sw.ElapsedMilliseconds,
             InputBytes = inputBytes,
-            OutputBytes = Directory.EnumerateFiles(job.Output, "*.vcf").Sum(f => new FileInfo(f).Length),
+            OutputBytes = outputBytes,
             Warnings = ok == 0 ? 1 : 0,
             Errors = errors
         };

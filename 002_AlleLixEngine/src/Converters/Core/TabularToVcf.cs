@@ -32,6 +32,8 @@ internal static class TabularToVcf
         var filesDone = 0;
         var errors = 0;
         long inputBytes = 0;
+        // Counts only the files this job writes; the output folder may hold others.
+        long outputBytes = 0;
         // A DemoLimit of zero or less means no cap. The cap counts contacts across all files, not
         // per file.
         var limit = job.Options.DemoLimit > 0 ? job.Options.DemoLimit : int.MaxValue;
@@ -117,6 +119,7 @@ internal static class TabularToVcf
                         }
 
                         VcfExport.WriteVcfFile(dest, text);
+                        outputBytes += new FileInfo(dest).Length;
                         filesDone++;
                         progress.ReportProgress(filesDone, Math.Max(filesDone, 1), Path.GetFileName(dest));
                     }
@@ -138,9 +141,9 @@ internal static class TabularToVcf
         // files.
         if (singleFile && combined is not null && combined.Length > 0)
         {
-            VcfExport.WriteVcfFile(
-                VcfExport.SingleOutputPath(job.Output, Path.GetFileName(files[0])),
-                combined.ToString());
+            var singlePath = VcfExport.SingleOutputPath(job.Output, Path.GetFileName(files[0]));
+            VcfExport.WriteVcfFile(singlePath, combined.ToString());
+            outputBytes += new FileInfo(singlePath).Length;
         }
 
         sw.Stop();
@@ -150,7 +153,7 @@ internal static class TabularToVcf
             Files = filesDone,
             DurationMs = sw.ElapsedMilliseconds,
             InputBytes = inputBytes,
-            OutputBytes = Directory.EnumerateFiles(job.Output, "*.vcf").Sum(f => new FileInfo(f).Length),
+            OutputBytes = outputBytes,
             Warnings = 0,
             Errors = errors,
         };

@@ -29,6 +29,8 @@ public sealed class VcfToCsvConverter : IConverter
         int total = Math.Max(vcfFiles.Sum(VcfExport.CountCards), 1);
         int ok = 0, errors = 0;
         long inputBytes = 0;
+        // Counts only the per-contact files this job writes; the output folder may hold others.
+        long outputBytes = 0;
         int targetCount = job.Options.DemoLimit > 0 ? job.Options.DemoLimit : int.MaxValue;
 
         // Profile, file layout, delimiter and encoding are all fixed before any row is written, so
@@ -56,7 +58,13 @@ public sealed class VcfToCsvConverter : IConverter
 
             foreach (var (card, temp) in VcfExport.ExpandCards(file))
             {
-                ct.ThrowIfCancellationRequested();
+                // A cancel leaves before the finally below, so the temp split file is removed
+                // first.
+                if (ct.IsCancellationRequested)
+                {
+                    VcfExport.DeleteIfTemp(card, temp);
+                    ct.ThrowIfCancellationRequested();
+                }
                 if (ok >= targetCount)
                 {
                     VcfExport.DeleteIfTemp(card, temp);
@@ -86,6 +94,7 @@ public sealed class VcfToCsvConverter : IConverter
                         sb.AppendLine(ContactsCsvExport.FormatLine(headers, delim));
                         sb.AppendLine(line);
                         File.WriteAllText(outPath, sb.ToString(), enc);
+                        outputBytes += new FileInfo(outPath).Length;
                     }
 
                     ok++;
@@ -125,7 +134,7 @@ public sealed class VcfToCsvConverter : IConverter
             InputBytes = inputBytes,
             OutputBytes = singleFile && File.Exists(resultPath)
                 ? new FileInfo(resultPath).Length
-                : Directory.EnumerateFiles(job.Output, "*.csv").Sum(f => new FileInfo(f).Length),
+                : outputBytes,
             Warnings = 0,
             Errors = errors
         };

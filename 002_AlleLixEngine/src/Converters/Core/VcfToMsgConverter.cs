@@ -31,6 +31,8 @@ public sealed class VcfToMsgConverter : IConverter
         int total = Math.Max(vcfFiles.Sum(VcfExport.CountCards), 1);
         int ok = 0, errors = 0;
         long inputBytes = 0;
+        // Counts only the files this job writes; the output folder may hold others.
+        long outputBytes = 0;
         // A non-positive DemoLimit means no trial cap; the job stops once this many contacts have
         // been saved, and failed cards do not count towards it.
         int targetCount = job.Options.DemoLimit > 0 ? job.Options.DemoLimit : int.MaxValue;
@@ -48,7 +50,13 @@ public sealed class VcfToMsgConverter : IConverter
 
             foreach (var (card, temp) in VcfExport.ExpandCards(file))
             {
-                ct.ThrowIfCancellationRequested();
+                // A cancel leaves before the finally below, so the temp split file is removed
+                // first.
+                if (ct.IsCancellationRequested)
+                {
+                    VcfExport.DeleteIfTemp(card, temp);
+                    ct.ThrowIfCancellationRequested();
+                }
                 // The limit is checked again for each card because one multi-card file can cross
                 // it part way through; the card being skipped still has its temp file removed
                 // before leaving.
@@ -67,6 +75,7 @@ public sealed class VcfToMsgConverter : IConverter
                     string outPath = Path.Combine(job.Output, $"{name}_{ok}.msg");
 
                     contact.Save(outPath, ContactSaveFormat.Msg);
+                    outputBytes += new FileInfo(outPath).Length;
 
                     ok++;
                     progress.ReportProgress(ok, total, Path.GetFileName(outPath));
@@ -92,7 +101,7 @@ public sealed class VcfToMsgConverter : IConverter
             Files = ok,
             DurationMs = sw.ElapsedMilliseconds,
             InputBytes = inputBytes,
-            OutputBytes = Directory.EnumerateFiles(job.Output).Sum(f => new FileInfo(f).Length),
+            OutputBytes = outputBytes,
             Warnings = 0,
             Errors = errors
         };

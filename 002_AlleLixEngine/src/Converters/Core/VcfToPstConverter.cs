@@ -57,7 +57,9 @@ public sealed class VcfToPstConverter : IConverter
 
             foreach (var (path, isTemp) in VcfExport.ExpandCards(file))
             {
-                ct.ThrowIfCancellationRequested();
+                // A cancel also leaves before the finally below, so the temporary split file is
+                // deleted here first.
+                if (ct.IsCancellationRequested) { VcfExport.DeleteIfTemp(path, isTemp); ct.ThrowIfCancellationRequested(); }
                 // A temporary split file still has to be deleted when the cap is hit mid-file.
                 if (converted >= demoCap) { VcfExport.DeleteIfTemp(path, isTemp); break; }
                 try
@@ -79,6 +81,8 @@ public sealed class VcfToPstConverter : IConverter
             }
         }
 
+        // The store is closed before its size is read, so the reported bytes include all it wrote.
+        pst.Dispose();
         sw.Stop();
         return new JobResult
         {
