@@ -210,7 +210,8 @@ public sealed class SideExportSession : IDisposable
         try
         {
             var contact = new MapiContact();
-            contact.NameInfo.DisplayName = displayName ?? email ?? $"contact_{index}";
+            // A blank display name counts as missing, so the e-mail names the contact.
+            contact.NameInfo.DisplayName = !string.IsNullOrWhiteSpace(displayName) ? displayName : email ?? $"contact_{index}";
             if (!string.IsNullOrWhiteSpace(email))
                 contact.ElectronicAddresses.Email1.EmailAddress = email;
             if (!string.IsNullOrWhiteSpace(company))
@@ -524,19 +525,23 @@ public sealed class SideExportSession : IDisposable
 
     void SaveIcs(MapiCalendar cal, string? relativeFolder, int index, string? subject)
     {
-        string dir = CalendarsDir(relativeFolder);
-        // Fallback names are one-based, e.g. index 0 gives "Event_1".
-        string baseName = OutputNaming.SanitizeFolderSegment(string.IsNullOrWhiteSpace(subject) ? $"Event_{index + 1}" : subject);
-        string path = UniquePath(dir, baseName, ".ics");
-        cal.Save(path, AppointmentSaveFormat.Ics);
-        _icsCount++;
+        // Under the lock, as for separate vCards: two threads never pick the same path.
+        lock (_gate)
+        {
+            string dir = CalendarsDir(relativeFolder);
+            // Fallback names are one-based, e.g. index 0 gives "Event_1".
+            string baseName = OutputNaming.SanitizeFolderSegment(string.IsNullOrWhiteSpace(subject) ? $"Event_{index + 1}" : subject);
+            string path = UniquePath(dir, baseName, ".ics");
+            cal.Save(path, AppointmentSaveFormat.Ics);
+            _icsCount++;
+        }
     }
 
     void SaveContact(MapiContact contact, string? relativeFolder, int index)
     {
-        string displayName = contact.NameInfo?.DisplayName
-                             ?? contact.ElectronicAddresses?.Email1?.EmailAddress
-                             ?? $"contact_{index + 1}";
+        string displayName = !string.IsNullOrWhiteSpace(contact.NameInfo?.DisplayName)
+                             ? contact.NameInfo.DisplayName
+                             : contact.ElectronicAddresses?.Email1?.EmailAddress ?? $"contact_{index + 1}";
 
         string versionTag = VcfExport.NormalizeVersion(_options);
 
@@ -560,12 +565,15 @@ public sealed class SideExportSession : IDisposable
             }
             else
             {
-                string dir = ContactsDir(relativeFolder);
-                // Separate-file mode has no lock, so UniquePath plus the write can race when two
-                // threads save contacts with the same name.
-                string vcfFile = UniquePath(dir, OutputNaming.SanitizeFolderSegment(displayName), ".vcf");
-                VcfExport.WriteVcfFile(vcfFile, VcfExport.ContactToVcardText(contact, versionTag));
-                _vcfCount++;
+                // UniquePath plus the write run under the lock, so two threads saving contacts with
+                // the same name never pick the same file, and the count loses no increment.
+                lock (_gate)
+                {
+                    string dir = ContactsDir(relativeFolder);
+                    string vcfFile = UniquePath(dir, OutputNaming.SanitizeFolderSegment(displayName), ".vcf");
+                    VcfExport.WriteVcfFile(vcfFile, VcfExport.ContactToVcardText(contact, versionTag));
+                    _vcfCount++;
+                }
             }
         }
 
