@@ -145,15 +145,16 @@ internal static class MailFileLoader
         var header = Encoding.ASCII.GetString(raw, pos, nl - pos).Trim();
         var dataStart = SkipNewline(raw, nl);
 
-        // The declared length is capped by what is left after the newline and cut at the first
-        // "<?xml". Example: declared 5000, 4000 bytes left, "<?xml" at offset 3000 past the data
-        // start gives take 3000.
+        // A declared length that fits is the message as it is, even when its body holds "<?xml"
+        // (an XHTML part). Only a length longer than what is left after the newline is capped and
+        // cut at the first "<?xml". Example: declared 5000, 4000 bytes left, "<?xml" at offset
+        // 3000 past the data start gives take 3000.
         if (int.TryParse(header, out var declared) && declared > 0)
         {
             var avail = raw.Length - dataStart;
             var take = Math.Min(declared, avail);
             var idxPlist = IndexOfAscii(raw, dataStart, "<?xml");
-            if (idxPlist >= dataStart && idxPlist - dataStart < take)
+            if (declared > avail && idxPlist >= dataStart && idxPlist - dataStart < take)
                 take = idxPlist - dataStart;
 
             // If take ends up zero, for example "<?xml" right at the data start, control falls
@@ -162,7 +163,7 @@ internal static class MailFileLoader
             {
                 var body = new byte[take];
                 Buffer.BlockCopy(raw, dataStart, body, 0, take);
-                return StripPlistTrailer(body, 0);
+                return declared <= avail ? body : StripPlistTrailer(body, 0);
             }
         }
 
