@@ -116,15 +116,19 @@ internal static class AppleMailPackageReader
         var index = 0;
         foreach (var file in EnumerateMailFiles(packageRoot))
         {
+            var delivering = false;
             try
             {
                 using var mail = LoadLooseMail(file);
                 // Unparsable files still advance the index, so later messages keep stable
                 // positions.
                 if (mail is null) { index++; continue; }
+                delivering = true;
                 if (!onMessage(mail, index)) return;
             }
-            catch { }
+            // Only a file that fails to load is skipped; a failure of the caller's callback
+            // reaches the caller.
+            catch when (!delivering) { }
             index++;
         }
     }
@@ -139,6 +143,7 @@ internal static class AppleMailPackageReader
         var index = 0;
         foreach (var file in EnumerateMailFiles(packageRoot))
         {
+            var delivering = false;
             try
             {
                 byte[] bytes;
@@ -152,9 +157,12 @@ internal static class AppleMailPackageReader
                     bytes = File.ReadAllBytes(file);
 
                 if (bytes.Length == 0) { index++; continue; }
+                delivering = true;
                 if (!onBlock(new MboxEmailBlock { Offset = index, RawBytes = bytes })) return;
             }
-            catch { }
+            // Only a file that fails to read is skipped; a failure of the caller's callback
+            // reaches the caller.
+            catch when (!delivering) { }
             index++;
         }
     }
@@ -173,9 +181,11 @@ internal static class AppleMailPackageReader
         if (!Directory.Exists(dir))
             yield break;
 
-        var option = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+        // The files are listed lazily, so a subfolder that may not be read is skipped while the
+        // loop below runs instead of throwing out of it.
+        var options = new EnumerationOptions { RecurseSubdirectories = recursive, IgnoreInaccessible = true, AttributesToSkip = 0 };
         IEnumerable<string> files;
-        try { files = Directory.EnumerateFiles(dir, "*", option); }
+        try { files = Directory.EnumerateFiles(dir, "*", options); }
         catch { yield break; }
 
         foreach (var f in files)
