@@ -126,7 +126,7 @@ public static class MailboxStoreEnumerator
         try
         {
             var loose = 0;
-            foreach (var f in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
+            foreach (var f in EnumerateFilesSafe(path, "*", SearchOption.AllDirectories))
             {
                 if (!AppleMailPackageReader.IsLooseMailPath(f))
                     continue;
@@ -148,7 +148,7 @@ public static class MailboxStoreEnumerator
         try
         {
             var search = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-            return Directory.EnumerateFiles(dir, "*", search)
+            return EnumerateFilesSafe(dir, "*", search)
                 .Any(AppleMailPackageReader.IsLooseMailPath);
         }
         catch
@@ -200,7 +200,10 @@ public static class MailboxStoreEnumerator
     {
         if (Directory.Exists(path))
         {
-            if (IsAppleMailEmlxPackage(path) || IsLooseEmlEmlxFolder(path) || IsAppleMailPackage(path))
+            // A root is read as one loose-file folder only when it holds mail files itself; a broad
+            // folder with a few stray messages deep inside is scanned for all its stores below.
+            if (IsAppleMailEmlxPackage(path) || (IsLooseEmlEmlxFolder(path) && HasLooseMailFiles(path, recursive: false))
+                || IsAppleMailPackage(path))
             {
                 foreach (var aggregated in EnumerateApplePackageTree(path))
                     yield return aggregated;
@@ -241,21 +244,33 @@ public static class MailboxStoreEnumerator
                 continue;
             if (!IsAppleMailEmlxPackage(dir))
                 continue;
+            // Inside a package only a nested .mbox package is yielded on its own, as
+            // EnumerateApplePackageTree does; the package's reader takes in the rest, such as
+            // Apple Mail's <id>/Data/Messages folders.
+            if (!dir.EndsWith(".mbox", StringComparison.OrdinalIgnoreCase)
+                && seen.Any(p => dir.StartsWith(p + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+                continue;
             if (seen.Add(dir))
                 yield return dir;
         }
 
+        // The packages' readers take in their whole subtree, Messages folder included.
+        var packages = seen.ToList();
         foreach (var dir in EnumerateDirectoriesSafe(path, "*", search))
         {
             if (IsSkippedPath(dir) || seen.Contains(dir))
                 continue;
             // Maildir roots and Apple packages are excluded here because they were already yielded
-            // by their own passes.
+            // by their own passes, and so are folders inside a package.
             if (MaildirMailboxReader.IsMaildirRoot(dir))
                 continue;
             if (IsAppleMailEmlxPackage(dir))
                 continue;
-            if (!IsLooseEmlEmlxFolder(dir))
+            if (packages.Any(p => dir.StartsWith(p + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+                continue;
+            // Each folder that holds mail files itself is yielded, and its reader takes only those,
+            // so a parent whose mail lies in subfolders is not yielded on top of them.
+            if (!HasLooseMailFiles(dir, recursive: false))
                 continue;
             if (seen.Add(dir))
                 yield return dir;
@@ -363,7 +378,7 @@ public static class MailboxStoreEnumerator
         var packages = new List<string>();
         try
         {
-            foreach (var dir in Directory.EnumerateDirectories(resolved, "*.mbox", SearchOption.AllDirectories))
+            foreach (var dir in EnumerateDirectoriesSafe(resolved, "*.mbox", SearchOption.AllDirectories))
             {
                 if (IsSkippedPath(dir))
                     continue;
@@ -488,7 +503,10 @@ public static class MailboxStoreEnumerator
     {
         try
         {
-            return Directory.EnumerateDirectories(path, pattern, search);
+            // The listing is lazy, so a subfolder that may not be read is skipped while the caller
+            // iterates instead of throwing out of its loop.
+            return Directory.EnumerateDirectories(path, pattern, new EnumerationOptions
+                { RecurseSubdirectories = search == SearchOption.AllDirectories, IgnoreInaccessible = true, AttributesToSkip = 0 });
         }
         catch
         {
@@ -500,7 +518,8 @@ public static class MailboxStoreEnumerator
     {
         try
         {
-            return Directory.EnumerateFiles(path, pattern, search);
+            return Directory.EnumerateFiles(path, pattern, new EnumerationOptions
+                { RecurseSubdirectories = search == SearchOption.AllDirectories, IgnoreInaccessible = true, AttributesToSkip = 0 });
         }
         catch
         {
