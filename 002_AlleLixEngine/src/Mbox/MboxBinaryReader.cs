@@ -23,6 +23,7 @@ namespace AlleLix.Engine.Mbox
         private const int MboxLongLineFlushBytes = 24 * 1024 * 1024;
         public static void ReadMboxEmailBlocksBinarySafe(string mboxPath, Func<MboxEmailBlock, bool> onBlock)
         {
+            int yielded = 0;
             try
             {
                 if (onBlock == null)
@@ -65,8 +66,6 @@ namespace AlleLix.Engine.Mbox
 
                     return;
                 }
-
-                int yielded = 0;
 
                 // Each pass delivers the bytes between one separator line and the next, excluding
                 // the separator line itself, so the envelope "From " line never reaches the
@@ -142,12 +141,14 @@ namespace AlleLix.Engine.Mbox
                         try
                         {
                             CopyAndUnescapeMboxRdRangeToFile(fs, start, blockLen, spillPath);
-                            // The callback returning false stops the whole read; a spilled file is
-                            // then left to the callback to remove.
+                            // The message counts as delivered before the callback runs, so a stop
+                            // request on the first message does not start the fallback. The callback
+                            // returning false stops the whole read; a spilled file is then left to
+                            // the callback to remove.
+                            yielded++;
                             if (!onBlock(new MboxEmailBlock { Offset = start, RawBytes = null, PreparedEmlPath = spillPath }))
                                 break;
 
-                            yielded++;
                             pos = nextSep;
                             continue;
                         }
@@ -215,10 +216,11 @@ namespace AlleLix.Engine.Mbox
                     // mboxrd: strip a leading '>' escape (">From " -> "From ") from each message body line.
                     bytes = UnescapeMboxRdBody(bytes);
 
+                    // Counted before the callback runs, so a stop request on the first message does
+                    // not start the fallback.
+                    yielded++;
                     if (!onBlock(new MboxEmailBlock { Offset = start, RawBytes = bytes }))
                         break;
-
-                    yielded++;
 
                     pos = nextSep;
                 }
@@ -258,7 +260,9 @@ namespace AlleLix.Engine.Mbox
                 bool fb = false;
                 try
                 {
-                    fb = ReadMboxEmailBlocksLineFallback(mboxPath, onBlock);
+                    // After messages were delivered the file is not read again from its start,
+                    // which would deliver them twice.
+                    fb = yielded == 0 && ReadMboxEmailBlocksLineFallback(mboxPath, onBlock);
                 }
                 catch
                 {
@@ -637,6 +641,7 @@ namespace AlleLix.Engine.Mbox
                             line.Position = 0;
                             line.CopyTo(outFs);
                             line.SetLength(0);
+                            outFs.WriteByte((byte)b);
 
                             while (fs.Position < bendExclusive)
                             {

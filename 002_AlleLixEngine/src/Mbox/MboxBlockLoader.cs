@@ -219,8 +219,10 @@ namespace AlleLix.Engine.Mbox
                             // to it, even if it throws; otherwise each message is disposed once
                             // the callback returns.
                             handed = transferOwnership;
+                            // A stop request counts as a read, so the caller tries no other reader
+                            // that would deliver the messages again.
                             if (!onMessage(msg, yielded))
-                                return yielded > 0;
+                                return true;
                             yielded++;
                         }
                         finally
@@ -320,9 +322,9 @@ namespace AlleLix.Engine.Mbox
                         {
                             msg.Save(spill, new EmlSaveOptions(MailMessageSaveType.EmlFormat));
 
-                            // Messages read here are never disposed after saving.
+                            // A stop request counts as a read, so the caller tries no other reader.
                             if (!onBlock(new MboxEmailBlock { Offset = yielded, PreparedEmlPath = spill }))
-                                return yielded > 0;
+                                return true;
 
                             yielded++;
                         }
@@ -336,6 +338,11 @@ namespace AlleLix.Engine.Mbox
                             catch
                             {
                             }
+                        }
+                        finally
+                        {
+                            // Only the saved file is handed on, so the message is disposed here.
+                            msg.Dispose();
                         }
                     }
                 }
