@@ -375,14 +375,14 @@ internal static class MailboxDetector
             var head = ReadProbe(path);
             // BOMs are checked first. Otherwise the probe is decoded with strict UTF-8, and any
             // invalid sequence means a legacy 8-bit charset. A multibyte character cut at the 16
-            // KB boundary also fails this check.
+            // KB boundary is left undecoded (no flush), so it does not fail this check.
             if (head.Length >= 3 && head[0] == 0xEF && head[1] == 0xBB && head[2] == 0xBF) return "UTF-8 (BOM)";
             if (head.Length >= 2 && head[0] == 0xFF && head[1] == 0xFE) return "UTF-16 LE";
             if (head.Length >= 2 && head[0] == 0xFE && head[1] == 0xFF) return "UTF-16 BE";
             try
             {
                 var strict = new UTF8Encoding(false, throwOnInvalidBytes: true);
-                _ = strict.GetString(head);
+                _ = strict.GetDecoder().GetCharCount(head, 0, head.Length, flush: false);
                 return "UTF-8";
             }
             catch

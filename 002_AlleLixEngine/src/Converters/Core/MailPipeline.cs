@@ -620,8 +620,8 @@ public static class MailPipeline
                     var msg = MboxBlockLoader.TryLoad(block);
                     // Blocks that fail to load are skipped, and reading continues.
                     if (msg == null) return true;
-                    // The id uses the block's offset cast to int, not a running count.
-                    var index = (int)block.Offset;
+                    // The id uses the block's offset as it is (past 2 GiB too), not a running count.
+                    var index = block.Offset;
                     queue.Enqueue(($"{path}#{index}", mboxFolder, msg));
                     return true;
                 });
