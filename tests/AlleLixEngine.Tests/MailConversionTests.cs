@@ -132,6 +132,56 @@ public sealed class MailConversionTests : IDisposable
     }
 
     [Fact]
+    public void MailboxScanReadsEveryStoreOnce()
+    {
+        // A broad folder: Apple Mail packages with their Messages folders (flat, and deep inside as
+        // Apple Mail keeps them), an mbox file and three stray messages deep inside.
+        void Emlx(string dir, int i)
+        {
+            var mail = Encoding.ASCII.GetBytes($"From: a@example.com\r\nSubject: Apple {i}\r\n\r\nBody\r\n");
+            File.WriteAllBytes(Path.Combine(Dir(dir), $"{i}.emlx"), [.. Encoding.ASCII.GetBytes($"{mail.Length}\n"), .. mail, .. "<plist/>"u8]);
+        }
+        Emlx("scan/Inbox.mbox/Messages", 1);
+        Emlx("scan/Inbox.mbox/Messages", 2);
+        File.WriteAllText(Path.Combine(Dir("scan/Sent.mbox"), "Info.plist"), "<plist/>");
+        Emlx("scan/Sent.mbox/1A2B/Data/Messages", 3);
+        File.WriteAllText(Path.Combine(Dir("scan/Archive"), "Old.mbox"),
+            "From a@example.com Mon Jan  1 10:00:00 2024\nFrom: a@example.com\nSubject: Boxed one\n\nBody\n\n" +
+            "From b@example.com Mon Jan  1 10:00:01 2024\nFrom: b@example.com\nSubject: Boxed two\n\nBody\n\n");
+        WriteEml(Dir("scan/old/2019"), "s1.eml", "Stray 1", "b");
+        WriteEml(Dir("scan/old/2020"), "s2.eml", "Stray 2", "b");
+        WriteEml(Dir("scan/misc"), "s3.eml", "Stray 3", "b");
+
+        var result = Completed(Run("MBOX_TO_EML", Path.Combine(_root, "scan"), Dir("scanned")));
+        Assert.Equal(8, result.GetProperty("files").GetInt32());
+        Assert.Equal(new[] { "Apple 1", "Apple 2", "Apple 3", "Boxed one", "Boxed two", "Stray 1", "Stray 2", "Stray 3" },
+            LoadAll(Path.Combine(_root, "scanned"), "*.eml", MailFileLoader.LoadEml).Keys.Order());
+    }
+
+    [Fact]
+    public void MailboxReadersKeepWholeMessagesAndStopWhenAsked()
+    {
+        // An Apple .emlx whose XHTML part holds an XML declaration: the byte count, not the
+        // declaration, ends the message. (Apple packages' block path; the jobs load .emlx files
+        // through the stand-in's own loader, so no job run reaches it.)
+        var eml = Encoding.ASCII.GetBytes("From: a@example.com\nSubject: Xhtml\nContent-Type: multipart/mixed; boundary=\"b\"\n\n" +
+            "--b\nContent-Type: application/xhtml+xml\n\n<?xml version=\"1.0\"?><html>Hi</html>\n" +
+            "--b\nContent-Type: text/plain; name=\"a.txt\"\nContent-Disposition: attachment; filename=\"a.txt\"\n\nkept\n--b--\n");
+        Assert.Equal(eml, MailFileLoader.NormalizeAppleEmlx([.. Encoding.ASCII.GetBytes($"{eml.Length}\n"), .. eml, .. "<?xml version=\"1.0\"?><plist/>"u8]));
+
+        // A reader told to stop at the first message delivers no more, through no other reader.
+        var mbox = Path.Combine(Dir("stop"), "Inbox.mbox");
+        File.WriteAllText(mbox, "From a@example.com Mon Jan  1 10:00:00 2024\nFrom: a@example.com\nSubject: One\n\nBody\n\n" +
+            "From b@example.com Mon Jan  1 10:00:01 2024\nFrom: b@example.com\nSubject: Two\n\nBody\n\n");
+        var blocks = 0;
+        MboxBinaryReader.ReadMboxEmailBlocksBinarySafe(mbox, _ => { blocks++; return false; });
+        Assert.Equal(1, blocks);
+        var delivered = 0;
+        MailboxReadPipeline.ReadMailMessages(mbox, (_, _) => { delivered++; return false; });
+        Assert.Equal(1, delivered);
+    }
+
+    [Fact]
     public void ExtractSavesAttachmentsOnly()
     {
         var input = Dir("eml");
