@@ -96,6 +96,28 @@ public sealed class MailConversionTests : IDisposable
     }
 
     [Fact]
+    public void EmlToPdfDrawsInlineImagesButNoLocalFile()
+    {
+        // A 37x23 picture, once as the mail's own cid: part and once as a file on this machine
+        // that a received mail names.
+        const string png = "iVBORw0KGgoAAAANSUhEUgAAACUAAAAXCAIAAAADThHyAAAAJklEQVR42mM4ISdHT8Qwat+ofaP2jdo3at+ofaP2jdo3at+gsg8AvH9gehSCkDgAAAAASUVORK5CYII=";
+        var local = Path.Combine(Dir("local"), "photo.png");
+        File.WriteAllBytes(local, Convert.FromBase64String(png));
+        var input = Dir("eml-img");
+        WriteMime(input, "inline.eml", "Inline picture", "Content-Type: multipart/related; boundary=\"r\"\r\n\r\n" +
+            "--r\r\nContent-Type: text/html; charset=utf-8\r\n\r\n<html><body><p>Logo</p><img src=\"cid:logo@x\"></body></html>\r\n" +
+            "--r\r\nContent-Type: image/png\r\nContent-ID: <logo@x>\r\nContent-Transfer-Encoding: base64\r\n\r\n" + png + "\r\n--r--\r\n");
+        WriteMime(input, "local.eml", "Local picture",
+            $"Content-Type: text/html; charset=utf-8\r\n\r\n<html><body><p>Logo</p><img src=\"file://{local}\"></body></html>\r\n");
+
+        Completed(Run("EML_TO_PDF", input, Dir("pdf-img")));
+        string Pdf(string name) => Encoding.Latin1.GetString(File.ReadAllBytes(
+            Directory.GetFiles(Path.Combine(_root, "pdf-img"), $"*{name}*.pdf", SearchOption.AllDirectories).Single()));
+        Assert.Contains("/Width 37", Pdf("Inline"));
+        Assert.DoesNotContain("/Width 37", Pdf("Local"));
+    }
+
+    [Fact]
     public void TgzToEmlKeepsArchiveFoldersAndReadsMboxFiles()
     {
         var staged = Dir("tgz-src/Inbox");
@@ -244,6 +266,12 @@ public sealed class MailConversionTests : IDisposable
         Directory.GetFiles(dir, pattern, SearchOption.AllDirectories)
             .Select(f => (Path: f, Mail: load(f)))
             .ToDictionary(x => x.Mail.Subject, x => x);
+
+    // A mail with the usual headers and the given MIME part (its headers and body); text beyond
+    // ASCII is written one byte per char.
+    private static void WriteMime(string dir, string name, string subject, string part) =>
+        File.WriteAllText(Path.Combine(dir, name), $"From: Sender <sender@example.com>\r\nTo: rcpt@example.com\r\nSubject: {subject}\r\n" +
+            "Date: Tue, 02 Jan 2024 10:00:00 +0000\r\nMIME-Version: 1.0\r\n" + part, Encoding.Latin1);
 
     private static void WriteEml(string dir, string name, string subject, string body,
         (string Name, string Content)? attachment = null, string? id = null)

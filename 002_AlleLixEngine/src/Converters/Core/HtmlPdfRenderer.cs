@@ -21,16 +21,20 @@ public static class HtmlPdfRenderer
     private static bool _ready;
     private static string _toolPath;
 
-    /// <summary>wkhtmltopdf 0.12.5: fast archive settings — offline-safe (no external fetches).</summary>
+    /// <summary>
+    /// wkhtmltopdf 0.12.5: fast archive settings — offline-safe (no external fetches). Local files
+    /// the mail names are not read; inline images arrive as data: URIs in the page.
+    /// </summary>
     private const string FastWkHtmlArgs =
         "--encoding utf-8 --disable-javascript --javascript-delay 0 --no-stop-slow-scripts " +
         "--disable-external-links --load-error-handling ignore --load-media-error-handling ignore " +
-        "--enable-local-file-access --quiet";
+        "--disable-local-file-access --quiet";
 
     /// <summary>Local-only fallback when wkhtmltopdf reports UnknownNetworkError — no remote/image loads.</summary>
     private const string OfflineNoImagesArgs =
         "--encoding utf-8 --disable-javascript --javascript-delay 0 --no-images " +
-        "--disable-external-links --load-error-handling ignore --load-media-error-handling ignore --quiet";
+        "--disable-external-links --load-error-handling ignore --load-media-error-handling ignore " +
+        "--disable-local-file-access --quiet";
 
     // wkhtmltopdf fetches remote <link>/<img>/CSS that pin a worker thread on hung connections.
     // Strip active remote refs before rendering.
@@ -391,9 +395,8 @@ public static class HtmlPdfRenderer
 
             try { File.Delete(fileNamex); } catch { }
 
-            // Uses only 5 GUID characters, so this name is far more likely to collide than the
-            // full GUID names.
-            var fileNamex3 = Path.GetTempPath() + Guid.NewGuid().ToString().Substring(0, 5) + ".htm";
+            // A full GUID name, as the other temp files use, so parallel workers never share it.
+            var fileNamex3 = Path.GetTempPath() + Guid.NewGuid() + ".htm";
             File.WriteAllText(fileNamex3, html, Encoding.UTF8);
             return fileNamex3;
         }
@@ -428,10 +431,9 @@ public static class HtmlPdfRenderer
         var dllPath = ResolveToolPath();
         Directory.CreateDirectory(dllPath);
 
-        var htmlFull = Path.GetFullPath(htmlPath);
-        // Passed to --allow so wkhtmltopdf can read local files next to the HTML, such as saved
-        // images.
-        var allowDir = Path.GetDirectoryName(htmlFull) ?? Path.GetTempPath();
+        // Passed to --allow: only the page itself, not the temp folder it lies in, so a file: or
+        // relative reference in the mail cannot reach other local files.
+        var allowDir = Path.GetFullPath(htmlPath);
 
         // Per job logic: UnknownNetworkError does not always mean no PDF — some renders return rc=1 but PDF is valid.
         Exception renderError = null;
