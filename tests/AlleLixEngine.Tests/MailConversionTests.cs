@@ -118,6 +118,36 @@ public sealed class MailConversionTests : IDisposable
     }
 
     [Fact]
+    public void HtmlExportKeepsImageOnlyHtmlAndDecodesSubjectsAndBodiesInTheirCharset()
+    {
+        var input = Dir("eml-repair");
+        // An HTML part of only a picture in a layout table, beside a plain part.
+        WriteMime(input, "flyer.eml", "Flyer", "Content-Type: multipart/alternative; boundary=\"a\"\r\n\r\n" +
+            "--a\r\nContent-Type: text/plain\r\n\r\nSee the flyer\r\n--a\r\nContent-Type: text/html\r\n\r\n" +
+            "<html><body><table><tr><td><img src=\"https://example.com/flyer.png\"></td></tr></table></body></html>\r\n--a--\r\n");
+        // A GBK body sent as 8bit under a file name, so the reader takes it for an attachment and
+        // the engine reads the body from the file.
+        var gbk = Encoding.Latin1.GetString(new byte[] { 0xC4, 0xE3, 0xBA, 0xC3, 0xA3, 0xAC, 0xCA, 0xC0, 0xBD, 0xE7 });
+        WriteMime(input, "gbk.eml", "Greeting", "Content-Type: text/plain; charset=gbk; name=\"note.txt\"\r\n" +
+            "Content-Transfer-Encoding: 8bit\r\n\r\n" + gbk + "\r\n");
+
+        Completed(Run("EML_TO_HTML", input, Dir("html-repair")));
+        string Page(string name) => File.ReadAllText(
+            Directory.GetFiles(Path.Combine(_root, "html-repair"), $"*{name}*.html", SearchOption.AllDirectories).Single());
+        Assert.Contains("<img src=\"https://example.com/flyer.png\">", Page("Flyer"));
+        Assert.Contains("你好，世界", Page("Greeting"));
+
+        // A .msg whose subject still holds a long subject's encoded words, "é" split between two.
+        using (var msg = new MsgKit.Email(new MsgKit.Sender("a@example.com", "A"), "=?UTF-8?Q?Caf=C3?= =?UTF-8?Q?=A9_menu?="))
+        {
+            msg.BodyText = "Menu";
+            msg.Save(Path.Combine(Dir("msg-repair"), "menu.msg"));
+        }
+        Completed(Run("MSG_TO_EML", Path.Combine(_root, "msg-repair"), Dir("eml-msg")));
+        Assert.Equal("Café menu", Assert.Single(LoadAll(Path.Combine(_root, "eml-msg"), "*.eml", MailFileLoader.LoadEml).Keys));
+    }
+
+    [Fact]
     public void TgzToEmlKeepsArchiveFoldersAndReadsMboxFiles()
     {
         var staged = Dir("tgz-src/Inbox");

@@ -252,7 +252,7 @@ namespace AlleLix.Engine.Converters.Core
 
         /// <summary>
         /// 剥掉 script/style/注释、HTML 标签、HTML 实体及不可见空格后，
-        /// 若什么都不剩，视为视觉空白。
+        /// 若什么都不剩，视为视觉空白；含 &lt;img&gt; 的 HTML 不算空白。
         /// </summary>
         internal static bool IsVisuallyEmptyHtml(string? html)
         {
@@ -264,6 +264,10 @@ namespace AlleLix.Engine.Converters.Core
                 var noTags = Regex.Replace(html!, @"<script[\s\S]*?</script>", " ", RegexOptions.IgnoreCase);
                 noTags     = Regex.Replace(noTags,  @"<style[\s\S]*?</style>",  " ", RegexOptions.IgnoreCase);
                 noTags     = Regex.Replace(noTags,  @"<!--[\s\S]*?-->",         " ");
+                // An image is visible content, so HTML made only of images and layout tables is
+                // not empty.
+                if (Regex.IsMatch(noTags, @"<img\b", RegexOptions.IgnoreCase))
+                    return false;
                 noTags     = Regex.Replace(noTags,  @"<[^>]+>",                 " ");
                 var decoded = WebUtility.HtmlDecode(noTags);
                 // strip all whitespace variants
@@ -510,7 +514,8 @@ namespace AlleLix.Engine.Converters.Core
             isHtml = false;
             try
             {
-                var raw = ReadNormalizedMailText(path);
+                // The bytes are kept, so each text part is decoded with its own charset.
+                var raw = ReadNormalizedMailText(path, keepBytes: true);
                 if (string.IsNullOrEmpty(raw)) return false;
 
                 string? foundHtml  = null;
@@ -676,6 +681,8 @@ namespace AlleLix.Engine.Converters.Core
                 body = DecodeBase64ToString(body, charset);
             else if (Regex.IsMatch(partHeaders, @"Content-Transfer-Encoding:\s*quoted-printable", RegexOptions.IgnoreCase))
                 body = DecodeQuotedPrintableToString(body.Trim(), charset);
+            else
+                body = RawBytesToString(body, charset);
             return string.IsNullOrWhiteSpace(body) ? null : body;
         }
 
@@ -687,8 +694,21 @@ namespace AlleLix.Engine.Converters.Core
                 return DecodeBase64ToString(payload, charsetName);
             if (cte.Contains("quoted-printable", StringComparison.Ordinal))
                 return DecodeQuotedPrintableToString(payload, charsetName);
-            // Any other transfer encoding (7bit, 8bit, binary) is returned as-is, only trimmed.
-            return payload.Trim();
+            // Any other transfer encoding (7bit, 8bit, binary) carries the part's own bytes, trimmed.
+            return RawBytesToString(payload.Trim(), charsetName);
+        }
+
+        /// <summary>
+        /// Decodes text read with keepBytes (one char per file byte): bytes that are valid UTF-8
+        /// are read as UTF-8, others with the part's charset (e.g. GBK sent as 8bit).
+        /// </summary>
+        private static string RawBytesToString(string text, string? charsetName)
+        {
+            // Text with wider chars came from a UTF-16 file and is already decoded.
+            if (text.Any(c => c > 0xFF)) return text;
+            var bytes = Encoding.Latin1.GetBytes(text);
+            try   { return new UTF8Encoding(false, throwOnInvalidBytes: true).GetString(bytes); }
+            catch { return BytesToString(bytes, charsetName); }
         }
 
         // ── 解码工具 ──────────────────────────────────────────────
@@ -755,53 +775,62 @@ namespace AlleLix.Engine.Converters.Core
         {
             if (string.IsNullOrEmpty(input) || input.IndexOf("=?", StringComparison.Ordinal) < 0)
                 return input ?? string.Empty;
-            return EncWordRegex.Replace(input, m =>
+            // Whitespace between adjacent encoded words is not part of the text (RFC 2047), and the
+            // words of one charset are decoded as one run of bytes, so a character split across two
+            // words comes out whole.
+            input = EncWordGapRegex.Replace(input, string.Empty);
+            return EncWordRunRegex.Replace(input, run =>
             {
                 try
                 {
-                    var charset = m.Groups[1].Value.Trim();
-                    var mode    = m.Groups[2].Value;
-                    var text    = m.Groups[3].Value;
-                    var enc     = ResolveEncoding(charset);
+                    var enc   = ResolveEncoding(run.Groups[1].Value.Trim());
+                    var bytes = new List<byte>(run.Length);
+                    foreach (Match m in EncWordRegex.Matches(run.Value))
+                    {
+                        var mode    = m.Groups[2].Value;
+                        var text    = m.Groups[3].Value;
 
-                    if (mode.Equals("B", StringComparison.OrdinalIgnoreCase))
-                    {
-                        var normalized = Regex.Replace(text, @"\s+", "");
-                        // A B-word whose text is shorter than 4 characters is left undecoded,
-                        // exactly as matched.
-                        if (normalized.Length < 4) return m.Value;
-                        var rem = normalized.Length % 4;
-                        if (rem != 0) normalized = normalized.PadRight(normalized.Length + (4 - rem), '=');
-                        return enc.GetString(Convert.FromBase64String(normalized));
-                    }
-                    if (mode.Equals("Q", StringComparison.OrdinalIgnoreCase))
-                    {
-                        // Underscores become spaces before hex decoding, so an encoded "=5F" still
-                        // yields a literal underscore.
-                        text = text.Replace('_', ' ');
-                        var bytes = new List<byte>(text.Length);
-                        for (int i = 0; i < text.Length; i++)
+                        if (mode.Equals("B", StringComparison.OrdinalIgnoreCase))
                         {
-                            if (text[i] == '=' && i + 2 < text.Length)
-                            {
-                                var h = HexVal(text[i + 1]);
-                                var l = HexVal(text[i + 2]);
-                                if (h >= 0 && l >= 0)
-                                {
-                                    bytes.Add((byte)((h << 4) | l));
-                                    i += 2;
-                                    continue;
-                                }
-                            }
-                            bytes.Add((byte)text[i]);
+                            var normalized = Regex.Replace(text, @"\s+", "");
+                            // A B-word whose text is shorter than 4 characters leaves its run
+                            // undecoded, exactly as matched.
+                            if (normalized.Length < 4) return run.Value;
+                            var rem = normalized.Length % 4;
+                            if (rem != 0) normalized = normalized.PadRight(normalized.Length + (4 - rem), '=');
+                            bytes.AddRange(Convert.FromBase64String(normalized));
+                            continue;
                         }
-                        return enc.GetString(bytes.ToArray());
+                        if (mode.Equals("Q", StringComparison.OrdinalIgnoreCase))
+                        {
+                            // Underscores become spaces before hex decoding, so an encoded
+                            // "=5F" still yields a literal underscore.
+                            text = text.Replace('_', ' ');
+                            for (int i = 0; i < text.Length; i++)
+                            {
+                                if (text[i] == '=' && i + 2 < text.Length)
+                                {
+                                    var h = HexVal(text[i + 1]);
+                                    var l = HexVal(text[i + 2]);
+                                    if (h >= 0 && l >= 0)
+                                    {
+                                        bytes.Add((byte)((h << 4) | l));
+                                        i += 2;
+                                        continue;
+                                    }
+                                }
+                                bytes.Add((byte)text[i]);
+                            }
+                            continue;
+                        }
+                        return run.Value;
                     }
+                    return enc.GetString(bytes.ToArray());
                 }
                 catch { }
-                // Any word that fails to decode or has an unknown mode stays in its original
+                // Any run that fails to decode or has an unknown mode stays in its original
                 // "=?...?=" form, which IsWeakSubject then treats as weak.
-                return m.Value;
+                return run.Value;
             });
         }
 
@@ -878,7 +907,7 @@ namespace AlleLix.Engine.Converters.Core
             return sb.ToString();
         }
 
-        private static string ReadNormalizedMailText(string path)
+        private static string ReadNormalizedMailText(string path, bool keepBytes = false)
         {
             byte[] raw = File.ReadAllBytes(path);
             if (raw.Length == 0) return string.Empty;
@@ -887,9 +916,10 @@ namespace AlleLix.Engine.Converters.Core
                 raw = StripAppleEmlxWrapper(raw);
 
             int start = 0;
-            var encoding = Encoding.UTF8;
+            var encoding = keepBytes ? Encoding.Latin1 : Encoding.UTF8;
             // A UTF-16 BOM selects that encoding. A UTF-8 BOM is only skipped. Without a BOM the
-            // bytes are read as UTF-8.
+            // bytes are read as UTF-8, or with keepBytes one char per byte, so parts in another
+            // charset can still be decoded.
             if (raw.Length >= 2 && raw[0] == 0xFF && raw[1] == 0xFE)
                 { encoding = Encoding.Unicode;    start = 2; }
             else if (raw.Length >= 2 && raw[0] == 0xFE && raw[1] == 0xFF)
@@ -1075,6 +1105,10 @@ namespace AlleLix.Engine.Converters.Core
 
         private static readonly Regex EncWordRegex = new Regex(
             @"=\?([^?]+)\?([BbQq])\?([^?]*)\?=", RegexOptions.Compiled);
+        private static readonly Regex EncWordRunRegex = new Regex(
+            @"=\?([^?]+)\?[BQ]\?[^?]*\?=(?:=\?\1\?[BQ]\?[^?]*\?=)*", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex EncWordGapRegex = new Regex(
+            @"(?<=\?=)\s+(?==\?[^?]+\?[BbQq]\?[^?]*\?=)", RegexOptions.Compiled);
         private static readonly Regex CharsetInCt = new Regex(
             @"charset\s*=\s*""?([^""\s;]+)""?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex BoundaryRx = new Regex(
