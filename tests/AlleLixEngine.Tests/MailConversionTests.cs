@@ -169,6 +169,22 @@ public sealed class MailConversionTests : IDisposable
     }
 
     [Fact]
+    public void EmlToTgzKeepsFileNamesThatAreAlreadyAscii()
+    {
+        var input = Dir("eml-pack");
+        WriteEml(input, "a.eml", "Packed", "x");
+
+        var tgz = Completed(Run("EML_TO_TGZ", input, Dir("tgz-out"))).GetProperty("outputPath").GetString()!;
+        var names = new List<string>();
+        using (var gz = new GZipStream(File.OpenRead(tgz), CompressionMode.Decompress))
+        using (var tar = new TarReader(gz))
+            while (tar.GetNextEntry() is { } entry)
+                names.Add(entry.Name);
+        // The name the output gave it (subject and a short hash), with no suffix added in packing.
+        Assert.Matches(@"^Packed_[0-9a-f]{8}\.eml$", Path.GetFileName(Assert.Single(names, n => n.EndsWith(".eml"))));
+    }
+
+    [Fact]
     public void AppleMailBundleUnderATmpFolderIsRead()
     {
         // The bundle lies in a folder named cache (and under the temp folder), outside the package.

@@ -149,10 +149,9 @@ public static class TgzHelper
             var norm = key.Replace('\\', '/');
             while (norm.StartsWith('/')) norm = norm[1..];
 
-            // Entries with ".." anywhere in the key or with a rooted key are skipped, so no output
-            // lands outside the destination. A name that only contains "..", such as "a..b", is
-            // skipped too.
-            if (norm.Contains("..", StringComparison.Ordinal) || Path.IsPathRooted(key)) continue;
+            // Entries with a ".." path segment or with a rooted key are skipped, so no output lands
+            // outside the destination. A name that only contains "..", such as "a..b", is kept.
+            if (norm.Split('/').Contains("..") || Path.IsPathRooted(key)) continue;
 
             if (reader.Entry.IsDirectory)
             {
@@ -283,10 +282,11 @@ public static class TgzHelper
             var base_ = ToAsciiTarBaseName(Path.GetFileNameWithoutExtension(file));
             if (string.IsNullOrWhiteSpace(base_))
                 base_ = "msg_" + Guid.NewGuid().ToString("N")[..8];
-            var want = UniquePath(fileDir, base_ + ext);
-            // The target equals the current path only when no rename is needed. UniquePath already
-            // moved away from an existing file, so the equality check mainly skips paths whose
-            // case differs.
+            // A file that already has its ASCII name keeps it; UniquePath would see the file itself
+            // as taken and add a suffix.
+            var want = Path.Combine(fileDir, base_ + ext);
+            if (!string.Equals(file, want, StringComparison.OrdinalIgnoreCase))
+                want = UniquePath(fileDir, base_ + ext);
             if (!string.Equals(file, want, StringComparison.OrdinalIgnoreCase))
             {
                 try { File.Move(file, want); }
@@ -505,7 +505,7 @@ public static class TgzHelper
 
                 var isDir = key.EndsWith('/');
                 var entryPath = isDir ? key.TrimEnd('/') : key;
-                if (string.IsNullOrWhiteSpace(entryPath) || entryPath.Contains("..", StringComparison.Ordinal))
+                if (string.IsNullOrWhiteSpace(entryPath) || entryPath.Split('/').Contains(".."))
                     continue;
 
                 if (isDir)
@@ -667,13 +667,18 @@ public static class TgzHelper
                 }
             });
             // Either the read task missed the 8000 ms deadline or the process is still running;
-            // killing it ends the stream, and the short wait lets the reader finish. Whatever
-            // lines were read so far are still returned as a successful listing.
-            if (!Task.WaitAll([readLines], millisecondsTimeout: 8000) || !proc.HasExited)
+            // killing it ends the stream, and the short wait lets the reader finish.
+            var finished = Task.WaitAll([readLines], millisecondsTimeout: 8000) && proc.WaitForExit(2000);
+            if (!finished)
             {
                 try { proc.Kill(true); } catch { /* ignore */ }
                 try { readLines.Wait(500); } catch { /* ignore */ }
             }
+            // Only a clean tar run, or one the reader stopped at the cap, is a listing; a failed or
+            // timed-out run returns false so the caller's own reader lists the archive, and a list
+            // the reader may still be adding to is never handed out.
+            if (!readLines.IsCompleted || (buf.Count < 40_000 && (!finished || proc.ExitCode != 0)))
+                return false;
             paths = buf;
             return true;
         }
