@@ -82,6 +82,30 @@ public class ImapTests
     }
 
     [Fact]
+    public void ImapToImapSkipsMessagesWithoutMessageIdAlreadyInTheTarget()
+    {
+        var source = NewFolder();
+        var target = NewFolder();
+        Seed("alice", "alice-pw", source, 2, withId: false);
+        Seed("bob", "bob-pw", target, 2, withId: false);
+
+        var options = Account("alice", "alice-pw");
+        options.ImapFolder = source;
+        options.TargetImapHost = Host;
+        options.TargetImapPort = Port;
+        options.TargetImapSsl = false;
+        options.TargetImapUser = "bob";
+        options.TargetImapPassword = "bob-pw";
+        options.TargetImapFolder = target;
+        options.CloudFolderMode = "flat";
+        var state = State(Run("IMAP_TO_IMAP", "imap", Temp(), options));
+
+        // Sender address, date and subject match, so both count as already there.
+        Assert.Equal(0, state.GetProperty("result").GetProperty("files").GetInt32());
+        Assert.Equal(new[] { "IMAP message 1", "IMAP message 2" }, Subjects("bob", "bob-pw", target));
+    }
+
+    [Fact]
     public void UploadToAPresetWithAWrongTargetPasswordAppendsNothing()
     {
         var input = Temp();
@@ -131,12 +155,17 @@ public class ImapTests
         return client;
     }
 
-    private static void Seed(string user, string password, string folder, int count)
+    private static void Seed(string user, string password, string folder, int count, bool withId = true)
     {
         using var client = Open(user, password);
         var created = client.GetFolder(client.PersonalNamespaces[0]).Create(folder, true);
         for (var i = 1; i <= count; i++)
-            created!.Append(Eml(i));
+        {
+            var message = Eml(i);
+            if (!withId)
+                message.Headers.Remove(HeaderId.MessageId);
+            created!.Append(message);
+        }
         client.Disconnect(true);
     }
 

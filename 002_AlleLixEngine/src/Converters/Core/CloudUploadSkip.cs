@@ -29,8 +29,9 @@ public static class CloudUploadSkip
         NormalizeMessageId(mail.MessageId);
 
     /// <summary>
-    /// Skip key: Message-Id when present, else fingerprint (from + date + subject + rough size/attachments).
-    /// Used when Outlook IMAP doesn't expose Message-Id headers.
+    /// Skip key: Message-Id when present, else fingerprint (from address + date + subject), the
+    /// fields an IMAP destination listing also has. Used when Outlook IMAP doesn't expose
+    /// Message-Id headers.
     /// </summary>
     public static string? SkipKey(Aspose.Email.MailMessage mail)
     {
@@ -38,9 +39,8 @@ public static class CloudUploadSkip
         if (id != null)
             return id;
 
-        EstimateMailHints(mail, out var size, out var attachCount);
         var fromAddr = mail.From?.Address ?? mail.From?.ToString();
-        return Fingerprint(fromAddr, mail.Date, mail.Subject, size, attachCount);
+        return Fingerprint(fromAddr, mail.Date, mail.Subject);
     }
 
     /// <summary>
@@ -124,10 +124,8 @@ public static class CloudUploadSkip
                     // fingerprint.
                     try { dt = info.Date; } catch { /* ignore */ }
                     string? from = null;
-                    try { from = info.From?.ToString(); } catch { /* ignore */ }
-                    long size = 0;
-                    try { size = info.Size; } catch { /* ignore */ }
-                    var fp = Fingerprint(from, dt, info.Subject, size);
+                    try { from = info.From?.Address; } catch { /* ignore */ }
+                    var fp = Fingerprint(from, dt, info.Subject);
                     if (fp != null) existing.Add(fp);
                 }
             }
