@@ -41,6 +41,9 @@ public sealed class HostProcess : IDisposable
 
     public void SendRaw(string line) => _process.StandardInput.WriteLine(line);
 
+    /// <summary>Closes stdin: the end of input, after which the host finishes its jobs and exits.</summary>
+    public void EndInput() => _process.StandardInput.Close();
+
     /// <summary>Waits for the first event (seen before or arriving) of the given type that matches.</summary>
     public JsonElement WaitFor(string type, Func<JsonElement, bool>? match = null, int seconds = 120)
     {
@@ -210,5 +213,25 @@ public class HostShutdownTests
         using var host = new HostProcess();
         host.WaitFor("ready");
         Assert.Equal(0, host.Shutdown());
+    }
+
+    [Fact]
+    public void EndOfInputLetsEveryQueuedJobFinish()
+    {
+        using var host = new HostProcess();
+        host.WaitFor("ready");
+        var input = Path.Combine(host.Work, "in");
+        Directory.CreateDirectory(input);
+        for (var i = 0; i < 3; i++)
+            File.WriteAllText(Path.Combine(input, $"m{i}.eml"), $"From: a@example.com\r\nSubject: Last {i}\r\n\r\nBody\r\n");
+        object Job(string id, string converter) => new { jobId = id, converter, input, output = Path.Combine(host.Work, id) };
+
+        host.Send(new { type = "startBatchJob", jobs = new[] { Job("e1", "EML_TO_EML"), Job("e2", "EML_TO_PDF") } });
+        host.EndInput();
+        foreach (var id in new[] { "e1", "e2" })
+        {
+            var done = host.WaitFor("jobState", e => HostProcess.Prop(e, "jobId") == id && HostProcess.Prop(e, "status") is "Completed" or "Failed");
+            Assert.Equal("Completed", HostProcess.Prop(done, "status"));
+        }
     }
 }

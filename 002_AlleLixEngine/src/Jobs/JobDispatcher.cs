@@ -51,8 +51,7 @@ public sealed class JobDispatcher
 
     public void Enqueue(ConversionJob job)
     {
-        ConversionJob? dominoSyncJob = null;
-        CancellationTokenSource? dominoCts = null;
+        Task<Task>? dominoWork = null;
 
         // The check for a running job and the start of a new one must be atomic; without the lock,
         // two callers could both see the dispatcher idle and start two jobs.
@@ -66,13 +65,13 @@ public sealed class JobDispatcher
                 return;
             }
 
-            BeginJobLocked(job, out dominoSyncJob, out dominoCts);
+            BeginJobLocked(job, out dominoWork);
         }
 
         // A Domino job runs outside the lock on the calling thread, so this call blocks until that
         // job, and any job chained after it, has finished.
-        if (dominoSyncJob is not null && dominoCts is not null)
-            RunDominoJobOnCallerSta(dominoSyncJob, dominoCts.Token);
+        if (dominoWork is not null)
+            RunDominoJobOnCallerSta(dominoWork);
     }
 
     public void EnqueueBatch(IEnumerable<ConversionJob> jobs)
@@ -109,37 +108,45 @@ public sealed class JobDispatcher
 
     public async Task WaitForIdleAsync(TimeSpan timeout)
     {
-        Task? task;
-        lock (_gate)
-            task = _activeTask;
-        if (task is null)
-            return;
+        // Each finished job starts the next queued one before its task ends, so the wait goes on
+        // with the next active task until none is left; the timeout covers the whole wait.
+        var deadline = DateTime.UtcNow + timeout;
+        while (true)
+        {
+            Task? task;
+            lock (_gate)
+                task = _activeTask;
+            // A finished task counts as idle, as HasActiveJob counts it.
+            if (task is null or { IsCompleted: true })
+                return;
 
-        // If the timeout elapses first, the active job is cancelled and then still awaited, so the
-        // method returns only after the task ends. Failures are swallowed because RunJobAsync has
-        // already reported them.
-        var completed = await Task.WhenAny(task, Task.Delay(timeout)).ConfigureAwait(false);
-        if (completed != task)
-        {
-            CancelActive();
-            try
+            // If the timeout elapses first, the active job is cancelled and then still awaited, so
+            // the method returns only after the task ends. Failures are swallowed because
+            // RunJobAsync has already reported them.
+            var left = deadline - DateTime.UtcNow;
+            var completed = await Task.WhenAny(task, Task.Delay(left > TimeSpan.Zero ? left : TimeSpan.Zero)).ConfigureAwait(false);
+            if (completed != task)
             {
-                await task.ConfigureAwait(false);
+                CancelActive();
+                try
+                {
+                    await task.ConfigureAwait(false);
+                }
+                catch
+                {
+                    // ignore
+                }
             }
-            catch
+            else
             {
-                // ignore
-            }
-        }
-        else
-        {
-            try
-            {
-                await task.ConfigureAwait(false);
-            }
-            catch
-            {
-                // ignore
+                try
+                {
+                    await task.ConfigureAwait(false);
+                }
+                catch
+                {
+                    // ignore
+                }
             }
         }
     }
@@ -148,10 +155,9 @@ public sealed class JobDispatcher
     /// Must be called while holding _gate. It replaces the previous token source and makes this job
     /// the active one before any work starts.
     /// </summary>
-    private void BeginJobLocked(ConversionJob job, out ConversionJob? dominoSyncJob, out CancellationTokenSource? dominoCts)
+    private void BeginJobLocked(ConversionJob job, out Task<Task>? dominoWork)
     {
-        dominoSyncJob = null;
-        dominoCts = null;
+        dominoWork = null;
 
         _activeCts?.Dispose();
         _activeCts = new CancellationTokenSource();
@@ -159,12 +165,14 @@ public sealed class JobDispatcher
         var cts = _activeCts;
 
         // Domino converters need an STA thread. When the caller already has one, the job is handed
-        // back to run synchronously; otherwise it goes to the thread pool and loses STA.
+        // back, not yet started, to run synchronously; otherwise it goes to the thread pool and
+        // loses STA. Either way _activeTask is set here, under the lock, so the dispatcher never
+        // looks idle while the job starts.
         if (StaRunner.IsDominoConverter(job.Converter) &&
             Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
         {
-            dominoSyncJob = job;
-            dominoCts = cts;
+            dominoWork = new Task<Task>(() => RunJobAsync(job, cts.Token));
+            _activeTask = dominoWork.Unwrap();
             return;
         }
 
@@ -172,18 +180,15 @@ public sealed class JobDispatcher
     }
 
     /// <summary>
-    /// Domino jobs run synchronously on the caller's STA thread.
+    /// Domino jobs run synchronously on the caller's STA thread. _activeTask was set when the job
+    /// began, so a job that finishes synchronously and starts the next one is not overwritten here.
     /// </summary>
-    private void RunDominoJobOnCallerSta(ConversionJob job, CancellationToken token)
+    private void RunDominoJobOnCallerSta(Task<Task> work)
     {
-        // RunJobAsync runs synchronously up to its first await. _activeTask is set only
-        // afterwards, so until then HasActiveJob can report false.
-        var work = RunJobAsync(job, token);
-        lock (_gate)
-            _activeTask = work;
+        work.RunSynchronously();
         try
         {
-            work.GetAwaiter().GetResult();
+            work.Result.GetAwaiter().GetResult();
         }
         catch
         {
@@ -193,8 +198,7 @@ public sealed class JobDispatcher
 
     private void TryStartNextJob()
     {
-        ConversionJob? dominoSyncJob = null;
-        CancellationTokenSource? dominoCts = null;
+        Task<Task>? dominoWork = null;
 
         lock (_gate)
         {
@@ -208,13 +212,13 @@ public sealed class JobDispatcher
             if (_queue.Count == 0)
                 return;
 
-            BeginJobLocked(_queue.Dequeue(), out dominoSyncJob, out dominoCts);
+            BeginJobLocked(_queue.Dequeue(), out dominoWork);
         }
 
         // A queued Domino job runs on whichever thread finished the previous job, and that thread
         // is STA only if the previous job ran there.
-        if (dominoSyncJob is not null && dominoCts is not null)
-            RunDominoJobOnCallerSta(dominoSyncJob, dominoCts.Token);
+        if (dominoWork is not null)
+            RunDominoJobOnCallerSta(dominoWork);
     }
 
     private async Task RunJobAsync(ConversionJob job, CancellationToken cancellationToken)
