@@ -60,13 +60,13 @@ public static class CloudFolderMigrate
 
     /// <summary>
     /// Joins a base folder and a relative path with "/" separators; when preserve is false the
-    /// relative path is ignored.
+    /// relative path is ignored and an empty base (the mailbox root) means Inbox.
     /// </summary>
     public static string CombineTargetPath(string? baseFolder, string? relativeFolder, bool preserve)
     {
         var baseT = (baseFolder ?? "").Trim().Trim('/');
         if (!preserve)
-            return string.IsNullOrEmpty(baseT) ? "allelix migration" : baseT;
+            return string.IsNullOrEmpty(baseT) ? "Inbox" : baseT;
 
         var rel = (relativeFolder ?? "")
             .Replace('\\', '/')

@@ -102,12 +102,16 @@ public sealed class ImapDownloadConverter : IConverter
                 {
                     using (var mail = client.FetchMessage(messageInfo.UniqueId))
                     {
-                        // This tracks subject length, not message size, so InputBytes is only a
-                        // rough figure.
-                        inputBytes += mail.Subject?.Length ?? 0;
-                        // Side-export failures are swallowed so an attachment or contact extract
-                        // problem never blocks the main write.
-                        try { sideExport?.ProcessMailMessage(mail, folder, ok); } catch { /* ignore aux export errors */ }
+                        // The server's message size, so InputBytes is the size downloaded.
+                        inputBytes += messageInfo.Size;
+                        // A side-export failure is logged and counted as a warning, so an
+                        // attachment or contact extract problem never blocks the main write.
+                        try { sideExport?.ProcessMailMessage(mail, folder, ok); }
+                        catch (Exception ex)
+                        {
+                            warn++;
+                            progress.Log("Warning", "Extract failed: " + ex.Message);
+                        }
                         var outcome = session.Write(mail, folder, ok);
                         if (outcome == MessageWriteOutcome.Skipped)
                             warn++;
