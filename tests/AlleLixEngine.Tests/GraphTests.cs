@@ -48,12 +48,15 @@ public class GraphTests
     {
         var token = NewToken();
         var input = EmlFolder(3);
+        // A message without Message-ID is known by its sender, date and subject, whatever its size.
+        File.WriteAllText(Path.Combine(input, "m4.eml"), "From: Sender 4 <sender4@example.com>\r\nTo: me@example.com\r\nSubject: No id\r\n" +
+            "Date: Thu, 04 Jan 2024 10:00:00 +0000\r\n\r\n" + new string('x', 2000) + "\r\n");
 
-        Assert.Equal(3, Completed(Run("EML_TO_OFFICE365", input, Temp(), Upload(token))).GetProperty("files").GetInt32());
+        Assert.Equal(4, Completed(Run("EML_TO_OFFICE365", input, Temp(), Upload(token))).GetProperty("files").GetInt32());
         var again = Completed(Run("EML_TO_OFFICE365", input, Temp(), Upload(token)));
 
-        Assert.Equal((0, 3), (again.GetProperty("files").GetInt32(), again.GetProperty("warnings").GetInt32()));
-        Assert.Equal(3, Folders(token).Single(f => f.DisplayPath == "Imported").TotalItemCount);
+        Assert.Equal((0, 4), (again.GetProperty("files").GetInt32(), again.GetProperty("warnings").GetInt32()));
+        Assert.Equal(4, Folders(token).Single(f => f.DisplayPath == "Imported").TotalItemCount);
     }
 
     [Fact]

@@ -627,9 +627,9 @@ public sealed class GraphMailClient : IDisposable
                         ? subjEl.GetString()
                         : null;
 
-                    // Missing values fall back to defaults: DateTime default, size 0, no
-                    // attachments. Messages that lack the same fields can therefore share a
-                    // fingerprint.
+                    // A missing date falls back to the DateTime default. Messages that lack the
+                    // same fields can therefore share a fingerprint. Sender, date and subject are
+                    // the fields the source side's SkipKey also uses.
                     DateTime received = default;
                     if (msg.TryGetProperty("receivedDateTime", out JsonElement recvEl) &&
                         recvEl.ValueKind == JsonValueKind.String &&
@@ -638,21 +638,7 @@ public sealed class GraphMailClient : IDisposable
                         received = parsedRecv;
                     }
 
-                    long sizeBytes = 0;
-                    if (msg.TryGetProperty("size", out JsonElement sizeEl) &&
-                        sizeEl.TryGetInt64(out long sizeVal))
-                    {
-                        sizeBytes = sizeVal;
-                    }
-
-                    int hasAttach = 0;
-                    if (msg.TryGetProperty("hasAttachments", out JsonElement attEl) &&
-                        attEl.ValueKind == JsonValueKind.True)
-                    {
-                        hasAttach = 1;
-                    }
-
-                    string fp = CloudUploadSkip.Fingerprint(senderAddr, received, subject, sizeBytes, hasAttach);
+                    string fp = CloudUploadSkip.Fingerprint(senderAddr, received, subject);
                     // A null fingerprint is not added, so that message is not represented in the
                     // set.
                     if (fp != null)
