@@ -89,9 +89,14 @@ public sealed class Office365BackupConverter : IConverter
                     inputBytes += mime.Length;
                     using (var mail = LoadMime(mime))
                     {
-                        // Side-export failures are swallowed so an extract problem never blocks
-                        // the main write.
-                        try { sideExport?.ProcessMailMessage(mail, folder.DisplayPath, ok); } catch { /* ignore aux export errors */ }
+                        // A side-export failure is logged and counted as a warning, so an extract
+                        // problem never blocks the main write.
+                        try { sideExport?.ProcessMailMessage(mail, folder.DisplayPath, ok); }
+                        catch (Exception ex)
+                        {
+                            warn++;
+                            progress.Log("Warning", "Extract failed: " + ex.Message);
+                        }
                         var outcome = session.Write(mail, folder.DisplayPath, ok);
                         if (outcome == MessageWriteOutcome.Skipped)
                             warn++;

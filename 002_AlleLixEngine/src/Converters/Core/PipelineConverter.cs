@@ -139,8 +139,14 @@ public sealed class PipelineConverter : IConverter
                             else
                             {
                                 // Side exports run only for a written message, and are
-                                // best-effort: an attachment or contact problem never fails it.
-                                try { sideExport?.ProcessMailMessage(message, rel, ok); } catch { }
+                                // best-effort: an attachment or contact problem never fails it,
+                                // but is logged and counted as a warning.
+                                try { sideExport?.ProcessMailMessage(message, rel, ok); }
+                                catch (Exception sideEx)
+                                {
+                                    warn++;
+                                    progress.Log("Warning", "Extract failed: " + sideEx.Message);
+                                }
                                 ok++;
                             }
                             progress.ReportProgress(ok, Math.Max(total, ok), message.Subject);
