@@ -59,23 +59,9 @@ public class ImapTests
         var target = NewFolder();
         Seed("alice", "alice-pw", source, 3);
 
-        JsonElement Copy()
-        {
-            var options = Account("alice", "alice-pw");
-            options.ImapFolder = source;
-            options.TargetImapHost = Host;
-            options.TargetImapPort = Port;
-            options.TargetImapSsl = false;
-            options.TargetImapUser = "bob";
-            options.TargetImapPassword = "bob-pw";
-            options.TargetImapFolder = target;
-            options.CloudFolderMode = "flat";
-            return State(Run("IMAP_TO_IMAP", "imap", Temp(), options));
-        }
-
-        Assert.Equal(3, Copy().GetProperty("result").GetProperty("files").GetInt32());
+        Assert.Equal(3, Copy(source, target).GetProperty("result").GetProperty("files").GetInt32());
         // The second run finds every Message-ID already in the target and copies nothing.
-        var again = Copy();
+        var again = Copy(source, target);
         Assert.Equal("Completed", again.GetProperty("status").GetString());
         Assert.Equal(0, again.GetProperty("result").GetProperty("files").GetInt32());
         Assert.Equal(new[] { "IMAP message 1", "IMAP message 2", "IMAP message 3" }, Subjects("bob", "bob-pw", target));
@@ -89,6 +75,16 @@ public class ImapTests
         Seed("alice", "alice-pw", source, 2, withId: false);
         Seed("bob", "bob-pw", target, 2, withId: false);
 
+        var state = Copy(source, target);
+
+        // Sender address, date and subject match, so both count as already there.
+        Assert.Equal(0, state.GetProperty("result").GetProperty("files").GetInt32());
+        Assert.Equal(new[] { "IMAP message 1", "IMAP message 2" }, Subjects("bob", "bob-pw", target));
+    }
+
+    // IMAP_TO_IMAP from alice's source folder into bob's target folder, flat.
+    private static JsonElement Copy(string source, string target)
+    {
         var options = Account("alice", "alice-pw");
         options.ImapFolder = source;
         options.TargetImapHost = Host;
@@ -98,11 +94,7 @@ public class ImapTests
         options.TargetImapPassword = "bob-pw";
         options.TargetImapFolder = target;
         options.CloudFolderMode = "flat";
-        var state = State(Run("IMAP_TO_IMAP", "imap", Temp(), options));
-
-        // Sender address, date and subject match, so both count as already there.
-        Assert.Equal(0, state.GetProperty("result").GetProperty("files").GetInt32());
-        Assert.Equal(new[] { "IMAP message 1", "IMAP message 2" }, Subjects("bob", "bob-pw", target));
+        return State(Run("IMAP_TO_IMAP", "imap", Temp(), options));
     }
 
     [Fact]
